@@ -1,0 +1,15 @@
+namespace QuavoTix.Core.Enums;
+
+public enum CertificateStatus
+{
+    /// <summary>
+    /// Certificate status values.
+    /// </summary>
+    Active,
+    Expiring,
+    Expired,
+    Renewing,
+    Failed,
+    Superseded,
+    Revoked
+}

@@ -1,0 +1,12 @@
+namespace QuavoTix.Core.Enums;
+
+public enum DeploymentStatus
+{
+    /// <summary>
+    /// New deployments start Pending.
+    /// </summary>
+    Pending,
+    Success,
+    Failed,
+    RolledBack
+}

@@ -1,0 +1,15 @@
+using QuavoTix.Core.Enums;
+
+namespace QuavoTix.Core.Interfaces;
+
+public interface IConnectorFactory
+{
+    /// <summary>
+    /// Returns the connector whose Type matches.
+    /// </summary>
+    IConnector Get(TargetType type);
+    /// <summary>
+    /// All registered connectors.
+    /// </summary>
+    IEnumerable<IConnector> All();
+}

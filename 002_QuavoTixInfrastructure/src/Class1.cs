@@ -1,0 +1,5 @@
+namespace QuavoTix.Infrastructure;
+
+public class Class1
+{
+}

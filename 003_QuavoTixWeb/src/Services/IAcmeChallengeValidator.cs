@@ -1,0 +1,10 @@
+namespace QuavoTix.Web.Services;
+
+/// <summary>
+/// Each method returns a string result of the check for the given domain.
+/// </summary>
+public interface IAcmeChallengeValidator
+{
+    Task<string> HttpAsync(string domain, string token, string keyAuthorization);
+    Task<string> DnsAsync(string domain, string digest);
+}
