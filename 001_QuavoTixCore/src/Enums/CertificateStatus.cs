@@ -11,5 +11,7 @@ public enum CertificateStatus
     Renewing,
     Failed,
     Superseded,
-    Revoked
+    Revoked,
+    Removed,
+    Scheduled
 }

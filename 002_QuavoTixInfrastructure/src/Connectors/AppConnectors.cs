@@ -159,7 +159,7 @@ public class F5BigIpConnector : ConnectorBase
 public class FortigateConnector : ConnectorBase
 {
     public override string Name => "Fortigate";
-    public override TargetType Type => TargetType.Fortigate;
+    public override TargetType Type => TargetType.FortigateFirewall;
 
     /// HttpClient-конструктор: Host — host[:port] management-интерфейса, ApiToken — API-токен.
     private HttpClient Client(TargetSystem t, out TrustPolicy.TlsGuard guard)

@@ -4,6 +4,7 @@ using QuavoTix.Core.Interfaces;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Security.Cryptography.X509Certificates;
 
 namespace QuavoTix.Infrastructure.Connectors;
 
@@ -12,7 +13,7 @@ namespace QuavoTix.Infrastructure.Connectors;
 public class CloudflareCdnConnector : ConnectorBase
 {
     public override string Name => "Cloudflare CDN";
-    public override TargetType Type => TargetType.Cloudflare;
+    public override TargetType Type => TargetType.CloudflareCdn;
 
     private HttpClient Client(TargetSystem t)
     {

@@ -228,7 +228,7 @@ public class AwsAcmConnector : ConnectorBase
             SerialNumber = c.TryGetProperty("Serial", out var sn) ? sn.GetString()?.Replace(":", "").ToUpperInvariant() : null,
             NotBefore = Epoch(c, "NotBefore") ?? DateTime.UtcNow,
             NotAfter = notAfter,
-            Status = notAfter >= DateTime.UtcNow ? CertificateStatus.Active : CertificateStatus.Missing,
+            Status = notAfter >= DateTime.UtcNow ? CertificateStatus.Active : CertificateStatus.Expired,
             Source = "acm",
             Notes = targetName + ":" + c.GetProperty("CertificateArn").GetString()
         };

@@ -23,7 +23,7 @@ public class GcpCertificateManagerConnector : ConnectorBase
     public GcpCertificateManagerConnector(HttpClient? http = null) => _http = http ?? Shared;
 
     public override string Name => "Google Cloud Certificate Manager";
-    public override QuavoTix.Core.Enums.TargetType Type => QuavoTix.Core.Enums.TargetType.Api;
+    public override QuavoTix.Core.Enums.TargetType Type => QuavoTix.Core.Enums.TargetType.GcpCertificateManager;
 
     /// <summary>Parsed connector config (pure → unit-testable). ProjectId defaults to the key's own.</summary>
     public static Options Read(Dictionary<string, string> c)

@@ -8,7 +8,7 @@ namespace QuavoTix.Infrastructure.Connectors;
 public class IisConnector : ConnectorBase
 {
     public override string Name => "IIS";
-    public override TargetType Type => TargetType.IIS;
+    public override TargetType Type => TargetType.Iis;
 
     public override Task<bool> TestConnectionAsync(TargetSystem target, CancellationToken ct = default)
     {

@@ -8,7 +8,7 @@ namespace QuavoTix.Infrastructure.Connectors;
 public class KubernetesSecretConnector : ConnectorBase
 {
     public override string Name => "Kubernetes (TLS Secret)";
-    public override Core.Enums.TargetType Type => Core.Enums.TargetType.KubernetesSecret;
+    public override Core.Enums.TargetType Type => Core.Enums.TargetType.KubernetesIngress;
 
     /// <summary>ApiServer + Token; TLS checked by the trust policy guard, SecretName~name.</summary>
     private static (HttpClient Http, TrustPolicy.TlsGuard Guard, string Ns, string Name) Client(Core.Entities.TargetSystem t)

@@ -12,7 +12,7 @@ namespace QuavoTix.Infrastructure.Connectors;
 public class LinuxSshConnector : ConnectorBase, Core.Interfaces.ICsrCapableConnector
 {
     public override string Name => "Nginx (SSH)";
-    public override Core.Enums.TargetType Type => Core.Enums.TargetType.LinuxSsh;
+    public override Core.Enums.TargetType Type => Core.Enums.TargetType.LinuxNginx;
 
     protected virtual string DefaultReloadCommand => "systemctl reload nginx";
     protected virtual string DefaultTestCommand  => "nginx -t";

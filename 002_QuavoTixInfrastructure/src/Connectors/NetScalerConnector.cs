@@ -13,7 +13,7 @@ namespace QuavoTix.Infrastructure.Connectors;
 public class NetScalerConnector : ConnectorBase
 {
     public override string Name => "Citrix NetScaler (ADC)";
-    public override TargetType Type => TargetType.NetScaler;
+    public override TargetType Type => TargetType.CitrixAdc;
 
     static (HttpClient http, TrustPolicy.TlsGuard tls, Dictionary<string, string>) Client(TargetSystem t)
     {
@@ -138,7 +138,7 @@ public class NetScalerConnector : ConnectorBase
                 NotBefore = e.TryGetProperty("clientcertnotbefore", out var nb) &&
                     LinuxSshConnector.OpenSslDate(nb.GetString() ?? "") is { } nbf ? nbf : utcNow,
                 NotAfter = expiry,
-                Status = expiry >= utcNow ? CertificateStatus.Valid : CertificateStatus.Expired,
+                Status = expiry >= utcNow ? CertificateStatus.Active : CertificateStatus.Expired,
                 Source = "netscaler",
                 Notes = targetName + ":" + name
             });

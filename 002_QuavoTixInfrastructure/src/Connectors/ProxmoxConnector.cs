@@ -11,7 +11,7 @@ namespace QuavoTix.Infrastructure.Connectors;
 public class ProxmoxConnector : ConnectorBase
 {
     public override string Name => "Proxmox VE";
-    public override TargetType Type => TargetType.ProxmoxApi;
+    public override TargetType Type => TargetType.Proxmox;
 
     private static (HttpClient http, TrustPolicy.TlsGuard guard, string node) Client(TargetSystem t)
     {
@@ -62,7 +62,7 @@ public class ProxmoxConnector : ConnectorBase
 public class ApacheSshConnector : LinuxSshConnector
 {
     public override string Name => "Apache (SSH)";
-    public override TargetType Type => TargetType.Apache;
+    public override TargetType Type => TargetType.LinuxApache;
     protected override string DefaultReloadCommand => "apachectl graceful";
     protected override string DefaultTestCommand => "apachectl -t";
 }

@@ -10,7 +10,7 @@ namespace QuavoTix.Infrastructure.Connectors;
 public class UcmConnector : GenericHttpsConnector
 {
     public override string Name => "UCM PBX";
-    public override TargetType Type => TargetType.Ucm;
+    public override TargetType Type => TargetType.UcmPbx;
 }
 
 public class SwitchConnector : GenericHttpsConnector

@@ -214,6 +214,7 @@ public class QuavoTixDbContext : DbContext, IDataProtectionKeyContext
         ("AcmeAccounts", "EabKey"),
         ("AcmeAccounts", "AccountKeyPem"),
         ("Certificates", "PfxPassword"),
+        ("CaOrders", "KeyPem"),
     };
 
     /// <summary>
@@ -278,6 +279,8 @@ public class QuavoTixDbContext : DbContext, IDataProtectionKeyContext
         }
         foreach (var c in await Certificates.Where(x => x.PfxPassword != null).ToListAsync(ct))
             Entry(c).Property(x => x.PfxPassword).IsModified = true;
+        foreach (var o in await CaOrders.Where(x => x.KeyPem != null).ToListAsync(ct))
+            Entry(o).Property(x => x.KeyPem).IsModified = true;
 
         return await SaveChangesAsync(ct);
     }

@@ -27,12 +27,12 @@ public static class CaPublication
             ocspUris: new[] { b + OcspPath }, caIssuersUris: new[] { b + CaCertPath });
     }
 
-    /// <summary>Seri hex'ini baştaki sıfır baytlarından arındırır (tam eşleşme için) /
-    /// Strip leading zero bytes for exact matching.</summary>
+    /// <summary>Seri hex'ini gereksiz baştaki sıfır baytlarından arındırır (tam eşleşme için) /
+    /// Strip redundant leading zero bytes for exact matching; a 00 sign byte before a byte of 80 or more stays.</summary>
     public static string NormalizeSerial(string hex)
     {
         var s = hex.Trim().ToUpperInvariant();
-        while (s.Length > 2 && s.StartsWith("00", StringComparison.Ordinal)) s = s[2..];
+        while (s.Length > 2 && s.StartsWith("00", StringComparison.Ordinal) && s[2] < '8') s = s[2..];
         return s;
     }
 

@@ -32,7 +32,7 @@ public class CertificateService : ICertificateService
         if (cert is null || cert.Status == CertificateStatus.Revoked) return;
         var days = (cert.NotAfter - DateTime.UtcNow).TotalDays;
         cert.Status = days < 0 ? CertificateStatus.Expired
-            : days <= 30 ? CertificateStatus.ExpiringSoon
+            : days <= 30 ? CertificateStatus.Expiring
             : CertificateStatus.Active;
         cert.UpdatedAt = DateTime.UtcNow;
         await _db.SaveChangesAsync(ct);

@@ -42,7 +42,7 @@ public class TeamService
         // Refuse to delete while users, certificates or targets still belong to the team.
         var refs = await _db.AppUsers.CountAsync(u => u.TeamId == id, ct)
             + await _db.Certificates.CountAsync(c => c.TeamId == id, ct)
-            + await _db.Targets.CountAsync(t => t.TeamId == id, ct);
+            + await _db.TargetSystems.CountAsync(t => t.TeamId == id, ct);
         if (refs > 0)
             throw new InvalidOperationException(
                 $"Ekipte {refs} nesne (kullanıcı/sertifika/hedef) var — önce bunları başka bir ekibe taşıyın / {refs} object(s) belong to this team — reassign them first");
@@ -75,7 +75,7 @@ public class TeamService
     {
         if (teamId.HasValue && !await _db.Teams.AnyAsync(t => t.Id == teamId, ct))
             throw new InvalidOperationException("Ekip bulunamadı / Team not found.");
-        var t = await _db.Targets.FindAsync([targetId], ct)
+        var t = await _db.TargetSystems.FindAsync([targetId], ct)
             ?? throw new InvalidOperationException("Hedef bulunamadı / Target not found.");
         t.TeamId = teamId;
         await _db.SaveChangesAsync(ct);

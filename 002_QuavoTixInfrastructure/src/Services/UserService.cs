@@ -19,7 +19,7 @@ public class UserService : IUserService
     public async Task<bool> HasAnyUserAsync(CancellationToken ct = default)
         => await _db.AppUsers.AnyAsync(ct);
 
-    public async Task<AppUser> RegisterAsync(string username, string password, AppRole role = AppRole.User, CancellationToken ct = default, bool mustChangePassword = false)
+    public async Task<AppUser> RegisterAsync(string username, string password, AppRole role = AppRole.Viewer, CancellationToken ct = default, bool mustChangePassword = false)
     {
         if (await _db.AppUsers.AnyAsync(u => u.Username == username, ct))
             throw new InvalidOperationException("Username already exists");

@@ -223,7 +223,7 @@ public class CertificateDetail : ComponentBase, IDisposable
                 // Renewal is offered only when the renewal service allows it and the certificate
                 // is neither revoked nor deleted. The ! is needed because the lambda runs later,
                 // but it only executes inside the non-null branch.
-                if (RenewalService.CanRenew(cert!) && cert!.Status != CertificateStatus.Revoked && cert.Status != CertificateStatus.Deleted)
+                if (RenewalService.CanRenew(cert!) && cert!.Status != CertificateStatus.Revoked && cert.Status != CertificateStatus.Removed)
                 {
                     inner.OpenElement(85, "div");
                     inner.AddAttribute(86, "style", "margin:18px 0;");

@@ -362,10 +362,10 @@ public class Home : ComponentBase, IDisposable
 
     private async Task Load()
     {
-        // Hidden and Scheduled certificates are dropped here, so every count, the gauge, the
+        // Removed and Scheduled certificates are dropped here, so every count, the gauge, the
         // timeline and the upcoming table use only the remaining certificates.
         certs = (await CertSvc.ListAsync())
-            .Where(c => c.Status != QuavoTix.Core.Enums.CertificateStatus.Hidden && c.Status != QuavoTix.Core.Enums.CertificateStatus.Scheduled)
+            .Where(c => c.Status != QuavoTix.Core.Enums.CertificateStatus.Removed && c.Status != QuavoTix.Core.Enums.CertificateStatus.Scheduled)
             .ToList();
         // certs is assigned before targets and deps. A render that happens in between, such as one
         // after a language change, can show certificate figures while targets and deps are still
