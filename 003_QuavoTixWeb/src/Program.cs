@@ -1,0 +1,119 @@
+using System.Threading.RateLimiting;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.EntityFrameworkCore;
+using QuavoTix.Core.Interfaces;
+using QuavoTix.Infrastructure.Connectors;
+using QuavoTix.Infrastructure.Data;
+using QuavoTix.Infrastructure.Services;
+using QuavoTix.Web.Components;
+using QuavoTix.Web.Services;
+
+var builder = WebApplication.CreateBuilder(args);
+var cfg = builder.Configuration;
+var services = builder.Services;
+
+services.AddRazorComponents().AddInteractiveServerComponents();
+services.AddHttpContextAccessor();
+services.AddHttpClient();
+
+// Database: Database:Provider (Sqlite by default, or Postgres) with ConnectionStrings:<Provider>.
+var provider = cfg["Database:Provider"] ?? "Sqlite";
+var conn = cfg.GetConnectionString(provider);
+services.AddDbContext<QuavoTixDbContext>(o =>
+{
+    if (provider.Equals("Postgres", StringComparison.OrdinalIgnoreCase)) o.UseNpgsql(conn ?? "Host=localhost;Port=5432;Database=quavotix;Username=postgres;Password=postgres");
+    else o.UseSqlite(conn ?? "Data Source=quavotix.db");
+});
+
+// Data Protection: the key ring in the keys folder, or in the database for several instances.
+var dp = services.AddDataProtection().SetApplicationName("QuavoTix");
+if (HaConfig.KeysInDatabase(cfg)) dp.PersistKeysToDbContext<QuavoTixDbContext>();
+else dp.PersistKeysToFileSystem(new DirectoryInfo(KeyRing.ResolvePath(cfg, builder.Environment.ContentRootPath)));
+if (cfg["DataProtection:CertificateThumbprint"] is { Length: > 0 } thumbprint) dp.ProtectKeysWithCertificate(thumbprint);
+services.AddSingleton<ISecretProtector, SecretProtector>();
+services.AddScoped<ITenantContext, TenantContext>();
+
+// Sign-in: a cookie session with the idle and absolute limits of SessionTimeout.
+services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(o =>
+{
+    o.LoginPath = "/login";
+    o.AccessDeniedPath = "/login?error=denied";
+    o.Cookie.Name = "cp.session";
+    o.Cookie.HttpOnly = true;
+    o.Cookie.SameSite = SameSiteMode.Lax;
+    o.ExpireTimeSpan = TimeSpan.FromMinutes(SessionTimeout.MaxMinutes);
+    o.SlidingExpiration = false;
+    o.Events.OnValidatePrincipal = AuthEndpoints.ValidateSession;
+    o.Events.OnRedirectToLogin = c =>
+    {
+        // API callers get a bare 401, pages the sign-in form.
+        if (c.Request.Path.StartsWithSegments("/api")) c.Response.StatusCode = StatusCodes.Status401Unauthorized;
+        else c.Response.Redirect(c.RedirectUri);
+        return Task.CompletedTask;
+    };
+});
+services.AddAuthorization();
+services.AddCascadingAuthenticationState();
+services.AddRateLimiter(o =>
+{
+    o.AddPolicy(AuthEndpoints.LoginPolicy, ctx => RateLimitPartition.GetFixedWindowLimiter(
+        ctx.Connection.RemoteIpAddress?.ToString() ?? "", _ => new FixedWindowRateLimiterOptions { PermitLimit = 10, Window = TimeSpan.FromMinutes(1) }));
+    o.OnRejected = (c, _) => { c.HttpContext.Response.Redirect("/login?error=busy"); return ValueTask.CompletedTask; };
+});
+
+// The app's own services.
+services.AddSingleton<LanguageService>();
+services.AddSingleton<LicenseService>();
+services.AddSingleton<ILicenseService>(sp => sp.GetRequiredService<LicenseService>());
+
+// Core and Infrastructure services.
+services.AddScoped<ICertificateService, CertificateService>();
+services.AddScoped<ITargetSystemService, TargetSystemService>();
+services.AddScoped<IDeploymentService, DeploymentService>();
+services.AddScoped<IAuditService, AuditService>();
+services.AddScoped<IUserService, UserService>();
+services.AddScoped<TeamService>();
+services.AddSingleton<IProcessRunner, ProcessRunner>();
+services.AddSingleton<IInternalCaService, InternalCaService>();
+services.AddScoped<IAdcsService, AdcsService>();
+services.AddSingleton<SshCaService>();
+
+// Every connector, one per target type (the factory refuses two for the same type).
+foreach (var t in typeof(ConnectorBase).Assembly.GetTypes()
+             .Where(t => t is { IsClass: true, IsAbstract: false } && typeof(IConnector).IsAssignableFrom(t)))
+    services.AddSingleton(typeof(IConnector), t);
+services.AddSingleton<IConnectorFactory, ConnectorFactory>();
+
+var app = builder.Build();
+
+// Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal
+// legacy plain-text ones, and make the first administrator on an empty database.
+using (var scope = app.Services.CreateScope())
+{
+    var db = scope.ServiceProvider.GetRequiredService<QuavoTixDbContext>();
+    await db.Database.EnsureCreatedAsync();
+    await SchemaUpgrader.CreateMissingTablesAsync(db);
+    await SchemaUpgrader.UpgradeAsync(db);
+    await db.VerifySecretsReadableAsync();
+    await db.EncryptLegacySecretsAsync();
+    var users = scope.ServiceProvider.GetRequiredService<IUserService>();
+    if (!await users.HasAnyUserAsync())
+        await users.RegisterAsync("admin", LegacyDefaults.AdminPassword, QuavoTix.Core.Enums.AppRole.Admin, mustChangePassword: true);
+}
+
+if (!app.Environment.IsDevelopment()) app.UseExceptionHandler("/login", createScopeForErrors: true);
+app.UseStaticFiles();
+app.UseRateLimiter();
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseAntiforgery();
+
+app.MapAuthEndpoints();
+app.MapStaticAssets();
+app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
+
+app.Run();
+
+/// <summary>Entry point; public so that tests can host the app.</summary>
+public partial class Program;
