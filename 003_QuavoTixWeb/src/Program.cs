@@ -12,6 +12,8 @@ using QuavoTix.Web.Services;
 var builder = WebApplication.CreateBuilder(args);
 var cfg = builder.Configuration;
 var services = builder.Services;
+// Serve the framework's and the packages' static assets from the build output in every environment.
+builder.WebHost.UseStaticWebAssets();
 
 services.AddRazorComponents().AddInteractiveServerComponents();
 services.AddHttpContextAccessor();

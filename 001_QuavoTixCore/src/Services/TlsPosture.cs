@@ -100,9 +100,9 @@ public static class TlsPosture
         if (MatchOne(san, host)) return true;
         var ext = cert.Extensions["2.5.29.17"];   // subjectAltName
         if (ext is null) return false;
-        // Parses the platform's formatted text, so the "dns:" prefix and line layout depend on
-        // that output.
-        foreach (var raw in ext.Format(false).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        // Parses the platform's formatted text, so the "dns:" prefix and separators depend on
+        // that output: one line per entry, or all entries on one line separated by commas.
+        foreach (var raw in ext.Format(false).Split(new[] { '\n', ',' }, StringSplitOptions.RemoveEmptyEntries))
         {
             var entry = raw.Trim().Trim(',').ToLowerInvariant();
             if (entry.StartsWith("dns:", StringComparison.Ordinal)) entry = entry[4..];

@@ -31,7 +31,7 @@ public static class TotpService
             string expected = ComputeCode(key, step + offset);
             if (CryptographicOperations.FixedTimeEquals(
                 System.Text.Encoding.ASCII.GetBytes(expected),
-                System.Text.Encoding.ASCII.GetBytes(code.PadRight(Digits, '\0').Substring(0, Digits))))
+                System.Text.Encoding.ASCII.GetBytes(code)))
                 return true;
         }
         return false;
