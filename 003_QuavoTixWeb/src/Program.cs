@@ -1,4 +1,3 @@
-using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
@@ -57,12 +56,6 @@ services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).Ad
 });
 services.AddAuthorization();
 services.AddCascadingAuthenticationState();
-services.AddRateLimiter(o =>
-{
-    o.AddPolicy(AuthEndpoints.LoginPolicy, ctx => RateLimitPartition.GetFixedWindowLimiter(
-        ctx.Connection.RemoteIpAddress?.ToString() ?? "", _ => new FixedWindowRateLimiterOptions { PermitLimit = 10, Window = TimeSpan.FromMinutes(1) }));
-    o.OnRejected = (c, _) => { c.HttpContext.Response.Redirect("/login?error=busy"); return ValueTask.CompletedTask; };
-});
 
 // The app's own services.
 services.AddSingleton<LanguageService>();
@@ -106,7 +99,6 @@ using (var scope = app.Services.CreateScope())
 
 if (!app.Environment.IsDevelopment()) app.UseExceptionHandler("/login", createScopeForErrors: true);
 app.UseStaticFiles();
-app.UseRateLimiter();
 app.UseAuthentication();
 app.UseAuthorization();
 app.UseAntiforgery();

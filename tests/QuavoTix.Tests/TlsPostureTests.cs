@@ -11,7 +11,7 @@ public class TlsPostureTests
         using var rsa = RSA.Create(rsaBits);
         var req = new CertificateRequest("CN=posture test", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var san = new SubjectAlternativeNameBuilder();
-        san.AddDnsName(dnsName);
+        foreach (var name in dnsName.Split('|')) san.AddDnsName(name);
         req.CertificateExtensions.Add(san.Build());
         var now = DateTimeOffset.UtcNow;
         // CertificateRequest no longer signs with SHA-1, so a legacy certificate needs its own generator.
@@ -23,6 +23,7 @@ public class TlsPostureTests
     // Every certificate here is self-signed, so each one also carries posture.untrusted (-15).
     [Theory]
     [InlineData("a.example.com", "a.example.com", 2048, false, -1, 90, "posture.untrusted", "B")]
+    [InlineData("a.example.com|b.example.com", "b.example.com", 2048, false, -1, 90, "posture.untrusted", "B")]
     [InlineData("*.example.com", "x.y.example.com", 2048, false, -1, 90, "posture.hostname,posture.untrusted", "C")]
     [InlineData("a.example.com", "a.example.com", 2048, false, 5, 90, "posture.notYetValid,posture.untrusted", "D")]
     [InlineData("a.example.com", "a.example.com", 1024, true, -1, 10, "posture.expiring,posture.sha1,posture.weakKey,posture.untrusted", "F")]

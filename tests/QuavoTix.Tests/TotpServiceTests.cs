@@ -25,4 +25,13 @@ public class TotpServiceTests
 
         Assert.Equal(expected, TotpService.Verify(secret, code));
     }
+
+    [Fact]
+    public void Verify_RefusesAValidCodeWithExtraCharacters()
+    {
+        var secret = TotpService.GenerateSecret();
+        var code = TotpService.ComputeCode(secret);
+
+        Assert.False(TotpService.Verify(secret, code + "9"));
+    }
 }

@@ -16,17 +16,21 @@ namespace QuavoTix.Web.Services;
 /// </summary>
 public static class AuthEndpoints
 {
-    public const string LoginPolicy = "login";
+    /// <summary>Failed sign-ins allowed per user name within a minute before the form answers "busy".</summary>
+    public const int MaxFailuresPerMinute = 5;
     private const string PendingCookie = "cp.2fa";
     private const string StartedItem = "cp.started";
 
     /// <summary>Users past the password step waiting for their TOTP code, by a random token held in a cookie.</summary>
     private static readonly ConcurrentDictionary<string, (Guid UserId, DateTime Expires)> Pending = new();
 
+    /// <summary>Recent failed sign-ins by user name: how many, since when.</summary>
+    private static readonly ConcurrentDictionary<string, (int Count, DateTime Since)> Failures = new(StringComparer.OrdinalIgnoreCase);
+
     public static void MapAuthEndpoints(this WebApplication app)
     {
-        app.MapPost("/api/auth/login", Login).DisableAntiforgery().RequireRateLimiting(LoginPolicy);
-        app.MapPost("/api/auth/2fa", SecondFactor).DisableAntiforgery().RequireRateLimiting(LoginPolicy);
+        app.MapPost("/api/auth/login", Login).DisableAntiforgery();
+        app.MapPost("/api/auth/2fa", SecondFactor).DisableAntiforgery();
         app.MapPost("/api/auth/logout", Logout).DisableAntiforgery();
         app.MapGet("/api/auth/ping", () => Results.Ok()).RequireAuthorization();
     }
@@ -35,12 +39,18 @@ public static class AuthEndpoints
     {
         var form = await ctx.Request.ReadFormAsync();
         var returnUrl = LocalUrl(form["returnUrl"]);
-        var user = await users.AuthenticateAsync(form["username"].ToString().Trim(), form["password"].ToString());
+        var name = form["username"].ToString().Trim();
+        if (Failures.TryGetValue(name, out var f) && f.Since > DateTime.UtcNow.AddMinutes(-1) && f.Count >= MaxFailuresPerMinute)
+            return Results.Redirect("/login?error=busy&returnUrl=" + Uri.EscapeDataString(returnUrl));
+        var user = await users.AuthenticateAsync(name, form["password"].ToString());
         if (user is null)
         {
-            await audit.LogAsync("auth.fail", "AppUser", form["username"].ToString().Trim());
+            Failures.AddOrUpdate(name, _ => (1, DateTime.UtcNow),
+                (_, old) => old.Since > DateTime.UtcNow.AddMinutes(-1) ? (old.Count + 1, old.Since) : (1, DateTime.UtcNow));
+            await audit.LogAsync("auth.fail", "AppUser", name);
             return Results.Redirect("/login?error=1&returnUrl=" + Uri.EscapeDataString(returnUrl));
         }
+        Failures.TryRemove(name, out _);
         if (user.TwoFactorEnabled && !string.IsNullOrEmpty(user.TwoFactorSecret))
         {
             var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
