@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
@@ -80,7 +81,16 @@ foreach (var t in typeof(ConnectorBase).Assembly.GetTypes()
     services.AddSingleton(typeof(IConnector), t);
 services.AddSingleton<IConnectorFactory, ConnectorFactory>();
 
+// Settings: the REST API key scheme, and the SIEM sink of the audit log with its background sender.
+services.AddAuthentication().AddScheme<AuthenticationSchemeOptions, ApiKeyHandler>(ApiKeys.Scheme, null);
+services.AddSingleton<SiemSink>();
+services.AddSingleton<IAuditSink>(sp => sp.GetRequiredService<SiemSink>());
+services.AddHostedService<SiemForwarder>();
+
 var app = builder.Build();
+
+// A database restore staged on Settings → System is swapped in before anything opens the database.
+DbBackup.ApplyStagedRestore(cfg);
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal
 // legacy plain-text ones, and make the first administrator on an empty database.
@@ -90,6 +100,14 @@ using (var scope = app.Services.CreateScope())
     await db.Database.EnsureCreatedAsync();
     await SchemaUpgrader.CreateMissingTablesAsync(db);
     await SchemaUpgrader.UpgradeAsync(db);
+    // On switching to the database key store, the key files move in with it.
+    if (HaConfig.KeysInDatabase(cfg) && !await db.DataProtectionKeys.AnyAsync()
+        && new DirectoryInfo(KeyRing.ResolvePath(cfg, app.Environment.ContentRootPath)) is { Exists: true } keyDir)
+    {
+        foreach (var f in keyDir.GetFiles("key-*.xml"))
+            db.DataProtectionKeys.Add(new() { FriendlyName = Path.GetFileNameWithoutExtension(f.Name), Xml = await File.ReadAllTextAsync(f.FullName) });
+        await db.SaveChangesAsync();
+    }
     await db.VerifySecretsReadableAsync();
     await db.EncryptLegacySecretsAsync();
     var users = scope.ServiceProvider.GetRequiredService<IUserService>();
@@ -104,6 +122,7 @@ app.UseAuthorization();
 app.UseAntiforgery();
 
 app.MapAuthEndpoints();
+app.MapSettingsEndpoints();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 

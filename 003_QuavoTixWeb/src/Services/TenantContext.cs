@@ -7,7 +7,8 @@ namespace QuavoTix.Web.Services;
 
 /// <summary>
 /// The signed-in caller's team scope: from the HTTP request's user, or in a Blazor circuit from
-/// its authentication state. Admins and callers with no user (background jobs) see all.
+/// its authentication state. Admins, REST API key callers and callers with no user (background
+/// jobs) see all.
 /// </summary>
 public sealed class TenantContext(IHttpContextAccessor http, IServiceProvider sp) : ITenantContext
 {
@@ -27,7 +28,8 @@ public sealed class TenantContext(IHttpContextAccessor http, IServiceProvider sp
         }
     }
 
-    public bool SeesAll => User is not { Identity.IsAuthenticated: true } u || u.IsInRole(nameof(AppRole.Admin));
+    public bool SeesAll => User is not { Identity.IsAuthenticated: true } u || u.IsInRole(nameof(AppRole.Admin))
+        || u.Identity.AuthenticationType == ApiKeys.Scheme;
 
     public Guid? TeamId => Guid.TryParse(User?.FindFirst(TeamClaim)?.Value, out var id) ? id : null;
 }
