@@ -80,6 +80,13 @@ foreach (var t in typeof(ConnectorBase).Assembly.GetTypes()
     services.AddSingleton(typeof(IConnector), t);
 services.AddSingleton<IConnectorFactory, ConnectorFactory>();
 
+// ACME client: accounts, HTTP-01 answered by the app, DNS-01 through the chosen DNS provider.
+services.AddHttpClient(AcmeService.HttpClientName)
+    .ConfigurePrimaryHttpMessageHandler(sp => AcmeService.Handler(sp.GetRequiredService<IConfiguration>()));
+services.AddSingleton<AcmeChallengeStore>();
+services.AddSingleton<Func<IDnsProvider?>>(sp => () => DnsProviders.Create(sp));
+services.AddScoped<IAcmeService, AcmeService>();
+
 var app = builder.Build();
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal
@@ -104,6 +111,7 @@ app.UseAuthorization();
 app.UseAntiforgery();
 
 app.MapAuthEndpoints();
+app.MapAcmeChallengeEndpoints();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 
