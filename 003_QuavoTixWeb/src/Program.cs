@@ -87,6 +87,13 @@ services.AddSingleton<SiemSink>();
 services.AddSingleton<IAuditSink>(sp => sp.GetRequiredService<SiemSink>());
 services.AddHostedService<SiemForwarder>();
 
+// ACME client: accounts, HTTP-01 answered by the app, DNS-01 through the chosen DNS provider.
+services.AddHttpClient(AcmeService.HttpClientName)
+    .ConfigurePrimaryHttpMessageHandler(sp => AcmeService.Handler(sp.GetRequiredService<IConfiguration>()));
+services.AddSingleton<AcmeChallengeStore>();
+services.AddSingleton<Func<IDnsProvider?>>(sp => () => DnsProviders.Create(sp));
+services.AddScoped<IAcmeService, AcmeService>();
+
 var app = builder.Build();
 
 // A database restore staged on Settings → System is swapped in before anything opens the database.
@@ -123,6 +130,7 @@ app.UseAntiforgery();
 
 app.MapAuthEndpoints();
 app.MapSettingsEndpoints();
+app.MapAcmeChallengeEndpoints();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 

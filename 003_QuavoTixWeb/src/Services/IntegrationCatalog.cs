@@ -39,6 +39,16 @@ public static class IntegrationCatalog
             Bool("Workflow:OperatorsCanApprove", "integ.workflow.operators", "true"),
             Bool("Workflow:AllowSelfApproval", "integ.workflow.self"),
         ]),
+        new("dns", "globe2", "integ.dns.title", "integ.dns.note",
+        [
+            Select("Dns:Provider", "integ.dns.provider", DnsProviders.None, DnsProviders.Names),
+            Text("Dns:Azure:TenantId", "integ.azure.tenant", null, "Dns:Provider=AzureDns"),
+            Text("Dns:Azure:ClientId", "integ.azure.clientId", null, "Dns:Provider=AzureDns"),
+            Secret("Dns:Azure:ClientSecret", "integ.azure.clientSecret", "Dns:Provider=AzureDns"),
+            Text("Dns:Azure:SubscriptionId", "integ.azure.subscription", null, "Dns:Provider=AzureDns"),
+            Text("Dns:Azure:ResourceGroup", "integ.azure.resourceGroup", null, "Dns:Provider=AzureDns"),
+            Text("Dns:Azure:Zone", "integ.zoneName", "example.com", "Dns:Provider=AzureDns"),
+        ]),
         new("chat", "chat-dots", "integ.chat.title", "integ.chat.note",
         [
             Text("Notifications:SlackWebhookUrl", "notify.slack", "https://hooks.slack.com/services/…"),
