@@ -315,6 +315,7 @@ public class Settings : ComponentBase, IDisposable
             await File.WriteAllTextAsync(path, root.ToJsonString(
                 new System.Text.Json.JsonSerializerOptions { WriteIndented = true }),
                 new System.Text.UTF8Encoding(false));
+            (Cfg as IConfigurationRoot)?.Reload();
             // The audit line lists the issuers too, e.g. "min=1 max=398 issuers=[A,B] owner=True".
             // An empty list shows as "issuers=[]".
             await AuditSvc.LogAsync("settings.policy", nameof(Settings),
