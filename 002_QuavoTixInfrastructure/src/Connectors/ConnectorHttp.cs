@@ -30,7 +30,8 @@ public static class ConnectorHttp
     public static Uri BaseUri(string hostOrUrl, int defaultPort = 443)
     {
         var u = hostOrUrl.Trim().TrimEnd('/');
-        if (!u.Contains("://")) u = defaultPort == 443 ? "https://" + u : $"https://{u}:{defaultPort}";
+        // "host:port" keeps its port; a bare host gets the connector's default port.
+        if (!u.Contains("://")) u = defaultPort == 443 || u.LastIndexOf(':') > u.LastIndexOf(']') ? "https://" + u : $"https://{u}:{defaultPort}";
         return new Uri(u + "/");
     }
 
