@@ -395,6 +395,7 @@ public static class Strings
         ["common.error"] = ("Hata", "Error"),
         ["common.success"] = ("Başarılı", "Success"),
         ["common.date"] = ("Tarih", "Date"),
+        ["common.role"] = ("Rol", "Role"),
         ["role.Admin"] = ("Yönetici", "Admin"),
         ["role.Operator"] = ("Operatör", "Operator"),
         ["role.Viewer"] = ("Görüntüleyici", "Viewer"),

@@ -5,14 +5,15 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using QuavoTix.Core.Entities;
 using QuavoTix.Core.Interfaces;
+using QuavoTix.Core.Services;
 using QuavoTix.Infrastructure.Services;
 
 namespace QuavoTix.Web.Services;
 
 /// <summary>
-/// The sign-in form endpoints: password sign-in, the TOTP second step, sign-out and the session
-/// ping. The forms post without an antiforgery token; errors go back to the pages as the codes
-/// they know (<c>?error=1</c>, <c>busy</c>, <c>idle</c>).
+/// The sign-in form endpoints: password sign-in (local, else the directory), the TOTP second
+/// step, sign-out and the session ping. The forms post without an antiforgery token; errors go
+/// back to the pages as the codes they know (<c>?error=1</c>, <c>busy</c>, <c>idle</c>, <c>sso</c>).
 /// </summary>
 public static class AuthEndpoints
 {
@@ -35,7 +36,7 @@ public static class AuthEndpoints
         app.MapGet("/api/auth/ping", () => Results.Ok()).RequireAuthorization();
     }
 
-    private static async Task<IResult> Login(HttpContext ctx, IUserService users, IAuditService audit)
+    private static async Task<IResult> Login(HttpContext ctx, IUserService users, IAuditService audit, ILicenseService license, IConfiguration cfg)
     {
         var form = await ctx.Request.ReadFormAsync();
         var returnUrl = LocalUrl(form["returnUrl"]);
@@ -43,6 +44,19 @@ public static class AuthEndpoints
         if (Failures.TryGetValue(name, out var f) && f.Since > DateTime.UtcNow.AddMinutes(-1) && f.Count >= MaxFailuresPerMinute)
             return Results.Redirect("/login?error=busy&returnUrl=" + Uri.EscapeDataString(returnUrl));
         var user = await users.AuthenticateAsync(name, form["password"].ToString());
+        // A name with no local account is tried against the directory (the licensed sso feature).
+        if (user is null && license.Has(LicenseFeatures.Sso) && SingleSignOn.Ldap(cfg) is { } ldap
+            && await users.GetByUsernameAsync(name) is not { AuthSource: AppUser.LocalSource })
+        {
+            try { user = await SingleSignOn.DirectorySignInAsync(ldap, users, name, form["password"].ToString()); }
+            catch (Exception e) when (e is LdapAuthenticator.LdapLoginException { InvalidCredentials: false }
+                                       or System.DirectoryServices.Protocols.DirectoryException or InvalidOperationException)
+            {
+                await audit.LogAsync("auth.ldap.fail", "AppUser", name + ": " + e.Message);
+                return Results.Redirect("/login?error=sso&returnUrl=" + Uri.EscapeDataString(returnUrl));
+            }
+            catch (LdapAuthenticator.LdapLoginException) { }
+        }
         if (user is null)
         {
             Failures.AddOrUpdate(name, _ => (1, DateTime.UtcNow),

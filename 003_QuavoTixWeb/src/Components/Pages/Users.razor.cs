@@ -23,7 +23,7 @@ public partial class Users : ComponentBase, IDisposable
     private string newTeam = "";
     private List<AppUser>? users;
     private string newName = "", newPwd = "";
-    private AppRole newRole = AppRole.ReadOnly;
+    private AppRole newRole = AppRole.Viewer;
     private string currentUser = "";
 
     private Guid? pwdId;
