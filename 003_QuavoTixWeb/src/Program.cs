@@ -83,6 +83,13 @@ services.AddSingleton<IConnectorFactory, ConnectorFactory>();
 // Users, profile and audit: directory sign-in and OpenID Connect single sign-on (Auth:Ldap, Auth:Oidc).
 services.AddAuthentication().AddSingleSignOn(cfg);
 
+// ACME client: accounts, HTTP-01 answered by the app, DNS-01 through the chosen DNS provider.
+services.AddHttpClient(AcmeService.HttpClientName)
+    .ConfigurePrimaryHttpMessageHandler(sp => AcmeService.Handler(sp.GetRequiredService<IConfiguration>()));
+services.AddSingleton<AcmeChallengeStore>();
+services.AddSingleton<Func<IDnsProvider?>>(sp => () => DnsProviders.Create(sp));
+services.AddScoped<IAcmeService, AcmeService>();
+
 var app = builder.Build();
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal
@@ -108,6 +115,7 @@ app.UseAntiforgery();
 
 app.MapAuthEndpoints();
 app.MapSingleSignOnEndpoints();
+app.MapAcmeChallengeEndpoints();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 
