@@ -80,6 +80,12 @@ foreach (var t in typeof(ConnectorBase).Assembly.GetTypes()
     services.AddSingleton(typeof(IConnector), t);
 services.AddSingleton<IConnectorFactory, ConnectorFactory>();
 
+// Notifications (SMTP e-mail, webhooks, Slack/Teams), feedback to the manufacturer, update checks.
+services.AddSingleton<INotificationService, NotificationService>();
+services.AddScoped<FeedbackService>();
+services.AddSingleton<UpdateService>();
+services.AddHostedService(sp => sp.GetRequiredService<UpdateService>());
+
 var app = builder.Build();
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal

@@ -76,6 +76,9 @@ public class Help : ComponentBase, IDisposable
     protected override void OnInitialized()
     {
         Lang.Changed += OnChanged;
+        // Going between /help and /eula keeps this instance and sets no parameter, so the
+        // navigation itself is what reloads the document.
+        Nav.LocationChanged += OnLocationChanged;
         Load();
     }
 
@@ -97,5 +100,11 @@ public class Help : ComponentBase, IDisposable
     /// on the current language.
     /// </summary>
     private void OnChanged() => InvokeAsync(() => { Load(); StateHasChanged(); });
-    public void Dispose() => Lang.Changed -= OnChanged;
+    private void OnLocationChanged(object? sender, Microsoft.AspNetCore.Components.Routing.LocationChangedEventArgs e) => OnChanged();
+
+    public void Dispose()
+    {
+        Lang.Changed -= OnChanged;
+        Nav.LocationChanged -= OnLocationChanged;
+    }
 }
