@@ -90,6 +90,12 @@ services.AddSingleton<AcmeChallengeStore>();
 services.AddSingleton<Func<IDnsProvider?>>(sp => () => DnsProviders.Create(sp));
 services.AddScoped<IAcmeService, AcmeService>();
 
+// Notifications (SMTP e-mail, webhooks, Slack/Teams), feedback to the manufacturer, update checks.
+services.AddSingleton<INotificationService, NotificationService>();
+services.AddScoped<FeedbackService>();
+services.AddSingleton<UpdateService>();
+services.AddHostedService(sp => sp.GetRequiredService<UpdateService>());
+
 var app = builder.Build();
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal
