@@ -33,7 +33,8 @@ public class LicenseAboutHelpTests(AppFactory app) : IClassFixture<AppFactory>
     [Fact]
     public async Task AboutShowsVersionRuntimeAndLicence_HelpAndEulaShowTheirOwnDocuments()
     {
-        var (c, _) = await app.SignInAsync("admin", AppFactory.AdminPassword);
+        await app.With<QuavoTix.Core.Interfaces.IUserService, object>(async u => await u.RegisterAsync("reader", "reader-pass"));
+        var (c, _) = await app.SignInAsync("reader", "reader-pass");
 
         var about = await c.GetStringAsync("/about");
         Assert.Contains("v1.0.0", about);
