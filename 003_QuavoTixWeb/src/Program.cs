@@ -80,6 +80,10 @@ foreach (var t in typeof(ConnectorBase).Assembly.GetTypes()
     services.AddSingleton(typeof(IConnector), t);
 services.AddSingleton<IConnectorFactory, ConnectorFactory>();
 
+// Discovery: target, endpoint, network and CT-log scans, and the scheduled network scan.
+services.AddScoped<IDiscoveryService, DiscoveryService>();
+services.AddHostedService<NetworkScanHostedService>();
+
 var app = builder.Build();
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal
