@@ -65,7 +65,7 @@ public class DiscoveryService(QuavoTixDbContext db, IConnectorFactory connectors
             var serial = Str("serial_number").ToUpperInvariant();
             // A CT search lists a certificate and its precertificate: same issuer and serial. The serial is
             // the row's key, since a search result carries no fingerprint.
-            var key = $"ct:{serial}";
+            var key = CtKey(serial);
             if (!seen.Add(key)) continue;
             var cn = Str("common_name");
             var notAfter = Date("not_after");
@@ -91,13 +91,18 @@ public class DiscoveryService(QuavoTixDbContext db, IConnectorFactory connectors
 
     public async Task<int> ImportAsync(IEnumerable<Certificate> certs, CancellationToken ct = default)
     {
-        var known = (await db.Certificates.Select(c => c.Thumbprint).ToListAsync(ct))
-            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        // Every row is known by its thumbprint and by its CT key, so a certificate found both on the
+        // wire and in a CT log is stored once.
+        var known = (await db.Certificates.Select(c => new { c.Thumbprint, c.SerialNumber }).ToListAsync(ct))
+            .SelectMany(c => new[] { c.Thumbprint, CtKey(c.SerialNumber) }).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var added = 0;
         foreach (var c in certs)
         {
             FillKeys(c);
-            if (!known.Add(c.Thumbprint)) continue;
+            var serialKey = c.SerialNumber.Length > 0 ? CtKey(c.SerialNumber) : null;
+            if (known.Contains(c.Thumbprint) || serialKey != null && known.Contains(serialKey)) continue;
+            known.Add(c.Thumbprint);
+            if (serialKey != null) known.Add(serialKey);
             c.CreatedAt = c.UpdatedAt = DateTime.UtcNow;
             db.Certificates.Add(c);
             added++;
@@ -126,6 +131,9 @@ public class DiscoveryService(QuavoTixDbContext db, IConnectorFactory connectors
             c.Thumbprint = $"{c.Source}:" + Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(
                 $"{c.Notes}|{c.Subject}|{c.Issuer}|{c.SerialNumber}|{c.NotAfter:yyyy-MM-dd}")));
     }
+
+    /// <summary>The key of a CT search row, which carries no fingerprint: its serial.</summary>
+    private static string CtKey(string serial) => $"ct:{serial}";
 
     private static CertificateStatus StatusOf(DateTime notAfter)
     {

@@ -61,7 +61,7 @@ public sealed class NetworkScanHostedService(IServiceScopeFactory scopes, IConfi
             var found = await discovery.ScanNetworkAsync(s.Targets, s.Ports, ct);
             var known = (await db.Certificates.Select(c => c.Thumbprint).ToListAsync(ct))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var fresh = found.Where(c => !known.Contains(c.Thumbprint)).ToList();
+            var fresh = found.Where(c => !known.Contains(c.Thumbprint)).DistinctBy(c => c.Thumbprint).ToList();
             var added = await discovery.ImportAsync(fresh, ct);
             await sp.GetRequiredService<IAuditService>().LogAsync("discovery.scheduledScan", "Discovery",
                 $"{found.Count} found, {added} new: {string.Join(", ", fresh.Select(c => $"{c.Notes} {c.Name}"))}");

@@ -150,6 +150,8 @@ public class DiscoveryTests : IClassFixture<AppFactory>
             NetworkScanner.ToEntity(cert, "10.0.0.2:443"),
             new() { Name = "/Common/app", Subject = "CN=app", Issuer = "CN=CA", Notes = "bigip:/Common/app", Source = "f5",
                 NotAfter = new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc) },
+            // The same certificate as a CT search row: keyed by its serial.
+            new() { Name = "import.test", Issuer = "CN=import.test", Source = "ct", SerialNumber = cert.SerialNumber, Thumbprint = "ct:" + cert.SerialNumber },
         ];
 
         Assert.Equal(2, await Discovery(d => d.ImportAsync(Rows())));
