@@ -96,6 +96,10 @@ services.AddScoped<FeedbackService>();
 services.AddSingleton<UpdateService>();
 services.AddHostedService(sp => sp.GetRequiredService<UpdateService>());
 
+// Discovery: target, endpoint, network and CT-log scans, and the scheduled network scan.
+services.AddScoped<IDiscoveryService, DiscoveryService>();
+services.AddHostedService<NetworkScanHostedService>();
+
 var app = builder.Build();
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal
