@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using QuavoTix.Core.Interfaces;
@@ -86,6 +87,12 @@ services.AddAuthentication().AddScheme<AuthenticationSchemeOptions, ApiKeyHandle
 services.AddSingleton<SiemSink>();
 services.AddSingleton<IAuditSink>(sp => sp.GetRequiredService<SiemSink>());
 services.AddHostedService<SiemForwarder>();
+// The OIDC client secret saved on Settings → Integrations is sealed; the handler gets it opened.
+services.AddOptions<OpenIdConnectOptions>(SingleSignOn.OidcScheme)
+    .PostConfigure<ISecretProtector>((o, p) => o.ClientSecret = SecretValue.Open(p, o.ClientSecret ?? ""));
+
+// Users, profile and audit: directory sign-in and OpenID Connect single sign-on (Auth:Ldap, Auth:Oidc).
+services.AddAuthentication().AddSingleSignOn(cfg);
 
 // ACME client: accounts, HTTP-01 answered by the app, DNS-01 through the chosen DNS provider.
 services.AddHttpClient(AcmeService.HttpClientName)
@@ -93,6 +100,16 @@ services.AddHttpClient(AcmeService.HttpClientName)
 services.AddSingleton<AcmeChallengeStore>();
 services.AddSingleton<Func<IDnsProvider?>>(sp => () => DnsProviders.Create(sp));
 services.AddScoped<IAcmeService, AcmeService>();
+
+// Notifications (SMTP e-mail, webhooks, Slack/Teams), feedback to the manufacturer, update checks.
+services.AddSingleton<INotificationService, NotificationService>();
+services.AddScoped<FeedbackService>();
+services.AddSingleton<UpdateService>();
+services.AddHostedService(sp => sp.GetRequiredService<UpdateService>());
+
+// Discovery: target, endpoint, network and CT-log scans, and the scheduled network scan.
+services.AddScoped<IDiscoveryService, DiscoveryService>();
+services.AddHostedService<NetworkScanHostedService>();
 
 var app = builder.Build();
 
@@ -130,6 +147,7 @@ app.UseAntiforgery();
 
 app.MapAuthEndpoints();
 app.MapSettingsEndpoints();
+app.MapSingleSignOnEndpoints();
 app.MapAcmeChallengeEndpoints();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
