@@ -80,6 +80,11 @@ foreach (var t in typeof(ConnectorBase).Assembly.GetTypes()
     services.AddSingleton(typeof(IConnector), t);
 services.AddSingleton<IConnectorFactory, ConnectorFactory>();
 
+// Renewals: the renewal engine and its daily scheduler.
+services.AddScoped<IRenewalService, RenewalService>();
+services.AddSingleton<RenewalScheduler>();
+services.AddHostedService(sp => sp.GetRequiredService<RenewalScheduler>());
+
 var app = builder.Build();
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal

@@ -21,7 +21,7 @@ public class CertificateService : ICertificateService
     }
 
     public Task<Certificate?> GetAsync(Guid id, CancellationToken ct = default)
-        => _db.Certificates.Include(c => c.Deployments).FirstOrDefaultAsync(c => c.Id == id, ct);
+        => _db.Certificates.Include(c => c.Deployments).ThenInclude(d => d.TargetSystem).Include(c => c.RenewalJobs).FirstOrDefaultAsync(c => c.Id == id, ct);
 
     public Task<List<Certificate>> ListAsync(CancellationToken ct = default)
         => _db.Certificates.OrderByDescending(c => c.CreatedAt).ToListAsync(ct);

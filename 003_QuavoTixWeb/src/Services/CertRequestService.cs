@@ -2,12 +2,10 @@ using QuavoTix.Core.Entities; using QuavoTix.Core.Enums; using QuavoTix.Core.Int
 namespace QuavoTix.Web.Services;
 
 /// <summary>Certificate request lifecycle: submit → (policy) → pending → approve → issue + deploy.</summary>
-public class CertRequestService(QuavoTixDbContext db, IServiceProvider sp, IAuditService audit, INotificationService notify, Microsoft.Extensions.Configuration.IConfiguration cfg)
+public partial class CertRequestService(QuavoTixDbContext db, IServiceProvider sp, IAuditService audit, INotificationService notify, Microsoft.Extensions.Configuration.IConfiguration cfg)
 {
     public static readonly string[] Issuers = ["internalca", "adcs", "acme", "digicert", "sectigo", "globalsign"];
 
-    static bool Flag(Microsoft.Extensions.Configuration.IConfiguration cfg, string key, bool def) => bool.TryParse(cfg[key], out var v) ? v : def;
-    public static bool RequireApproval(Microsoft.Extensions.Configuration.IConfiguration cfg) => Flag(cfg, "Workflow:RequireApproval", false);
     public static bool CanApprove(Microsoft.Extensions.Configuration.IConfiguration cfg, AppRole role, string requester, string approver)
     {
         if (!Flag(cfg, "Workflow:AllowSelfApproval", false) && string.Equals(requester, approver, StringComparison.OrdinalIgnoreCase)) return false;
