@@ -80,6 +80,22 @@ foreach (var t in typeof(ConnectorBase).Assembly.GetTypes()
     services.AddSingleton(typeof(IConnector), t);
 services.AddSingleton<IConnectorFactory, ConnectorFactory>();
 
+// Users, profile and audit: directory sign-in and OpenID Connect single sign-on (Auth:Ldap, Auth:Oidc).
+services.AddAuthentication().AddSingleSignOn(cfg);
+
+// ACME client: accounts, HTTP-01 answered by the app, DNS-01 through the chosen DNS provider.
+services.AddHttpClient(AcmeService.HttpClientName)
+    .ConfigurePrimaryHttpMessageHandler(sp => AcmeService.Handler(sp.GetRequiredService<IConfiguration>()));
+services.AddSingleton<AcmeChallengeStore>();
+services.AddSingleton<Func<IDnsProvider?>>(sp => () => DnsProviders.Create(sp));
+services.AddScoped<IAcmeService, AcmeService>();
+
+// Notifications (SMTP e-mail, webhooks, Slack/Teams), feedback to the manufacturer, update checks.
+services.AddSingleton<INotificationService, NotificationService>();
+services.AddScoped<FeedbackService>();
+services.AddSingleton<UpdateService>();
+services.AddHostedService(sp => sp.GetRequiredService<UpdateService>());
+
 // Renewals: the renewal engine and its daily scheduler.
 services.AddScoped<IRenewalService, RenewalService>();
 services.AddSingleton<RenewalScheduler>();
@@ -109,6 +125,8 @@ app.UseAuthorization();
 app.UseAntiforgery();
 
 app.MapAuthEndpoints();
+app.MapSingleSignOnEndpoints();
+app.MapAcmeChallengeEndpoints();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 
