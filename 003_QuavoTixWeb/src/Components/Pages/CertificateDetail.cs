@@ -385,6 +385,52 @@ public class CertificateDetail : ComponentBase, IDisposable
             builder.CloseElement();
             builder.CloseElement();
 
+            // Renewal attempts, newest first, with their result or error.
+            builder.OpenElement(238, "h5");
+            builder.AddContent(239, Strings.T("renewals.title"));
+            builder.CloseElement();
+            builder.OpenElement(240, "div");
+            builder.AddAttribute(241, "class", "cp-card");
+            builder.OpenElement(242, "div");
+            builder.AddAttribute(243, "class", "cp-card-body");
+            builder.OpenElement(244, "table");
+            builder.AddAttribute(245, "class", "cp-table");
+            builder.OpenElement(246, "thead");
+            builder.OpenElement(247, "tr");
+            builder.OpenElement(248, "th");
+            builder.AddContent(249, Strings.T("common.date"));
+            builder.CloseElement();
+            builder.OpenElement(250, "th");
+            builder.AddContent(251, Strings.T("common.status"));
+            builder.CloseElement();
+            builder.OpenElement(252, "th");
+            builder.AddContent(253, Strings.T("renewals.result"));
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.OpenElement(254, "tbody");
+            foreach (var j in cert.RenewalJobs.OrderByDescending(j => j.CreatedAt))
+            {
+                builder.OpenElement(255, "tr");
+                builder.OpenElement(256, "td");
+                builder.AddAttribute(257, "class", "cp-mono");
+                builder.AddContent(258, (j.CompletedAt ?? j.ScheduledAt).ToString("yyyy-MM-dd HH:mm"));
+                builder.CloseElement();
+                builder.OpenElement(259, "td");
+                builder.OpenComponent<RenewBadge>(260);
+                builder.AddComponentParameter(261, "Value", j.Status);
+                builder.CloseComponent();
+                builder.CloseElement();
+                builder.OpenElement(262, "td");
+                builder.AddContent(263, j.Error ?? j.Result);
+                builder.CloseElement();
+                builder.CloseElement();
+            }
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+
             builder.OpenElement(175, "h5");
             builder.AddContent(176, Strings.T("deployments.title"));
             builder.CloseElement();
@@ -436,52 +482,6 @@ public class CertificateDetail : ComponentBase, IDisposable
                 builder.AddMarkupContent(207, "\n");
                 builder.OpenElement(208, "td");
                 builder.AddContent(209, d.Error);
-                builder.CloseElement();
-                builder.CloseElement();
-            }
-            builder.CloseElement();
-            builder.CloseElement();
-            builder.CloseElement();
-            builder.CloseElement();
-
-            // Renewal attempts, newest first, with their result or error.
-            builder.OpenElement(238, "h5");
-            builder.AddContent(239, Strings.T("renewals.title"));
-            builder.CloseElement();
-            builder.OpenElement(240, "div");
-            builder.AddAttribute(241, "class", "cp-card");
-            builder.OpenElement(242, "div");
-            builder.AddAttribute(243, "class", "cp-card-body");
-            builder.OpenElement(244, "table");
-            builder.AddAttribute(245, "class", "cp-table");
-            builder.OpenElement(246, "thead");
-            builder.OpenElement(247, "tr");
-            builder.OpenElement(248, "th");
-            builder.AddContent(249, Strings.T("common.date"));
-            builder.CloseElement();
-            builder.OpenElement(250, "th");
-            builder.AddContent(251, Strings.T("common.status"));
-            builder.CloseElement();
-            builder.OpenElement(252, "th");
-            builder.AddContent(253, Strings.T("renewals.result"));
-            builder.CloseElement();
-            builder.CloseElement();
-            builder.CloseElement();
-            builder.OpenElement(254, "tbody");
-            foreach (var j in cert.RenewalJobs.OrderByDescending(j => j.CreatedAt))
-            {
-                builder.OpenElement(255, "tr");
-                builder.OpenElement(256, "td");
-                builder.AddAttribute(257, "class", "cp-mono");
-                builder.AddContent(258, (j.CompletedAt ?? j.ScheduledAt).ToString("yyyy-MM-dd HH:mm"));
-                builder.CloseElement();
-                builder.OpenElement(259, "td");
-                builder.OpenComponent<RenewBadge>(260);
-                builder.AddComponentParameter(261, "Value", j.Status);
-                builder.CloseComponent();
-                builder.CloseElement();
-                builder.OpenElement(262, "td");
-                builder.AddContent(263, j.Error ?? j.Result);
                 builder.CloseElement();
                 builder.CloseElement();
             }

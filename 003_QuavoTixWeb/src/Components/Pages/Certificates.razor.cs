@@ -507,6 +507,9 @@ public class Certificates : ComponentBase, IDisposable
             NotAfter = newNotAfter.ToUniversalTime(),
             NotBefore = DateTime.UtcNow,
             Issuer = "Manual",
+            // A manual record has no certificate to read a serial or thumbprint from; the columns are required.
+            SerialNumber = "",
+            Thumbprint = "",
             Owner = string.IsNullOrWhiteSpace(newOwner) ? null : newOwner.Trim(),
             Tags = string.IsNullOrWhiteSpace(newTags) ? null : newTags.Trim(),
         };
