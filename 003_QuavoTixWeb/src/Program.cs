@@ -96,6 +96,10 @@ services.AddScoped<FeedbackService>();
 services.AddSingleton<UpdateService>();
 services.AddHostedService(sp => sp.GetRequiredService<UpdateService>());
 
+// Discovery: target, endpoint, network and CT-log scans, and the scheduled network scan.
+services.AddScoped<IDiscoveryService, DiscoveryService>();
+services.AddHostedService<NetworkScanHostedService>();
+
 // Renewals: the renewal engine and its daily scheduler.
 services.AddScoped<IRenewalService, RenewalService>();
 services.AddSingleton<RenewalScheduler>();
