@@ -100,6 +100,11 @@ services.AddHostedService(sp => sp.GetRequiredService<UpdateService>());
 services.AddScoped<IDiscoveryService, DiscoveryService>();
 services.AddHostedService<NetworkScanHostedService>();
 
+// ACME server (RFC 8555) at /acme, issuing from the internal CA.
+services.AddSingleton<AcmeNonces>();
+services.AddSingleton<IAcmeChallengeValidator, AcmeChallengeValidator>();
+services.AddScoped<AcmeServer>();
+
 var app = builder.Build();
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal
@@ -124,6 +129,7 @@ app.UseAuthorization();
 app.UseAntiforgery();
 
 app.MapAuthEndpoints();
+app.MapAcmeServerEndpoints();
 app.MapSingleSignOnEndpoints();
 app.MapAcmeChallengeEndpoints();
 app.MapStaticAssets();

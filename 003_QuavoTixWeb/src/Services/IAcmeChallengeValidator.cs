@@ -1,7 +1,8 @@
 namespace QuavoTix.Web.Services;
 
 /// <summary>
-/// Each method returns a string result of the check for the given domain.
+/// Each method returns a string result of the check for the given domain: empty when the domain
+/// answered as expected, else why not.
 /// </summary>
 public interface IAcmeChallengeValidator
 {
