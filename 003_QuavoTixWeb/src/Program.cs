@@ -105,6 +105,11 @@ services.AddScoped<IRenewalService, RenewalService>();
 services.AddSingleton<RenewalScheduler>();
 services.AddHostedService(sp => sp.GetRequiredService<RenewalScheduler>());
 
+// ACME server (RFC 8555) at /acme, issuing from the internal CA.
+services.AddSingleton<AcmeNonces>();
+services.AddSingleton<IAcmeChallengeValidator, AcmeChallengeValidator>();
+services.AddScoped<AcmeServer>();
+
 var app = builder.Build();
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal
@@ -129,6 +134,7 @@ app.UseAuthorization();
 app.UseAntiforgery();
 
 app.MapAuthEndpoints();
+app.MapAcmeServerEndpoints();
 app.MapSingleSignOnEndpoints();
 app.MapAcmeChallengeEndpoints();
 app.MapStaticAssets();
