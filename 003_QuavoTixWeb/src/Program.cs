@@ -96,6 +96,11 @@ services.AddScoped<FeedbackService>();
 services.AddSingleton<UpdateService>();
 services.AddHostedService(sp => sp.GetRequiredService<UpdateService>());
 
+// Renewals: the renewal engine and its daily scheduler.
+services.AddScoped<IRenewalService, RenewalService>();
+services.AddSingleton<RenewalScheduler>();
+services.AddHostedService(sp => sp.GetRequiredService<RenewalScheduler>());
+
 var app = builder.Build();
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal
