@@ -101,6 +101,17 @@ services.AddScoped<IRenewalService, RenewalService>();
 services.AddSingleton<RenewalScheduler>();
 services.AddHostedService(sp => sp.GetRequiredService<RenewalScheduler>());
 
+// Certificate requests: the approval workflow, the commercial CAs (DigiCert, Sectigo, GlobalSign, read live)
+// and the poller that collects their pending orders; ITSM tickets come from ItsmProviders (read live).
+services.AddScoped<CertRequestService>();
+services.AddScoped<ICommercialCa>(CommercialCaOrders.DigiCert);
+services.AddScoped<ICommercialCa>(CommercialCaOrders.Sectigo);
+services.AddScoped<ICommercialCa>(CommercialCaOrders.GlobalSign);
+services.AddScoped<CommercialCaOrders>();
+services.AddScoped<CommercialCaIssuer>();
+services.AddSingleton<CaOrderPoller>();
+services.AddHostedService(sp => sp.GetRequiredService<CaOrderPoller>());
+
 var app = builder.Build();
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal

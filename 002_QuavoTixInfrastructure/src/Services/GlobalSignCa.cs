@@ -22,11 +22,12 @@ public sealed class GlobalSignCa(HttpClient http, GlobalSignCa.Settings s) : ICo
 
     private string Base => (s.BaseUrl.Length > 0 ? s.BaseUrl : "https://emea.api.hvca.globalsign.com:8443/v2").TrimEnd('/');
 
-    /// <summary>HttpClient with the client certificate bound from the store (LocalMachine MY, then CurrentUser).</summary>
+    /// <summary>HttpClient with the client certificate bound from the store (LocalMachine MY, then CurrentUser;
+    /// off Windows only CurrentUser MY exists).</summary>
     public static HttpClient CreateClient(string thumbprint)
     {
         var handler = new HttpClientHandler();
-        foreach (var loc in new[] { StoreLocation.LocalMachine, StoreLocation.CurrentUser })
+        foreach (var loc in OperatingSystem.IsWindows() ? new[] { StoreLocation.LocalMachine, StoreLocation.CurrentUser } : [StoreLocation.CurrentUser])
         {
             using var store = new X509Store(StoreName.My, loc);
             store.Open(OpenFlags.ReadOnly);

@@ -582,13 +582,13 @@ public class Requests : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Maps each status to a badge suffix. Approved is "ok", Pending and Queued are "warn", Failed
+    /// Maps each status to a badge suffix. Issued is "ok", Pending and AwaitingCa are "warn", Failed
     /// and Rejected are "err", and every other status is "muted".
     /// </summary>
     private static string Tone(CertRequestStatus s) => s switch
     {
-        CertRequestStatus.Approved => "ok",
-        CertRequestStatus.Pending or CertRequestStatus.Queued => "warn",
+        CertRequestStatus.Issued => "ok",
+        CertRequestStatus.Pending or CertRequestStatus.AwaitingCa => "warn",
         CertRequestStatus.Failed or CertRequestStatus.Rejected => "err",
         _ => "muted",
     };
