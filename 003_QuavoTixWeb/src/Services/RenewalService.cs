@@ -19,7 +19,7 @@ public class RenewalService(QuavoTixDbContext db, IServiceProvider sp, IDeployme
 {
     /// <summary>Whether the issuer the certificate came from can issue it again here.</summary>
     public static bool CanRenew(Certificate c) =>
-        !c.KeyOnTarget && (c.IsAcme ? c.AcmeAccountId is not null : c.Source is "internalca" or "adcs" or InternalCaService.CodeSigningSource);
+        !c.KeyOnTarget && (c.IsAcme ? c.AcmeAccountId is not null : c.Source is "internalca" or "adcs" or InternalCaService.CodeSigningSource or "digicert" or "sectigo" or "globalsign");
 
     public async Task RunOnceAsync(CancellationToken ct = default)
     {
@@ -110,6 +110,8 @@ public class RenewalService(QuavoTixDbContext db, IServiceProvider sp, IDeployme
             "internalca" => await sp.GetRequiredService<IInternalCaService>().IssueAsync(old.Subject, domains, Math.Max(1, days - 1), OutputDir, pwd, ct),
             InternalCaService.CodeSigningSource => await sp.GetRequiredService<IInternalCaService>().IssueCodeSigningAsync(old.Subject, days, OutputDir, pwd, ct),
             "adcs" => await sp.GetRequiredService<IAdcsService>().IssueAsync(old.Subject, domains, OutputDir, pwd, ct),
+            "digicert" or "sectigo" or "globalsign" => await sp.GetRequiredService<CommercialCaIssuer>()
+                .IssueAsync(old.Source, domains[0], domains, days, owner: old.Owner, teamId: old.TeamId, ct: ct),
             _ => throw new InvalidOperationException($"{old.Source}: no issuer here can renew this certificate."),
         };
     }
