@@ -111,6 +111,27 @@ services.AddHostedService(sp => sp.GetRequiredService<UpdateService>());
 services.AddScoped<IDiscoveryService, DiscoveryService>();
 services.AddHostedService<NetworkScanHostedService>();
 
+// Renewals: the renewal engine and its daily scheduler.
+services.AddScoped<IRenewalService, RenewalService>();
+services.AddSingleton<RenewalScheduler>();
+services.AddHostedService(sp => sp.GetRequiredService<RenewalScheduler>());
+
+// ACME server (RFC 8555) at /acme, issuing from the internal CA.
+services.AddSingleton<AcmeNonces>();
+services.AddSingleton<IAcmeChallengeValidator, AcmeChallengeValidator>();
+services.AddScoped<AcmeServer>();
+
+// Certificate requests: the approval workflow, the commercial CAs (DigiCert, Sectigo, GlobalSign, read live)
+// and the poller that collects their pending orders; ITSM tickets come from ItsmProviders (read live).
+services.AddScoped<CertRequestService>();
+services.AddScoped<ICommercialCa>(CommercialCaOrders.DigiCert);
+services.AddScoped<ICommercialCa>(CommercialCaOrders.Sectigo);
+services.AddScoped<ICommercialCa>(CommercialCaOrders.GlobalSign);
+services.AddScoped<CommercialCaOrders>();
+services.AddScoped<CommercialCaIssuer>();
+services.AddSingleton<CaOrderPoller>();
+services.AddHostedService(sp => sp.GetRequiredService<CaOrderPoller>());
+
 var app = builder.Build();
 
 // A database restore staged on Settings → System is swapped in before anything opens the database.
@@ -147,6 +168,7 @@ app.UseAntiforgery();
 
 app.MapAuthEndpoints();
 app.MapSettingsEndpoints();
+app.MapAcmeServerEndpoints();
 app.MapSingleSignOnEndpoints();
 app.MapAcmeChallengeEndpoints();
 app.MapStaticAssets();

@@ -165,7 +165,7 @@ public static class IntegrationCatalog
         ], [LicenseFeatures.Siem]),
         new("itsm", "ticket", "integ.itsm.title", "integ.itsm.note",
         [
-            Select("Itsm:Provider", "integ.itsm.provider", "None", "None", "ServiceNow", "Jira"),
+            Select("Itsm:Provider", "integ.itsm.provider", ItsmProviders.None, ItsmProviders.Names),
             Text("Itsm:InstanceUrl", "integ.itsm.instance", "https://example.service-now.com", "Itsm:Provider=ServiceNow,Jira"),
             Text("Itsm:Table", "integ.itsm.table", "incident", "Itsm:Provider=ServiceNow"),
             Text("Itsm:AssignmentGroup", "integ.itsm.group", null, "Itsm:Provider=ServiceNow"),
