@@ -59,6 +59,16 @@ public class SettingsEndpointTests
     }
 
     [Fact]
+    public void SwitchingToTheDatabaseKeyStore_CarriesTheKeyFilesAlong()
+    {
+        using var app = new AppFactory();
+        var sealedSecret = SecretValue.Seal(app.Services.GetRequiredService<ISecretProtector>(), "target-password");
+
+        using var ha = app.WithWebHostBuilder(b => b.UseSetting("DataProtection:KeysInDatabase", "true"));
+        Assert.Equal("target-password", SecretValue.Open(ha.Services.GetRequiredService<ISecretProtector>(), sealedSecret));
+    }
+
+    [Fact]
     public async Task DbBackup_DownloadsACopy_RestoreIsValidatedStagedAndSwappedInAtStart()
     {
         using var app = new AppFactory();
