@@ -103,6 +103,12 @@ services.AddScoped<FeedbackService>();
 services.AddSingleton<UpdateService>();
 services.AddHostedService(sp => sp.GetRequiredService<UpdateService>());
 
+// Internal CA and PKI: the CSR signers by Source, key on target, device enrollment (SCEP/EST).
+services.AddSingleton<ICsrSigner>(sp => sp.GetRequiredService<IInternalCaService>());
+services.AddScoped<ICsrSigner>(sp => sp.GetRequiredService<IAdcsService>());
+services.AddScoped<KeyOnTargetIssuer>();
+services.AddScoped<DeviceEnrollment>();
+
 var app = builder.Build();
 
 // A database restore staged on Settings → System is swapped in before anything opens the database.
@@ -140,6 +146,7 @@ app.UseAntiforgery();
 app.MapAuthEndpoints();
 app.MapSingleSignOnEndpoints();
 app.MapSettingsEndpoints();
+app.MapPkiEndpoints();
 app.MapAcmeChallengeEndpoints();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();

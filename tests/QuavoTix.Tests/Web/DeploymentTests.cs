@@ -182,23 +182,27 @@ public class DeploymentTests(AppFactory app, DeploymentTests.Sshd sshd) : IClass
         throw new TimeoutException($"{file} is not listening on {port}");
     }
 
-    /// <summary>Debian's sshd on 127.0.0.1:2228 with its own host key, accepting this user's test key only.</summary>
-    public sealed class Sshd : IDisposable
+    /// <summary>Debian's sshd on 127.0.0.1:2228 (or the given port) with its own host key, accepting this user's test key only.</summary>
+    public class Sshd : IDisposable
     {
         private readonly string dir = Directory.CreateTempSubdirectory("quavotix-sshd-").FullName;
         private readonly Process process;
+        private readonly int port;
 
         public string HostKeyFingerprint { get; }
 
-        public Sshd()
+        public Sshd() : this(2228) { }
+
+        protected Sshd(int port)
         {
+            this.port = port;
             Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-f", dir + "/host_key");
             Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-f", dir + "/client_key");
             File.Copy(dir + "/client_key.pub", dir + "/authorized_keys");
             HostKeyFingerprint = Run("ssh-keygen", "-l", "-f", dir + "/host_key.pub").Split(' ')[1];
             File.WriteAllText(dir + "/sshd_config", $"""
                 ListenAddress 127.0.0.1
-                Port 2228
+                Port {port}
                 HostKey {dir}/host_key
                 AuthorizedKeysFile {dir}/authorized_keys
                 PidFile {dir}/sshd.pid
@@ -209,13 +213,13 @@ public class DeploymentTests(AppFactory app, DeploymentTests.Sshd sshd) : IClass
                 Subsystem sftp internal-sftp
                 """);
             if (Environment.UserName == "root") Directory.CreateDirectory("/run/sshd");
-            process = Start("/usr/sbin/sshd", $"-D -e -f {dir}/sshd_config", 2228);
+            process = Start("/usr/sbin/sshd", $"-D -e -f {dir}/sshd_config", port);
         }
 
         /// <summary>Connection settings for a target on this sshd, pinned to <paramref name="fingerprint"/>.</summary>
         public Dictionary<string, string> Settings(string fingerprint) => new()
         {
-            ["Host"] = "127.0.0.1", ["Port"] = "2228", ["User"] = Environment.UserName,
+            ["Host"] = "127.0.0.1", ["Port"] = port.ToString(), ["User"] = Environment.UserName,
             ["KeyPath"] = dir + "/client_key", [TrustPolicy.SshKey] = fingerprint,
         };
 

@@ -152,7 +152,7 @@ using Microsoft.Extensions.Configuration;
 #line default
 #line hidden
 #nullable disable
-                , global::System.Globalization.CultureInfo.InvariantCulture), 
+                ), 
 #nullable restore
 #line (43,83)-(43,91) "C:\QuavoTix_V1.45\src\QuavoTix.Web\Components\Pages\InternalCa.razor"
                                                                validity
@@ -699,7 +699,7 @@ using Microsoft.Extensions.Configuration;
 #line default
 #line hidden
 #nullable disable
-                , global::System.Globalization.CultureInfo.InvariantCulture), 
+                ), 
 #nullable restore
 #line (125,87)-(125,96) "C:\QuavoTix_V1.45\src\QuavoTix.Web\Components\Pages\InternalCa.razor"
                                                                   kotValidity
@@ -1022,7 +1022,7 @@ using Microsoft.Extensions.Configuration;
 #line default
 #line hidden
 #nullable disable
-        , global::System.Globalization.CultureInfo.InvariantCulture), 
+        ), 
 #nullable restore
 #line (176,73)-(176,82) "C:\QuavoTix_V1.45\src\QuavoTix.Web\Components\Pages\InternalCa.razor"
                                                                sshHours
@@ -1208,7 +1208,7 @@ using Microsoft.Extensions.Configuration;
 #line default
 #line hidden
 #nullable disable
-        , global::System.Globalization.CultureInfo.InvariantCulture), 
+        ), 
 #nullable restore
 #line (204,83)-(204,94) "C:\QuavoTix_V1.45\src\QuavoTix.Web\Components\Pages\InternalCa.razor"
                                                                     csValidity
