@@ -103,6 +103,11 @@ services.AddScoped<FeedbackService>();
 services.AddSingleton<UpdateService>();
 services.AddHostedService(sp => sp.GetRequiredService<UpdateService>());
 
+// Renewals: the renewal engine and its daily scheduler.
+services.AddScoped<IRenewalService, RenewalService>();
+services.AddSingleton<RenewalScheduler>();
+services.AddHostedService(sp => sp.GetRequiredService<RenewalScheduler>());
+
 // Internal CA and PKI: the CSR signers by Source, key on target, device enrollment (SCEP/EST).
 services.AddSingleton<ICsrSigner>(sp => sp.GetRequiredService<IInternalCaService>());
 services.AddScoped<ICsrSigner>(sp => sp.GetRequiredService<IAdcsService>());
