@@ -108,6 +108,17 @@ services.AddScoped<IRenewalService, RenewalService>();
 services.AddSingleton<RenewalScheduler>();
 services.AddHostedService(sp => sp.GetRequiredService<RenewalScheduler>());
 
+// Certificate requests: the approval workflow, the commercial CAs (DigiCert, Sectigo, GlobalSign, read live)
+// and the poller that collects their pending orders; ITSM tickets come from ItsmProviders (read live).
+services.AddScoped<CertRequestService>();
+services.AddScoped<ICommercialCa>(CommercialCaOrders.DigiCert);
+services.AddScoped<ICommercialCa>(CommercialCaOrders.Sectigo);
+services.AddScoped<ICommercialCa>(CommercialCaOrders.GlobalSign);
+services.AddScoped<CommercialCaOrders>();
+services.AddScoped<CommercialCaIssuer>();
+services.AddSingleton<CaOrderPoller>();
+services.AddHostedService(sp => sp.GetRequiredService<CaOrderPoller>());
+
 // Internal CA and PKI: the CSR signers by Source, key on target, device enrollment (SCEP/EST).
 services.AddSingleton<ICsrSigner>(sp => sp.GetRequiredService<IInternalCaService>());
 services.AddScoped<ICsrSigner>(sp => sp.GetRequiredService<IAdcsService>());
