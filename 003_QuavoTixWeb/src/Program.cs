@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
@@ -83,6 +84,12 @@ services.AddSingleton<IConnectorFactory, ConnectorFactory>();
 // Users, profile and audit: directory sign-in and OpenID Connect single sign-on (Auth:Ldap, Auth:Oidc).
 services.AddAuthentication().AddSingleSignOn(cfg);
 
+// Settings: the REST API key scheme, and the SIEM sink of the audit log with its background sender.
+services.AddAuthentication().AddScheme<AuthenticationSchemeOptions, ApiKeyHandler>(ApiKeys.Scheme, null);
+services.AddSingleton<SiemSink>();
+services.AddSingleton<IAuditSink>(sp => sp.GetRequiredService<SiemSink>());
+services.AddHostedService<SiemForwarder>();
+
 // ACME client: accounts, HTTP-01 answered by the app, DNS-01 through the chosen DNS provider.
 services.AddHttpClient(AcmeService.HttpClientName)
     .ConfigurePrimaryHttpMessageHandler(sp => AcmeService.Handler(sp.GetRequiredService<IConfiguration>()));
@@ -121,7 +128,16 @@ services.AddScoped<CommercialCaIssuer>();
 services.AddSingleton<CaOrderPoller>();
 services.AddHostedService(sp => sp.GetRequiredService<CaOrderPoller>());
 
+// Internal CA and PKI: the CSR signers by Source, key on target, device enrollment (SCEP/EST).
+services.AddSingleton<ICsrSigner>(sp => sp.GetRequiredService<IInternalCaService>());
+services.AddScoped<ICsrSigner>(sp => sp.GetRequiredService<IAdcsService>());
+services.AddScoped<KeyOnTargetIssuer>();
+services.AddScoped<DeviceEnrollment>();
+
 var app = builder.Build();
+
+// A database restore staged on Settings → System is swapped in before anything opens the database.
+DbBackup.ApplyStagedRestore(cfg);
 
 // Start-up: create or upgrade the schema, check the key ring opens the stored secrets, seal
 // legacy plain-text ones, and make the first administrator on an empty database.
@@ -131,6 +147,14 @@ using (var scope = app.Services.CreateScope())
     await db.Database.EnsureCreatedAsync();
     await SchemaUpgrader.CreateMissingTablesAsync(db);
     await SchemaUpgrader.UpgradeAsync(db);
+    // On switching to the database key store, the key files move in with it.
+    if (HaConfig.KeysInDatabase(cfg) && !await db.DataProtectionKeys.AnyAsync()
+        && new DirectoryInfo(KeyRing.ResolvePath(cfg, app.Environment.ContentRootPath)) is { Exists: true } keyDir)
+    {
+        foreach (var f in keyDir.GetFiles("key-*.xml"))
+            db.DataProtectionKeys.Add(new() { FriendlyName = Path.GetFileNameWithoutExtension(f.Name), Xml = await File.ReadAllTextAsync(f.FullName) });
+        await db.SaveChangesAsync();
+    }
     await db.VerifySecretsReadableAsync();
     await db.EncryptLegacySecretsAsync();
     var users = scope.ServiceProvider.GetRequiredService<IUserService>();
@@ -147,6 +171,8 @@ app.UseAntiforgery();
 app.MapAuthEndpoints();
 app.MapAcmeServerEndpoints();
 app.MapSingleSignOnEndpoints();
+app.MapSettingsEndpoints();
+app.MapPkiEndpoints();
 app.MapAcmeChallengeEndpoints();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
