@@ -82,6 +82,9 @@ foreach (var t in typeof(ConnectorBase).Assembly.GetTypes()
     services.AddSingleton(typeof(IConnector), t);
 services.AddSingleton<IConnectorFactory, ConnectorFactory>();
 
+// Users, profile and audit: directory sign-in and OpenID Connect single sign-on (Auth:Ldap, Auth:Oidc).
+services.AddAuthentication().AddSingleSignOn(cfg);
+
 // Settings: the REST API key scheme, and the SIEM sink of the audit log with its background sender.
 services.AddAuthentication().AddScheme<AuthenticationSchemeOptions, ApiKeyHandler>(ApiKeys.Scheme, null);
 services.AddSingleton<SiemSink>();
@@ -90,9 +93,6 @@ services.AddHostedService<SiemForwarder>();
 // The OIDC client secret saved on Settings → Integrations is sealed; the handler gets it opened.
 services.AddOptions<OpenIdConnectOptions>(SingleSignOn.OidcScheme)
     .PostConfigure<ISecretProtector>((o, p) => o.ClientSecret = SecretValue.Open(p, o.ClientSecret ?? ""));
-
-// Users, profile and audit: directory sign-in and OpenID Connect single sign-on (Auth:Ldap, Auth:Oidc).
-services.AddAuthentication().AddSingleSignOn(cfg);
 
 // ACME client: accounts, HTTP-01 answered by the app, DNS-01 through the chosen DNS provider.
 services.AddHttpClient(AcmeService.HttpClientName)
@@ -132,6 +132,12 @@ services.AddScoped<CommercialCaIssuer>();
 services.AddSingleton<CaOrderPoller>();
 services.AddHostedService(sp => sp.GetRequiredService<CaOrderPoller>());
 
+// Internal CA and PKI: the CSR signers by Source, key on target, device enrollment (SCEP/EST).
+services.AddSingleton<ICsrSigner>(sp => sp.GetRequiredService<IInternalCaService>());
+services.AddScoped<ICsrSigner>(sp => sp.GetRequiredService<IAdcsService>());
+services.AddScoped<KeyOnTargetIssuer>();
+services.AddScoped<DeviceEnrollment>();
+
 var app = builder.Build();
 
 // A database restore staged on Settings → System is swapped in before anything opens the database.
@@ -167,9 +173,10 @@ app.UseAuthorization();
 app.UseAntiforgery();
 
 app.MapAuthEndpoints();
-app.MapSettingsEndpoints();
 app.MapAcmeServerEndpoints();
 app.MapSingleSignOnEndpoints();
+app.MapSettingsEndpoints();
+app.MapPkiEndpoints();
 app.MapAcmeChallengeEndpoints();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
