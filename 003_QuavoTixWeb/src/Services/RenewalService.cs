@@ -19,7 +19,9 @@ public class RenewalService(QuavoTixDbContext db, IServiceProvider sp, IDeployme
 {
     /// <summary>Whether the issuer the certificate came from can issue it again here.</summary>
     public static bool CanRenew(Certificate c) =>
-        !c.KeyOnTarget && (c.IsAcme ? c.AcmeAccountId is not null : c.Source is "internalca" or "adcs" or InternalCaService.CodeSigningSource or "digicert" or "sectigo" or "globalsign");
+        c.KeyOnTarget ? c.CsrTargetId is not null && c.Source is "internalca" or "adcs"
+        : c.IsAcme ? c.AcmeAccountId is not null
+        : c.Source is "internalca" or "adcs" or InternalCaService.CodeSigningSource or "digicert" or "sectigo" or "globalsign";
 
     public async Task RunOnceAsync(CancellationToken ct = default)
     {
@@ -99,6 +101,10 @@ public class RenewalService(QuavoTixDbContext db, IServiceProvider sp, IDeployme
         if (domains.Length == 0) domains = [old.Name];
         var days = Math.Max(1, (int)Math.Round((old.NotAfter - old.NotBefore).TotalDays));
         var pwd = SecretGenerator.NewPassword(24);
+        // A key made on the target is made there again, and the new certificate installed in its place.
+        if (old.KeyOnTarget)
+            return await sp.GetRequiredService<KeyOnTargetIssuer>()
+                .IssueAsync(old.CsrTargetId!.Value, domains[0], domains[1..], old.Source, days, old.Owner, ct);
         if (old.IsAcme)
         {
             var account = await db.AcmeAccounts.FindAsync([old.AcmeAccountId], ct) ?? throw new InvalidOperationException("ACME account not found");

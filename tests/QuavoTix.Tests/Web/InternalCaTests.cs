@@ -86,6 +86,11 @@ public class InternalCaTests(InternalCaTests.PkiApp app, InternalCaTests.Sshd223
         Assert.Null(cert.PfxPath);
         Assert.Equal(target.Id, cert.CsrTargetId);
         Assert.Contains(await Audit(), a => a.Action == "kot.issue" && a.User == "admin" && a.Details!.Contains("kot-web"));
+
+        // Renewing makes a new key on the target and installs the new certificate there.
+        await app.With<IRenewalService, string>(r => r.ForceRenewAsync(cert.Id));
+        var renewed = X509Certificate2.CreateFromPem(File.ReadAllText(dir + "/live/site.crt"));
+        Assert.NotEqual(installed.GetRSAPublicKey()!.ExportSubjectPublicKeyInfo(), renewed.GetRSAPublicKey()!.ExportSubjectPublicKeyInfo());
     }
 
     [Fact]
