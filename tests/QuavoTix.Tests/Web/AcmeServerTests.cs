@@ -43,13 +43,8 @@ public sealed class AcmeServerFixture : IAsyncLifetime
         App.Settings["AcmeServer:HttpPort"] = HostPort.ToString();
         App.Settings["InternalCa:Path"] = Path.Combine(App.Root, "ca");
 
-        dns = Process.Start(new ProcessStartInfo("pebble-challtestsrv",
-            $"-dns01 127.0.0.1:{DnsPort} -http01 \"\" -https01 \"\" -tlsalpn01 \"\" -management 127.0.0.1:{ChallMgmtPort} -defaultIPv6 \"\"")
-            { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        dns.OutputDataReceived += (_, _) => { };
-        dns.ErrorDataReceived += (_, _) => { };
-        dns.BeginOutputReadLine();
-        dns.BeginErrorReadLine();
+        dns = Servers.Start("pebble-challtestsrv",
+            $"-dns01 127.0.0.1:{DnsPort} -http01 \"\" -https01 \"\" -tlsalpn01 \"\" -management 127.0.0.1:{ChallMgmtPort} -defaultIPv6 \"\"", ChallMgmtPort);
 
         // The test's own host: the server's routes with no gate, each request in a scope of the app,
         // and the app's HTTP-01 answers (the client side) on the same port.
@@ -63,19 +58,10 @@ public sealed class AcmeServerFixture : IAsyncLifetime
         host.MapGroup(AcmeServer.Prefix).MapAcmeServer();
         host.MapAcmeChallengeEndpoints();
         await host.StartAsync();
-        for (var i = 0; ; i++)
-        {
-            try { using var c = new TcpClient(); await c.ConnectAsync("127.0.0.1", ChallMgmtPort); break; }
-            catch (SocketException) when (i < 100) { await Task.Delay(100); }
-        }
     }
 
     /// <summary>Publishes a TXT record through pebble-challtestsrv's management API.</summary>
-    public async Task SetTxtAsync(string name, string value)
-    {
-        using var http = new HttpClient();
-        (await http.PostAsJsonAsync($"http://127.0.0.1:{ChallMgmtPort}/set-txt", new { host = name + ".", value })).EnsureSuccessStatusCode();
-    }
+    public Task SetTxtAsync(string name, string value) => Servers.SetTxtAsync(ChallMgmtPort, name, value);
 
     public async Task DisposeAsync()
     {

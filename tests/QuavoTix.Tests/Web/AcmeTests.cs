@@ -26,67 +26,27 @@ public sealed class PebbleFixture : IAsyncLifetime
     private readonly List<Process> procs = [];
     public AppFactory App { get; } = new();
 
-    public async Task InitializeAsync()
+    public Task InitializeAsync()
     {
-        using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var caReq = new CertificateRequest("CN=QuavoTix test CA", caKey, HashAlgorithmName.SHA256);
-        caReq.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        using var ca = caReq.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(2));
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var req = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
-        var san = new SubjectAlternativeNameBuilder();
-        san.AddDnsName("localhost");
-        san.AddIpAddress(System.Net.IPAddress.Loopback);
-        req.CertificateExtensions.Add(san.Build());
-        using var tls = req.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1), [1, 2, 3]);
-        File.WriteAllText(Path.Combine(dir, "ca.pem"), ca.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(dir, "cert.pem"), tls.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(dir, "key.pem"), key.ExportPkcs8PrivateKeyPem());
+        Servers.WritePebbleTls(dir);
         File.WriteAllText(Path.Combine(dir, "pebble.json"), $$"""
             {"pebble": {"listenAddress": "127.0.0.1:{{AcmePort}}", "managementListenAddress": "127.0.0.1:{{AcmePort + 1}}",
               "certificate": "{{dir}}/cert.pem", "privateKey": "{{dir}}/key.pem", "httpPort": {{AppPort}}, "tlsPort": {{AppPort + 1}},
               "ocspResponderURL": "", "externalAccountBindingRequired": true, "externalAccountMACKeys": {"{{EabKid}}": "{{EabKey}}"} } }
             """);
 
-        Start("pebble-challtestsrv", $"-dns01 127.0.0.1:{DnsPort} -http01 \"\" -https01 \"\" -tlsalpn01 \"\" -management 127.0.0.1:{ChallMgmtPort} -defaultIPv6 \"\"");
-        Start("pebble", $"-config {dir}/pebble.json -dnsserver 127.0.0.1:{DnsPort}");
-        await WaitForPortAsync(ChallMgmtPort);
-        await WaitForPortAsync(AcmePort);
+        var env = new Dictionary<string, string> { ["PEBBLE_VA_NOSLEEP"] = "1", ["PEBBLE_WFE_NONCEREJECT"] = "0" };
+        procs.Add(Servers.Start("pebble-challtestsrv", $"-dns01 127.0.0.1:{DnsPort} -http01 \"\" -https01 \"\" -tlsalpn01 \"\" -management 127.0.0.1:{ChallMgmtPort} -defaultIPv6 \"\"", ChallMgmtPort, env));
+        procs.Add(Servers.Start("pebble", $"-config {dir}/pebble.json -dnsserver 127.0.0.1:{DnsPort}", AcmePort, env));
 
         App.Settings["Acme:TrustedCaFile"] = Path.Combine(dir, "ca.pem");
         App.UseKestrel(AppPort);
         App.StartServer();
-    }
-
-    private void Start(string exe, string args)
-    {
-        var psi = new ProcessStartInfo(exe, args) { RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.Environment["PEBBLE_VA_NOSLEEP"] = "1";
-        psi.Environment["PEBBLE_WFE_NONCEREJECT"] = "0";
-        var p = Process.Start(psi)!;
-        p.OutputDataReceived += (_, _) => { };
-        p.ErrorDataReceived += (_, _) => { };
-        p.BeginOutputReadLine();
-        p.BeginErrorReadLine();
-        procs.Add(p);
-    }
-
-    private static async Task WaitForPortAsync(int port)
-    {
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var c = new TcpClient(); await c.ConnectAsync("127.0.0.1", port); return; }
-            catch (SocketException) { await Task.Delay(100); }
-        }
-        throw new TimeoutException($"nothing listens on {port}");
+        return Task.CompletedTask;
     }
 
     /// <summary>Publishes a TXT record through pebble-challtestsrv's management API.</summary>
-    public async Task SetTxtAsync(string name, string value)
-    {
-        using var http = new HttpClient();
-        (await http.PostAsJsonAsync($"http://127.0.0.1:{ChallMgmtPort}/set-txt", new { host = name + ".", value })).EnsureSuccessStatusCode();
-    }
+    public Task SetTxtAsync(string name, string value) => Servers.SetTxtAsync(ChallMgmtPort, name, value);
 
     public Task DisposeAsync()
     {

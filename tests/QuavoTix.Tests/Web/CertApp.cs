@@ -26,38 +26,16 @@ public sealed class CertApp : AppFactory, IAsyncLifetime
         Settings["Acme:TrustedCaFile"] = Path.Combine(dir, "ca.pem");
     }
 
-    public async Task InitializeAsync()
+    public Task InitializeAsync()
     {
-        using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var caReq = new CertificateRequest("CN=QuavoTix renewal test CA", caKey, HashAlgorithmName.SHA256);
-        caReq.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        using var ca = caReq.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(2));
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var req = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256);
-        var san = new SubjectAlternativeNameBuilder();
-        san.AddIpAddress(System.Net.IPAddress.Loopback);
-        req.CertificateExtensions.Add(san.Build());
-        using var tls = req.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1), [7]);
-        File.WriteAllText(Path.Combine(dir, "ca.pem"), ca.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(dir, "cert.pem"), tls.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(dir, "key.pem"), key.ExportPkcs8PrivateKeyPem());
+        Servers.WritePebbleTls(dir);
         File.WriteAllText(Path.Combine(dir, "pebble.json"), $$"""
             {"pebble": {"listenAddress": "127.0.0.1:14100", "managementListenAddress": "127.0.0.1:14101",
               "certificate": "{{dir}}/cert.pem", "privateKey": "{{dir}}/key.pem", "httpPort": 14180, "tlsPort": 14181, "ocspResponderURL": ""} }
             """);
-        var psi = new ProcessStartInfo("pebble", $"-config {dir}/pebble.json") { RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.Environment["PEBBLE_VA_ALWAYS_VALID"] = "1";
-        psi.Environment["PEBBLE_WFE_NONCEREJECT"] = "0";
-        pebble = Process.Start(psi)!;
-        pebble.OutputDataReceived += (_, _) => { };
-        pebble.ErrorDataReceived += (_, _) => { };
-        pebble.BeginOutputReadLine();
-        pebble.BeginErrorReadLine();
-        for (var i = 0; ; i++)
-        {
-            try { using var c = new TcpClient(); await c.ConnectAsync("127.0.0.1", 14100); return; }
-            catch (SocketException) when (i < 100) { await Task.Delay(100); }
-        }
+        pebble = Servers.Start("pebble", $"-config {dir}/pebble.json", 14100,
+            new() { ["PEBBLE_VA_ALWAYS_VALID"] = "1", ["PEBBLE_WFE_NONCEREJECT"] = "0" });
+        return Task.CompletedTask;
     }
 
     public Task DisposeAsync()

@@ -13,6 +13,8 @@ using QuavoTix.Core.Interfaces;
 using QuavoTix.Infrastructure.Data;
 using QuavoTix.Web.Services;
 
+using static QuavoTix.Tests.Web.Servers;
+
 namespace QuavoTix.Tests.Web;
 
 /// <summary>
@@ -238,33 +240,9 @@ public class CertRequestTests(CertRequestTests.App app) : IClassFixture<CertRequ
         }
     }
 
-    private static string Repo
-    {
-        get
-        {
-            var d = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(d.FullName, "QuavoTix.sln"))) d = d.Parent!;
-            return d.FullName;
-        }
-    }
-
     private sealed class Running(Process p) : IDisposable
     {
         public void Dispose() { p.Kill(); p.WaitForExit(); }
     }
 
-    /// <summary>Starts a stand-in and waits until it accepts connections on <paramref name="port"/>.</summary>
-    private static Process Start(string file, string args, int port, Dictionary<string, string> env)
-    {
-        var psi = new ProcessStartInfo(file, args);
-        foreach (var (k, v) in env) psi.Environment[k] = v;
-        var p = Process.Start(psi)!;
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var tcp = new TcpClient("127.0.0.1", port); return p; }
-            catch (SocketException) when (!p.HasExited) { Thread.Sleep(100); }
-        }
-        p.Kill();
-        throw new TimeoutException($"{file} is not listening on {port}");
-    }
 }

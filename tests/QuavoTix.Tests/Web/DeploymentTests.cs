@@ -11,6 +11,8 @@ using QuavoTix.Infrastructure.Services;
 using QuavoTix.Web.Components.Shared;
 using Microsoft.Extensions.DependencyInjection;
 
+using static QuavoTix.Tests.Web.Servers;
+
 namespace QuavoTix.Tests.Web;
 
 /// <summary>
@@ -148,16 +150,6 @@ public class DeploymentTests(AppFactory app, DeploymentTests.Sshd sshd) : IClass
         return req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(90));
     }
 
-    private static string Repo
-    {
-        get
-        {
-            var d = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(d.FullName, "QuavoTix.sln"))) d = d.Parent!;
-            return d.FullName;
-        }
-    }
-
     private static string Run(string file, params string[] args)
     {
         using var p = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true })!;
@@ -167,20 +159,6 @@ public class DeploymentTests(AppFactory app, DeploymentTests.Sshd sshd) : IClass
         return output;
     }
 
-    /// <summary>Starts a server process and waits until it accepts connections on <paramref name="port"/>.</summary>
-    private static Process Start(string file, string args, int port, Dictionary<string, string>? env = null)
-    {
-        var psi = new ProcessStartInfo(file, args);
-        foreach (var (k, v) in env ?? []) psi.Environment[k] = v;
-        var p = Process.Start(psi)!;
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var tcp = new TcpClient("127.0.0.1", port); return p; }
-            catch (SocketException) when (!p.HasExited) { Thread.Sleep(100); }
-        }
-        p.Kill();
-        throw new TimeoutException($"{file} is not listening on {port}");
-    }
 
     /// <summary>Debian's sshd on 127.0.0.1:2228 (or the given port) with its own host key, accepting this user's test key only.</summary>
     public class Sshd : IDisposable
