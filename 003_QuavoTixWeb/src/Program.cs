@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
-using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using QuavoTix.Core.Interfaces;
@@ -25,8 +24,9 @@ var provider = cfg["Database:Provider"] ?? "Sqlite";
 var conn = cfg.GetConnectionString(provider);
 services.AddDbContext<QuavoTixDbContext>(o =>
 {
-    if (provider.Equals("Postgres", StringComparison.OrdinalIgnoreCase)) o.UseNpgsql(conn ?? "Host=localhost;Port=5432;Database=quavotix;Username=postgres;Password=postgres");
-    else o.UseSqlite(conn ?? "Data Source=quavotix.db");
+    conn ??= QuavoTix.Web.Components.Pages.Settings.DefaultConn(provider);
+    if (provider.Equals("Postgres", StringComparison.OrdinalIgnoreCase)) o.UseNpgsql(conn);
+    else o.UseSqlite(conn);
 });
 
 // Data Protection: the key ring in the keys folder, or in the database for several instances.
@@ -90,9 +90,6 @@ services.AddAuthentication().AddScheme<AuthenticationSchemeOptions, ApiKeyHandle
 services.AddSingleton<SiemSink>();
 services.AddSingleton<IAuditSink>(sp => sp.GetRequiredService<SiemSink>());
 services.AddHostedService<SiemForwarder>();
-// The OIDC client secret saved on Settings → Integrations is sealed; the handler gets it opened.
-services.AddOptions<OpenIdConnectOptions>(SingleSignOn.OidcScheme)
-    .PostConfigure<ISecretProtector>((o, p) => o.ClientSecret = SecretValue.Open(p, o.ClientSecret ?? ""));
 
 // ACME client: accounts, HTTP-01 answered by the app, DNS-01 through the chosen DNS provider.
 services.AddHttpClient(AcmeService.HttpClientName)

@@ -121,7 +121,10 @@ public partial class CertRequestService(QuavoTixDbContext db, IServiceProvider s
         return await sp.GetRequiredService<ICertificateService>().CreateAsync(cert, ct);
     }
 
-    private string OutputDir => !string.IsNullOrWhiteSpace(cfg["Certificates:OutputPath"]) ? cfg["Certificates:OutputPath"]! : "certs";
+    private string OutputDir => OutputDirOf(cfg);
+
+    /// <summary>Where issued PFX files go: <c>Certificates:OutputPath</c>, else <c>certs</c>.</summary>
+    public static string OutputDirOf(Microsoft.Extensions.Configuration.IConfiguration cfg) => !string.IsNullOrWhiteSpace(cfg["Certificates:OutputPath"]) ? cfg["Certificates:OutputPath"]! : "certs";
 
     private static string[] Split(string? csv) => (csv ?? "").Split([',', ';', ' ', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(s => s.ToLowerInvariant()).ToArray();
 }

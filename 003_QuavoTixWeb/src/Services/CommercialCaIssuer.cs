@@ -130,7 +130,7 @@ public sealed class CommercialCaOrders(QuavoTixDbContext db, IEnumerable<ICommer
         using var withKey = leaf.CopyWithPrivateKey(key);
         var all = new X509Certificate2Collection { withKey };
         if (signed.ChainPem.Length > 0) all.ImportFromPem(signed.ChainPem);
-        var dir = !string.IsNullOrWhiteSpace(cfg["Certificates:OutputPath"]) ? cfg["Certificates:OutputPath"]! : "certs";
+        var dir = CertRequestService.OutputDirOf(cfg);
         Directory.CreateDirectory(dir);
         var pwd = SecretGenerator.NewPassword(24);
         var pfxPath = Path.Combine(dir, $"{domains[0]}_{DateTime.UtcNow:yyyyMMddHHmmss}.pfx");

@@ -122,5 +122,5 @@ public class RenewalService(QuavoTixDbContext db, IServiceProvider sp, IDeployme
         };
     }
 
-    private string OutputDir => !string.IsNullOrWhiteSpace(cfg["Certificates:OutputPath"]) ? cfg["Certificates:OutputPath"]! : "certs";
+    private string OutputDir => CertRequestService.OutputDirOf(cfg);
 }

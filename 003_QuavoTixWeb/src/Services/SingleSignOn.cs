@@ -6,6 +6,7 @@ using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using QuavoTix.Core.Entities;
 using QuavoTix.Core.Interfaces;
 using QuavoTix.Core.Services;
+using QuavoTix.Infrastructure.Data;
 using QuavoTix.Infrastructure.Services;
 
 namespace QuavoTix.Web.Services;
@@ -54,7 +55,7 @@ public static class SingleSignOn
     {
         if (!OidcLogin.Enabled(cfg)) return auth;
         var c = cfg.GetSection("Auth:Oidc");
-        return auth.AddOpenIdConnect(OidcScheme, o =>
+        auth.AddOpenIdConnect(OidcScheme, o =>
         {
             o.SignInScheme = CookieAuthenticationDefaults.AuthenticationScheme;
             o.Authority = c["Authority"];
@@ -82,6 +83,10 @@ public static class SingleSignOn
                 ctx.HandleResponse();
             };
         });
+        // The client secret saved on Settings → Integrations is sealed; the handler gets it opened.
+        auth.Services.AddOptions<OpenIdConnectOptions>(OidcScheme)
+            .PostConfigure<ISecretProtector>((o, p) => o.ClientSecret = SecretValue.Open(p, o.ClientSecret ?? ""));
+        return auth;
     }
 
     /// <summary>Maps <c>GET /api/auth/oidc?returnUrl=</c>, which starts the single sign-on when it is set up and licensed.</summary>

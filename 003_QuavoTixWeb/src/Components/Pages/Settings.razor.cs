@@ -361,7 +361,7 @@ public class Settings : ComponentBase, IDisposable
     /// </summary>
     private void OnChanged() => InvokeAsync(StateHasChanged);
 
-    private static string DefaultConn(string p) => p.Equals("Postgres", StringComparison.OrdinalIgnoreCase)
+    internal static string DefaultConn(string p) => p.Equals("Postgres", StringComparison.OrdinalIgnoreCase)
         ? "Host=localhost;Port=5432;Database=quavotix;Username=postgres;Password=postgres"
         : "Data Source=quavotix.db";
 
