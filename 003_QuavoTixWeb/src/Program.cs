@@ -19,7 +19,9 @@ services.AddRazorComponents().AddInteractiveServerComponents();
 services.AddHttpContextAccessor();
 services.AddHttpClient();
 
-// Database: Database:Provider (Sqlite by default, or Postgres) with ConnectionStrings:<Provider>.
+// Database: Database:Provider (Sqlite by default, or Postgres) with ConnectionStrings:<Provider>. Each service that
+// takes a context gets its own (transient): the pages start their loads without awaiting them, so the components of
+// one circuit query at the same time, which a single context does not allow.
 var provider = cfg["Database:Provider"] ?? "Sqlite";
 var conn = cfg.GetConnectionString(provider);
 services.AddDbContext<QuavoTixDbContext>(o =>
@@ -27,7 +29,7 @@ services.AddDbContext<QuavoTixDbContext>(o =>
     conn ??= QuavoTix.Web.Components.Pages.Settings.DefaultConn(provider);
     if (provider.Equals("Postgres", StringComparison.OrdinalIgnoreCase)) o.UseNpgsql(conn);
     else o.UseSqlite(conn);
-});
+}, ServiceLifetime.Transient);
 
 // Data Protection: the key ring in the keys folder, or in the database for several instances.
 var dp = services.AddDataProtection().SetApplicationName("QuavoTix");
@@ -41,7 +43,7 @@ services.AddScoped<ITenantContext, TenantContext>();
 services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(o =>
 {
     o.LoginPath = "/login";
-    o.AccessDeniedPath = "/login?error=denied";
+    o.AccessDeniedPath = "/login";
     o.Cookie.Name = "cp.session";
     o.Cookie.HttpOnly = true;
     o.Cookie.SameSite = SameSiteMode.Lax;
@@ -53,6 +55,13 @@ services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).Ad
         // API callers get a bare 401, pages the sign-in form.
         if (c.Request.Path.StartsWithSegments("/api")) c.Response.StatusCode = StatusCodes.Status401Unauthorized;
         else c.Response.Redirect(c.RedirectUri);
+        return Task.CompletedTask;
+    };
+    o.Events.OnRedirectToAccessDenied = c =>
+    {
+        // API callers get a bare 403, pages the sign-in form with the denial message.
+        if (c.Request.Path.StartsWithSegments("/api")) c.Response.StatusCode = StatusCodes.Status403Forbidden;
+        else c.Response.Redirect(c.Options.AccessDeniedPath + "?error=denied");
         return Task.CompletedTask;
     };
 });
@@ -70,7 +79,7 @@ services.AddScoped<ITargetSystemService, TargetSystemService>();
 services.AddScoped<IDeploymentService, DeploymentService>();
 services.AddScoped<IAuditService, AuditService>();
 services.AddScoped<IUserService, UserService>();
-services.AddScoped<TeamService>();
+services.AddTransient<TeamService>(); // one for each team picker of a page
 services.AddSingleton<IProcessRunner, ProcessRunner>();
 services.AddSingleton<IInternalCaService, InternalCaService>();
 services.AddScoped<IAdcsService, AdcsService>();

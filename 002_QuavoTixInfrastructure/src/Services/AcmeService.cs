@@ -95,6 +95,8 @@ public class AcmeService : IAcmeService
             var authzUrl = (string)node!;
             var authz = await s.GetAsync(authzUrl, ct);
             if ((string?)authz["status"] == "valid") continue;
+            // A wildcard is offered no http-01: its record goes through the DNS provider, as on DNS-01.
+            if (!Offers(authz, "http-01")) { await DnsValidateAsync(s, authz, authzUrl, ct); continue; }
             var ch = Challenge(authz, "http-01");
             var token = (string)ch["token"]!;
             _store.Http[token] = token + "." + s.Thumbprint;
@@ -112,14 +114,12 @@ public class AcmeService : IAcmeService
         var authzUrl = (string)order["authorizations"]![0]!;
         var authz = await s.GetAsync(authzUrl, ct);
         var ch = Challenge(authz, "dns-01");
-        var keyAuth = (string)ch["token"]! + "." + s.Thumbprint;
         var info = new DnsChallengeInfo
         {
             Handle = Guid.NewGuid().ToString("N"),
             Domain = domain,
-            // A wildcard's authorization names the base domain, which is where the record goes.
-            RecordName = "_acme-challenge." + (string)authz["identifier"]!["value"]!,
-            TxtValue = Base64Url.EncodeToString(SHA256.HashData(Encoding.UTF8.GetBytes(keyAuth))),
+            RecordName = RecordName(authz),
+            TxtValue = TxtValue(s, ch),
         };
         var auto = false;
         // A provider that is misconfigured or fails leaves the record to be added by hand.
@@ -201,6 +201,35 @@ public class AcmeService : IAcmeService
         var url = r.Headers.Location?.ToString() ?? throw new InvalidOperationException("ACME order URL missing");
         return (url, (await r.Content.ReadFromJsonAsync<JsonObject>(ct))!);
     }
+
+    /// <summary>
+    /// Answers the authorization's dns-01 challenge through the configured DNS provider: the TXT record is added,
+    /// the CA checks it, and the record is removed again (a failed removal does not undo the result).
+    /// </summary>
+    private async Task DnsValidateAsync(Session s, JsonObject authz, string authzUrl, CancellationToken ct)
+    {
+        var ch = Challenge(authz, "dns-01");
+        var provider = _dns?.Invoke() ?? throw new InvalidOperationException(
+            $"ACME: {authz["identifier"]?["value"]}: http-01 sunulmadı, DNS-01 için DNS sağlayıcısı (Dns:Provider) gerekli / no http-01 offered; dns-01 needs a DNS provider (Dns:Provider)");
+        var (name, value) = (RecordName(authz), TxtValue(s, ch));
+        await provider.CreateTxtRecordAsync(name, value, ct);
+        try { await ValidateAsync(s, (string)ch["url"]!, authzUrl, ct); }
+        finally
+        {
+            try { await provider.DeleteTxtRecordAsync(name, value, ct); }
+            catch (Exception) { }
+        }
+    }
+
+    /// <summary>Where the TXT record goes: a wildcard's authorization names the base domain.</summary>
+    private static string RecordName(JsonObject authz) => "_acme-challenge." + (string)authz["identifier"]!["value"]!;
+
+    /// <summary>The TXT value: the base64url SHA-256 of the key authorization.</summary>
+    private static string TxtValue(Session s, JsonObject ch) =>
+        Base64Url.EncodeToString(SHA256.HashData(Encoding.UTF8.GetBytes((string)ch["token"]! + "." + s.Thumbprint)));
+
+    private static bool Offers(JsonObject authz, string type) =>
+        authz["challenges"]!.AsArray().Any(c => (string?)c?["type"] == type);
 
     private static JsonObject Challenge(JsonObject authz, string type) =>
         authz["challenges"]!.AsArray().Select(c => c!.AsObject()).FirstOrDefault(c => (string?)c["type"] == type)

@@ -3,9 +3,11 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using QuavoTix.Core.Entities;
+using QuavoTix.Core.Enums;
 using QuavoTix.Core.Interfaces;
 using QuavoTix.Infrastructure.Data;
 
@@ -35,7 +37,8 @@ public sealed class PebbleFixture : IAsyncLifetime
               "ocspResponderURL": "", "externalAccountBindingRequired": true, "externalAccountMACKeys": {"{{EabKid}}": "{{EabKey}}"} } }
             """);
 
-        var env = new Dictionary<string, string> { ["PEBBLE_VA_NOSLEEP"] = "1", ["PEBBLE_WFE_NONCEREJECT"] = "0" };
+        // No authorization is reused, so every order is validated again.
+        var env = new Dictionary<string, string> { ["PEBBLE_VA_NOSLEEP"] = "1", ["PEBBLE_WFE_NONCEREJECT"] = "0", ["PEBBLE_AUTHZREUSE"] = "0" };
         procs.Add(Servers.Start("pebble-challtestsrv", $"-dns01 127.0.0.1:{DnsPort} -http01 \"\" -https01 \"\" -tlsalpn01 \"\" -management 127.0.0.1:{ChallMgmtPort} -defaultIPv6 \"\"", ChallMgmtPort, env));
         procs.Add(Servers.Start("pebble", $"-config {dir}/pebble.json -dnsserver 127.0.0.1:{DnsPort}", AcmePort, env));
 
@@ -113,5 +116,43 @@ public class AcmeTests(PebbleFixture pebble) : IClassFixture<PebbleFixture>
         Assert.True(File.Exists(cert.PfxPath));
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             pebble.App.With<IAcmeService, Certificate>(a => a.CompleteDnsChallengeAsync(info.Handle, Out, "pfx-pass")));
+    }
+
+    [Fact]
+    public async Task WildcardRenewal_GoesThroughDns01WithTheDnsProvider_AndNeedsOne()
+    {
+        var info = await pebble.App.With<IAcmeService, DnsChallengeInfo>(async acme =>
+            await acme.PrepareDnsChallengeAsync(await NewAccountAsync(acme), "*.renew.quavotix.test"));
+        await pebble.SetTxtAsync(info.RecordName, info.TxtValue);
+        var old = await pebble.App.With<IAcmeService, Certificate>(a => a.CompleteDnsChallengeAsync(info.Handle, Out, "pfx-pass"));
+
+        // Dns:Provider is None here.
+        var none = await Assert.ThrowsAsync<InvalidOperationException>(() => pebble.App.With<IRenewalService, string>(r => r.ForceRenewAsync(old.Id)));
+        Assert.Contains("needs a DNS provider", none.Message);
+
+        using var withDns = pebble.App.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<Func<IDnsProvider?>>(() => new ChallTestSrvDns())));
+        using (var scope = withDns.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IRenewalService>().ForceRenewAsync(old.Id);
+
+        var rows = await pebble.App.With<QuavoTixDbContext, List<Certificate>>(db => db.Certificates.AsNoTracking().Where(c => c.Name == old.Name).ToListAsync());
+        Assert.Equal(CertificateStatus.Superseded, rows.Single(c => c.Id == old.Id).Status);
+        var renewed = rows.Single(c => c.Id != old.Id);
+        Assert.Equal(("*.renew.quavotix.test", true), (renewed.SanDomains, renewed.IsAcme));
+        Assert.NotEqual(old.Thumbprint, renewed.Thumbprint);
+    }
+
+    /// <summary>A DNS provider that publishes the TXT record in pebble-challtestsrv, the DNS server pebble asks.</summary>
+    private sealed class ChallTestSrvDns : IDnsProvider
+    {
+        public string Name => "pebble-challtestsrv";
+
+        public Task CreateTxtRecordAsync(string recordName, string value, CancellationToken ct = default) =>
+            Servers.SetTxtAsync(PebbleFixture.ChallMgmtPort, recordName, value);
+
+        public async Task DeleteTxtRecordAsync(string recordName, string value, CancellationToken ct = default)
+        {
+            using var http = new HttpClient();
+            (await http.PostAsJsonAsync($"http://127.0.0.1:{PebbleFixture.ChallMgmtPort}/clear-txt", new { host = recordName + "." }, ct)).EnsureSuccessStatusCode();
+        }
     }
 }

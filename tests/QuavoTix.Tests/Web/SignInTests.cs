@@ -71,4 +71,15 @@ public class SignInTests(AppFactory app) : IClassFixture<AppFactory>
         var home = await c.GetAsync("/");
         Assert.Contains("/login", home.Headers.Location?.OriginalString ?? await home.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task Viewer_IsSentToTheDenialMessage_ForAdminPages_AndApiCallersGetForbidden()
+    {
+        await app.With<IUserService, object>(async u => await u.RegisterAsync("vera", "pass-1234"));
+        var (c, _) = await app.SignInAsync("vera", "pass-1234");
+
+        Assert.Equal("/login?error=denied", (await c.GetAsync("/users")).Headers.Location!.OriginalString);
+        Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/login?error=denied")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsync("/api/admin/db/backup", null)).StatusCode);
+    }
 }
