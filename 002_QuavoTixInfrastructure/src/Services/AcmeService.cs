@@ -96,8 +96,7 @@ public class AcmeService : IAcmeService
             var authz = await s.GetAsync(authzUrl, ct);
             if ((string?)authz["status"] == "valid") continue;
             // A wildcard is offered no http-01: its record goes through the DNS provider, as on DNS-01.
-            if (!Offers(authz, "http-01")) { await DnsValidateAsync(s, authz, authzUrl, ct); continue; }
-            var ch = Challenge(authz, "http-01");
+            if (Find(authz, "http-01") is not { } ch) { await DnsValidateAsync(s, authz, authzUrl, ct); continue; }
             var token = (string)ch["token"]!;
             _store.Http[token] = token + "." + s.Thumbprint;
             try { await ValidateAsync(s, (string)ch["url"]!, authzUrl, ct); }
@@ -228,11 +227,10 @@ public class AcmeService : IAcmeService
     private static string TxtValue(Session s, JsonObject ch) =>
         Base64Url.EncodeToString(SHA256.HashData(Encoding.UTF8.GetBytes((string)ch["token"]! + "." + s.Thumbprint)));
 
-    private static bool Offers(JsonObject authz, string type) =>
-        authz["challenges"]!.AsArray().Any(c => (string?)c?["type"] == type);
+    private static JsonObject? Find(JsonObject authz, string type) =>
+        authz["challenges"]!.AsArray().Select(c => c!.AsObject()).FirstOrDefault(c => (string?)c["type"] == type);
 
-    private static JsonObject Challenge(JsonObject authz, string type) =>
-        authz["challenges"]!.AsArray().Select(c => c!.AsObject()).FirstOrDefault(c => (string?)c["type"] == type)
+    private static JsonObject Challenge(JsonObject authz, string type) => Find(authz, type)
         ?? throw new InvalidOperationException($"ACME: {type} sunulmadı / not offered for {authz["identifier"]?["value"]}");
 
     /// <summary>Tells the CA the challenge is ready and waits for the authorization's verdict.</summary>
