@@ -19,9 +19,8 @@ services.AddRazorComponents().AddInteractiveServerComponents();
 services.AddHttpContextAccessor();
 services.AddHttpClient();
 
-// Database: Database:Provider (Sqlite by default, or Postgres) with ConnectionStrings:<Provider>. Each service that
-// takes a context gets its own (transient): the pages start their loads without awaiting them, so the components of
-// one circuit query at the same time, which a single context does not allow.
+// Database: Database:Provider (Sqlite by default, or Postgres) with ConnectionStrings:<Provider>; one context per scope
+// (a circuit or a request), which the services of one piece of work share.
 var provider = cfg["Database:Provider"] ?? "Sqlite";
 var conn = cfg.GetConnectionString(provider);
 services.AddDbContext<QuavoTixDbContext>(o =>
@@ -29,7 +28,7 @@ services.AddDbContext<QuavoTixDbContext>(o =>
     conn ??= QuavoTix.Web.Components.Pages.Settings.DefaultConn(provider);
     if (provider.Equals("Postgres", StringComparison.OrdinalIgnoreCase)) o.UseNpgsql(conn);
     else o.UseSqlite(conn);
-}, ServiceLifetime.Transient);
+});
 
 // Data Protection: the key ring in the keys folder, or in the database for several instances.
 var dp = services.AddDataProtection().SetApplicationName("QuavoTix");
@@ -79,7 +78,10 @@ services.AddScoped<ITargetSystemService, TargetSystemService>();
 services.AddScoped<IDeploymentService, DeploymentService>();
 services.AddScoped<IAuditService, AuditService>();
 services.AddScoped<IUserService, UserService>();
-services.AddTransient<TeamService>(); // one for each team picker of a page
+// A team picker loads while its page does, which one context does not allow: each team service gets a context of its
+// own, made by the container and disposed with the scope.
+services.AddKeyedTransient<QuavoTixDbContext>(nameof(TeamService), (sp, _) => ActivatorUtilities.CreateInstance<QuavoTixDbContext>(sp));
+services.AddTransient(sp => new TeamService(sp.GetRequiredKeyedService<QuavoTixDbContext>(nameof(TeamService))));
 services.AddSingleton<IProcessRunner, ProcessRunner>();
 services.AddSingleton<IInternalCaService, InternalCaService>();
 services.AddScoped<IAdcsService, AdcsService>();

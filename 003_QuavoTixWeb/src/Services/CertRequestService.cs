@@ -117,7 +117,7 @@ public partial class CertRequestService(QuavoTixDbContext db, IServiceProvider s
             _ => await sp.GetRequiredService<IInternalCaService>().IssueAsync("CN=" + r.CommonName, domains, r.ValidityDays, OutputDir, pwd, ct),
         };
         cert.Owner = r.Owner; cert.TeamId = r.TeamId;
-        if (r.Issuer == "acme") { db.Certificates.Update(cert); await db.SaveChangesAsync(ct); return cert; } // saved by the ACME service, in its own context
+        if (r.Issuer == "acme") { await db.SaveChangesAsync(ct); return cert; } // saved by service
         return await sp.GetRequiredService<ICertificateService>().CreateAsync(cert, ct);
     }
 

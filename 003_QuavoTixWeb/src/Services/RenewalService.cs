@@ -61,8 +61,7 @@ public class RenewalService(QuavoTixDbContext db, IServiceProvider sp, IDeployme
         {
             var cert = await IssueAsync(old, ct);
             cert.Name = old.Name; cert.Owner = old.Owner; cert.Tags = old.Tags; cert.TeamId = old.TeamId;
-            // ACME and key on target save the new row themselves, through a database context of their own.
-            if (cert.IsAcme || cert.KeyOnTarget) db.Certificates.Update(cert); else db.Certificates.Add(cert);
+            if (db.Entry(cert).State == EntityState.Detached) db.Certificates.Add(cert); // ACME saves its own
             old.Status = CertificateStatus.Superseded;
             old.UpdatedAt = DateTime.UtcNow;
             await db.SaveChangesAsync(ct);

@@ -125,6 +125,9 @@ public class AcmeTests(PebbleFixture pebble) : IClassFixture<PebbleFixture>
             await acme.PrepareDnsChallengeAsync(await NewAccountAsync(acme), "*.renew.quavotix.test"));
         await pebble.SetTxtAsync(info.RecordName, info.TxtValue);
         var old = await pebble.App.With<IAcmeService, Certificate>(a => a.CompleteDnsChallengeAsync(info.Handle, Out, "pfx-pass"));
+        // Renewed under an account that holds no valid authorization for the name, which pebble could reuse.
+        var fresh = await pebble.App.With<IAcmeService, AcmeAccount>(NewAccountAsync);
+        await pebble.App.With<QuavoTixDbContext, int>(db => db.Certificates.Where(c => c.Id == old.Id).ExecuteUpdateAsync(u => u.SetProperty(c => c.AcmeAccountId, fresh.Id)));
 
         // Dns:Provider is None here.
         var none = await Assert.ThrowsAsync<InvalidOperationException>(() => pebble.App.With<IRenewalService, string>(r => r.ForceRenewAsync(old.Id)));

@@ -63,20 +63,37 @@ public class RenewalTests(CertApp app)
     }
 
     [Fact]
-    public async Task RunOnce_RenewsDueAcmeCertificate_ThroughItsAccount()
+    public async Task AcmeRequest_ApprovedWhereTheAccountsAreListed_IsIssuedToItsOwner_AndRenewNowSupersedesIt()
     {
-        var old = await app.With<IAcmeService, Certificate>(async acme =>
-            await acme.IssueAsync(await acme.CreateAccountAsync("ops@quavotix.test", CertApp.AcmeDirectory), ["acme.quavotix.test"], Path.Combine(app.Root, "certs"), "pfx-pass"));
-        await app.With<QuavoTixDbContext, int>(db => db.Certificates.Where(c => c.Id == old.Id)
-            .ExecuteUpdateAsync(u => u.SetProperty(c => c.NotAfter, DateTime.UtcNow.AddDays(10)).SetProperty(c => c.NotBefore, DateTime.UtcNow.AddDays(-80))));
+        var account = await app.With<IAcmeService, AcmeAccount>(a => a.CreateAccountAsync("ops@quavotix.test", CertApp.AcmeDirectory));
+        var request = await app.With<CertRequestService, CertRequest>(s => s.SubmitAsync(new CertRequest
+            { CommonName = "acme.quavotix.test", Issuer = "acme", AcmeAccountId = account.Id, ValidityDays = 90, Owner = "ops" }, "alice"));
 
-        await RunOnceAsync();
+        // In one scope each, as /requests and a certificate's page reached from /certificates: both list the accounts first.
+        async Task<T> Page<T>(Func<IServiceProvider, Task<T>> work)
+        {
+            using var scope = app.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<IAcmeService>().ListAccountsAsync();
+            return await work(scope.ServiceProvider);
+        }
+        await Page(sp => sp.GetRequiredService<CertRequestService>().ApproveAsync(request.Id, "bob", AppRole.Admin, null));
+        var stored = (await app.With<CertRequestService, List<CertRequest>>(s => s.ListAsync("alice"))).Single(r => r.Id == request.Id);
+        Assert.Equal(CertRequestStatus.Issued, stored.Status);
+        var old = (await app.With<ICertificateService, Certificate?>(s => s.GetAsync(stored.CertificateId!.Value)))!;
+        Assert.Equal(("ops", account.Id), (old.Owner, old.AcmeAccountId));
 
+        var shown = await Page(async sp =>
+        {
+            var certs = sp.GetRequiredService<ICertificateService>();
+            await certs.GetAsync(old.Id);
+            await sp.GetRequiredService<IRenewalService>().ForceRenewAsync(old.Id);
+            return (await certs.GetAsync(old.Id))!.Status;
+        });
+
+        Assert.Equal(CertificateStatus.Superseded, shown);
         var (job, was, renewed) = await RenewedAsync(old.Id);
-        Assert.Equal(RenewalStatus.Success, job.Status);
-        Assert.Equal(CertificateStatus.Superseded, was.Status);
-        Assert.True(renewed.IsAcme);
-        Assert.Equal(old.AcmeAccountId, renewed.AcmeAccountId);
+        Assert.Equal((RenewalStatus.Success, CertificateStatus.Superseded), (job.Status, was.Status));
+        Assert.Equal((true, account.Id, "ops"), (renewed.IsAcme, renewed.AcmeAccountId, renewed.Owner));
         Assert.NotEqual(old.Thumbprint, renewed.Thumbprint);
         Assert.True(File.Exists(renewed.PfxPath));
     }
