@@ -100,6 +100,7 @@ public class GenericHttpsConnector : ConnectorBase
             var bc = new ByteArrayContent(bytes); bc.Headers.ContentType = new MediaTypeHeaderValue("application/x-pkcs12");
             form.Add(bc, "file", Path.GetFileName(certificate.PfxPath));
         }
+        else throw new InvalidOperationException("PFX not found.");
         if (!string.IsNullOrEmpty(certificate.PfxPassword)) form.Add(new StringContent(certificate.PfxPassword), "password");
         HttpResponseMessage resp;
         try { resp = await http.PostAsync(url, form, ct); }

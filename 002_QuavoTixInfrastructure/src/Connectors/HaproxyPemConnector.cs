@@ -50,12 +50,12 @@ public class HaproxyPemConnector : LinuxSshConnector
 
         using var ssh = new SshClient(Conn(target)); TrustPolicy.ConnectVerified(ssh, c);
         using var sftp = new SftpClient(ssh.ConnectionInfo); TrustPolicy.ConnectVerified(sftp, c);
-        var dir = Path.GetDirectoryName(pemPath);
+        var dir = Path.GetDirectoryName(pemPath)?.Replace('\\', '/');
         if (!string.IsNullOrEmpty(dir) && !sftp.Exists(dir)) sftp.CreateDirectory(dir);
         using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(pemBundle))) sftp.UploadFile(ms, pemPath, true);
         sftp.Disconnect();
-        ssh.RunCommand("chmod 600 '" + pemPath.Replace("'", "'\\''") + "'").Execute();
-        ssh.RunCommand(reload).Execute();
+        Run(ssh, "chmod 600 " + Q(pemPath), "chmod");
+        Run(ssh, reload, "reload");
         ssh.Disconnect();
         return Task.CompletedTask;
     }

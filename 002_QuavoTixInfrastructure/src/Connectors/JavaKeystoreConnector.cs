@@ -47,7 +47,7 @@ public class JavaKeystoreConnector : LinuxSshConnector
         {
             rsa.ImportFromPem(keyPem);
         }
-        catch (ArgumentException)
+        catch (Exception e) when (e is ArgumentException or CryptographicException)
         {
             ec = ECDsa.Create();
             ec.ImportFromPem(keyPem);
@@ -133,7 +133,8 @@ public class JavaKeystoreConnector : LinuxSshConnector
                 sftp.Disconnect();
             }
             var (fwd, back) = KeytoolPlan(o, stage);
-            Run(sshc, sudo + "sh -c " + Q(fwd), "keytool");
+            try { Run(sshc, sudo + "sh -c " + Q(fwd), "keytool"); }
+            catch (InvalidOperationException) { sshc.RunCommand(sudo + "sh -c " + Q(back)).Dispose(); throw; } // silinen alias yedekten geri gelsin
             try
             {
                 if (!string.IsNullOrWhiteSpace(reload)) Run(sshc, sudo + reload, "reload");

@@ -29,7 +29,7 @@ public class KubernetesSecretConnector : ConnectorBase
     {
         apiVersion = "v1",
         kind = "Secret",
-        metadata = new { name, ns, labels = new Dictionary<string, string> { ["app.kubernetes.io/managed-by"] = "quavotix" } },
+        metadata = new { name, @namespace = ns, labels = new Dictionary<string, string> { ["app.kubernetes.io/managed-by"] = "quavotix" } },
         type = "kubernetes.io/tls",
         data = new Dictionary<string, string>
         {

@@ -133,7 +133,7 @@ public class LinuxSshConnector : ConnectorBase, Core.Interfaces.ICsrCapableConne
 
     /// <summary>
     /// Dosyalar önce 0700 bir geçici dizine yüklenir, ardından mevcutlar yedeklenip yerine kurulur;
-    /// test veya yeniden yükleme başarısız olursa yedekler geri yüklenir.
+    /// kurulum, test veya yeniden yükleme başarısız olursa yedekler geri yüklenir.
     /// <paramref name="keyPem"/> verilmezse hedefte CSR için üretilen anahtar kullanılır.
     /// </summary>
     private void Install(Core.Entities.TargetSystem target, Dictionary<string, string> c, string certPem, string chainPem, string? keyPem)
@@ -164,9 +164,9 @@ public class LinuxSshConnector : ConnectorBase, Core.Interfaces.ICsrCapableConne
 
             var keySrc = keyPem != null ? staging + "/key.pem" : PendingKeyPath(c);
             var (apply, rollback) = Plan(staging + "/cert.pem", keySrc, certPath, keyPath);
-            Run(client, sudo + "sh -c " + Q(apply), "install");
             try
             {
+                Run(client, sudo + "sh -c " + Q(apply), "install");
                 if (!string.IsNullOrWhiteSpace(test)) Run(client, sudo + test, "test");
                 if (!string.IsNullOrWhiteSpace(reload)) Run(client, sudo + reload, "reload");
             }

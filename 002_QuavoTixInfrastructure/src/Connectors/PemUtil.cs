@@ -189,12 +189,11 @@ public static class PemUtil
         while (pbkdf.HasData)
         {
             var tag = pbkdf.PeekTag();
-            if (tag.TagClass == TagClass.ContextSpecific && tag.TagValue == 1)            // INTEGER keyLength
-                keyLen = (int)new AsnReader(StripHeader(pbkdf.ReadEncodedValue()), AsnEncodingRules.BER).ReadInteger();
-            else if (tag.TagClass == TagClass.ContextSpecific && tag.TagValue == 2)       // AlgorithmIdentifier prf
+            if (tag.HasSameClassAndValue(Asn1Tag.Integer))                                // INTEGER keyLength (untagged)
+                keyLen = (int)pbkdf.ReadInteger();
+            else if (tag.HasSameClassAndValue(Asn1Tag.Sequence))                          // AlgorithmIdentifier prf (untagged)
             {
-                var prfAlg = new AsnReader(StripHeader(pbkdf.ReadEncodedValue()), AsnEncodingRules.BER)
-                    .ReadSequence().ReadObjectIdentifier();
+                var prfAlg = pbkdf.ReadSequence().ReadObjectIdentifier();
                 prf = prfAlg switch
                 {
                     "1.2.840.113549.2.9"  => HashAlgorithmName.SHA256,

@@ -109,8 +109,8 @@ public class AdcsService : IAdcsService, ICsrSigner
             key.ImportFromPem((_protector != null && !keyPem.StartsWith("-----", StringComparison.Ordinal))
                 ? _protector.Unprotect(keyPem) : keyPem);
             using var leaf = X509Certificate2.CreateFromPem(signed.CertPem);
-            var sans = leaf.GetNameInfo(X509NameType.DnsName, false) is { Length: > 0 } d
-                ? new[] { d } : Array.Empty<string>();
+            var sans = leaf.Extensions.OfType<X509SubjectAlternativeNameExtension>().SelectMany(e => e.EnumerateDnsNames()).ToArray();
+            if (sans.Length == 0 && leaf.GetNameInfo(X509NameType.DnsName, false) is { Length: > 0 } d) sans = [d];
 
             var cert = await SaveAsync(signed, key, sans, outputDir, pfxPassword, ct);
             File.Delete(keyFile);
@@ -164,7 +164,7 @@ public class AdcsService : IAdcsService, ICsrSigner
         if (signed.ChainPem.Length > 0) coll.ImportFromPem(signed.ChainPem);
         Directory.CreateDirectory(outputDir);
         var name = sans.FirstOrDefault() ?? leaf.GetNameInfo(X509NameType.SimpleName, false);
-        var pfxPath = Path.Combine(outputDir, $"{name}_{DateTime.UtcNow:yyyyMMddHHmmss}.pfx");
+        var pfxPath = Path.Combine(outputDir, $"{name.Replace('*', '_')}_{DateTime.UtcNow:yyyyMMddHHmmss}.pfx");
         await File.WriteAllBytesAsync(pfxPath,
             coll.Export(X509ContentType.Pfx, pfxPassword), ct);
         return CertificateFacts.Fill(new Certificate

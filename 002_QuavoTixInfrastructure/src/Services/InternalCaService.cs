@@ -271,7 +271,8 @@ public class InternalCaService : IInternalCaService, ICsrSigner
 
         using var withKey = cert.CopyWithPrivateKey(key);
         // Package the CA certificate with the leaf so the PFX is self-contained.
-        var chain = new X509Certificate2Collection { withKey, new X509Certificate2(caCert.RawData) };
+        using var caCopy = new X509Certificate2(caCert.RawData);
+        var chain = new X509Certificate2Collection { withKey, caCopy };
         var pfx = chain.Export(X509ContentType.Pfx, pfxPassword);
 
         Directory.CreateDirectory(outputDir);

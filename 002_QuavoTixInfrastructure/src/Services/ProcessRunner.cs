@@ -24,7 +24,8 @@ public sealed class ProcessRunner : IProcessRunner
         using var p = Process.Start(psi) ?? throw new InvalidOperationException(fileName + " başlatılamadı / could not start.");
         var stdout = p.StandardOutput.ReadToEndAsync(ct);
         var stderr = p.StandardError.ReadToEndAsync(ct);
-        await p.WaitForExitAsync(ct);
+        try { await p.WaitForExitAsync(ct); }
+        catch (OperationCanceledException) { p.Kill(entireProcessTree: true); throw; }
         return (p.ExitCode, await stdout + await stderr);
     }
 }

@@ -112,13 +112,14 @@ public class CertRequestTests(CertRequestTests.App app) : IClassFixture<CertRequ
 
         File.WriteAllText(Path.Combine(caDir, "QuavoTix_Test_CA", "hold"), ""); // the CA wants a manager's approval
         var held = await Assert.ThrowsAsync<CertificatePendingException>(() =>
-            app.With<IAdcsService, Certificate>(a => a.IssueAsync("CN=held.example.com", ["held.example.com"], outDir, "pw")));
+            app.With<IAdcsService, Certificate>(a => a.IssueAsync("CN=held.example.com", ["held.example.com", "www.held.example.com"], outDir, "pw")));
         await Assert.ThrowsAsync<CertificatePendingException>(() => app.With<IAdcsService, Certificate>(a => a.RetrieveAsync(held.RequestId, outDir, "pw")));
         File.Delete(Path.Combine(caDir, "QuavoTix_Test_CA", "hold"));
         var retrieved = await app.With<IAdcsService, Certificate>(a => a.RetrieveAsync(held.RequestId, outDir, "pw"));
 
         using var pfx = X509CertificateLoader.LoadPkcs12FromFile(retrieved.PfxPath!, "pw");
         Assert.Equal(("CN=held.example.com", true), (pfx.Subject, pfx.HasPrivateKey));
+        Assert.Equal("held.example.com,www.held.example.com", retrieved.SanDomains);
     }
 
     [Fact]

@@ -47,6 +47,8 @@ public class CertificatePagesTests(CertApp app)
         Input(page, "certs.domain", 1).Change("dns.quavotix.test");
         await Button(page, "certs.prepareDns").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("_acme-challenge.dns.quavotix.test", page.Find(".alert-secondary").TextContent), TimeSpan.FromSeconds(30));
+        Input(page, "certs.domain", 1).Change("edited.quavotix.test");
+        Assert.Contains("_acme-challenge.dns.quavotix.test", page.Find(".alert-secondary").TextContent);
         await Button(page, "certs.completeDns").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains($"{Strings.T("certs.issued")}: dns.quavotix.test", page.Markup), TimeSpan.FromSeconds(30));
 
@@ -70,8 +72,13 @@ public class CertificatePagesTests(CertApp app)
         var cert = await RenewalTests.DueInternalCaCertAsync(app, "detail.example");
         var team = await app.With<TeamService, Team>(t => t.CreateAsync("blue"));
 
+        var other = await app.With<ICertificateService, Certificate>(s => s.CreateAsync(new Certificate
+        { Name = "other.example", Subject = "CN=other.example", Issuer = "Manual", SerialNumber = "o1", Thumbprint = "o1", NotBefore = DateTime.UtcNow, NotAfter = DateTime.UtcNow.AddDays(365) }));
+
         using var host = new PageHost(app);
-        var page = host.Render<CertificateDetail>(p => p.Add(c => c.Id, cert.Id));
+        var page = host.Render<CertificateDetail>(p => p.Add(c => c.Id, other.Id));
+        page.WaitForAssertion(() => Assert.Contains("other.example", page.Find("h3").TextContent));
+        page.Render(p => p.Add(c => c.Id, cert.Id)); // a link to another certificate reuses the page
         page.WaitForAssertion(() => Assert.Contains("detail.example", page.Find("h3").TextContent));
         AngleSharp.Dom.IElement Select(string option) => page.FindAll("select").Single(s => s.QuerySelector($"option[value='{option}']") != null);
 

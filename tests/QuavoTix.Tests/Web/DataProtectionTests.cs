@@ -25,6 +25,25 @@ public class DataProtectionTests(AppFactory app) : IClassFixture<AppFactory>
     }
 
     [Fact]
+    public async Task StartupPass_SealsALegacyPlaintextCaOrderKey()
+    {
+        using (var scope = app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<QuavoTixDbContext>();
+            db.CaOrders.Add(new CaOrder { Provider = "Sectigo", OrderRef = "legacy-1", CommonName = "legacy.example", KeyPem = "sealed" });
+            await db.SaveChangesAsync();
+            await db.Database.ExecuteSqlAsync($"UPDATE \"CaOrders\" SET \"KeyPem\" = {"legacy key"} WHERE \"OrderRef\" = {"legacy-1"}");
+        }
+        using (var scope = app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<QuavoTixDbContext>();
+            await db.EncryptLegacySecretsAsync();
+            Assert.StartsWith(SecretValue.Prefix, await db.Database.SqlQuery<string>($"SELECT \"KeyPem\" AS \"Value\" FROM \"CaOrders\" WHERE \"OrderRef\" = {"legacy-1"}").SingleAsync());
+            Assert.Equal("legacy key", (await db.CaOrders.AsNoTracking().SingleAsync(o => o.OrderRef == "legacy-1")).KeyPem);
+        }
+    }
+
+    [Fact]
     public async Task TenantFilter_HidesAnotherTeamsCertificate_FromATeamMember()
     {
         var teamA = Guid.NewGuid();

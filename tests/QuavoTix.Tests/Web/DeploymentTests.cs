@@ -8,7 +8,9 @@ using QuavoTix.Core.Enums;
 using QuavoTix.Core.Interfaces;
 using QuavoTix.Infrastructure.Connectors;
 using QuavoTix.Infrastructure.Services;
+using QuavoTix.Web.Components.Pages;
 using QuavoTix.Web.Components.Shared;
+using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 
 using static QuavoTix.Tests.Web.Servers;
@@ -57,6 +59,13 @@ public class DeploymentTests(AppFactory app, DeploymentTests.Sshd sshd) : IClass
         Assert.Equal(firstX.Thumbprint, X509Certificate2.CreateFromPem(File.ReadAllText(dir + "/live/site.crt")).Thumbprint);
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(dir + "/live/site.key"));
         Assert.True(File.Exists(dir + "/reloaded"));
+
+        // A signed certificate for a key that was never made on the target: the certificate is installed, the key is not.
+        var csr = (ICsrCapableConnector)app.Services.GetRequiredService<IConnectorFactory>().Get(t.Type)!;
+        using var unpaired = SelfSigned("unpaired.example");
+        var partial = await Assert.ThrowsAsync<InvalidOperationException>(() => csr.InstallSignedAsync(t, unpaired.ExportCertificatePem(), ""));
+        Assert.Contains("SSH install", partial.Message);
+        Assert.Equal(firstX.Thumbprint, X509Certificate2.CreateFromPem(File.ReadAllText(dir + "/live/site.crt")).Thumbprint);
 
         settings["TestCommand"] = "false";
         t.ConnectionJson = JsonSerializer.Serialize(settings);
@@ -107,6 +116,59 @@ public class DeploymentTests(AppFactory app, DeploymentTests.Sshd sshd) : IClass
     }
 
     [Fact]
+    public async Task KeystoreDeploy_ImportsAnEcCertificateUnderItsAlias()
+    {
+        var dir = Directory.CreateTempSubdirectory("quavotix-jks-").FullName;
+        var settings = sshd.Settings(sshd.HostKeyFingerprint);
+        settings["KeystorePath"] = dir + "/keystore.p12";
+        settings["KeystorePassword"] = "changeit";
+        var t = await AddTargetAsync(TargetType.JavaKeystore, "jks", settings);
+        var (cert, x) = await AddCertificateAsync("ec.example", ec: true);
+
+        var d = await app.With<IDeploymentService, Deployment>(s => s.DeployAsync(cert.Id, t.Id));
+
+        Assert.True(d.Status == DeploymentStatus.Success, d.Error);
+        using var stored = X509CertificateLoader.LoadPkcs12FromFile(dir + "/keystore.p12", "changeit");
+        Assert.Equal((x.Thumbprint, true), (stored.Thumbprint, stored.HasPrivateKey));
+    }
+
+    [Fact]
+    public void PfxFallbackReader_OpensAKeyUnderPbes2WithHmacSha256()
+    {
+        using var x = SelfSigned("pbes2.example");
+        var pfx = x.ExportPkcs12(Pkcs12ExportPbeParameters.Pbes2Aes256Sha256, "pfx-pass"); // as OpenSSL 3 writes it
+
+        using var key = RSA.Create();
+        key.ImportPkcs8PrivateKey(PemUtil.TryReadPrivateKeyPkcs8(pfx, "pfx-pass"), out _);
+
+        Assert.Equal(x.GetRSAPublicKey()!.ExportRSAPublicKey(), key.ExportRSAPublicKey());
+    }
+
+    [Fact]
+    public async Task HttpsUpload_OfACertificateWithoutItsPfx_FailsAndSendsNothing()
+    {
+        using var sink = new HttpSink();
+        var t = await AddTargetAsync(TargetType.GenericHttps, "upload", new() { ["UploadUrl"] = sink.Url + "upload" });
+        var manual = await app.With<ICertificateService, Certificate>(s => s.CreateAsync(new Certificate
+        { Name = "nopfx.example", Subject = "CN=nopfx.example", Issuer = "Manual", SerialNumber = "n1", Thumbprint = "n1", NotBefore = DateTime.UtcNow, NotAfter = DateTime.UtcNow.AddDays(90) }));
+
+        var d = await app.With<IDeploymentService, Deployment>(s => s.DeployAsync(manual.Id, t.Id));
+
+        Assert.Equal(DeploymentStatus.Failed, d.Status);
+        Assert.Empty(sink.Received);
+    }
+
+    [Fact]
+    public async Task TargetsPage_ShowsTheHost_AndNoStoredSecret()
+    {
+        await AddTargetAsync(TargetType.LinuxNginx, "secret-web", new() { ["Host"] = "web01.example", ["Password"] = "s3cret-pw" });
+        using var host = new PageHost(app, "Operator");
+        var page = host.Render<Targets>();
+        page.WaitForAssertion(() => Assert.Contains("web01.example", page.Markup));
+        Assert.DoesNotContain("s3cret-pw", page.Markup);
+    }
+
+    [Fact]
     public void Build_KeepsStoredSecretsAndOtherKeys_DropsBlankOptionals_WritesStrings()
     {
         var schema = ConnSchema.For(TargetType.LinuxNginx);
@@ -131,19 +193,21 @@ public class DeploymentTests(AppFactory app, DeploymentTests.Sshd sshd) : IClass
         await app.With<ITargetSystemService, TargetSystem>(s =>
             s.CreateAsync(new TargetSystem { Name = name, Type = type, ConnectionJson = JsonSerializer.Serialize(settings) }));
 
-    private async Task<(Certificate, X509Certificate2)> AddCertificateAsync(string cn)
+    private async Task<(Certificate, X509Certificate2)> AddCertificateAsync(string cn, bool ec = false)
     {
-        var x = SelfSigned(cn);
+        var x = SelfSigned(cn, ec);
         var pfx = Path.Combine(app.Root, cn + ".pfx");
         File.WriteAllBytes(pfx, x.Export(X509ContentType.Pfx, "pfx-pass"));
         var cert = CertificateFacts.Fill(new Certificate { Name = cn, Subject = x.Subject, Issuer = x.Issuer, PfxPath = pfx, PfxPassword = "pfx-pass" }, x);
         return (await app.With<ICertificateService, Certificate>(s => s.CreateAsync(cert)), x);
     }
 
-    private static X509Certificate2 SelfSigned(string cn)
+    private static X509Certificate2 SelfSigned(string cn, bool ec = false)
     {
         using var rsa = RSA.Create(2048);
-        var req = new CertificateRequest("CN=" + cn, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var p256 = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var req = ec ? new CertificateRequest("CN=" + cn, p256, HashAlgorithmName.SHA256)
+            : new CertificateRequest("CN=" + cn, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var san = new SubjectAlternativeNameBuilder();
         if (System.Net.IPAddress.TryParse(cn, out var ip)) san.AddIpAddress(ip); else san.AddDnsName(cn);
         req.CertificateExtensions.Add(san.Build());

@@ -1,7 +1,10 @@
 using System.Text.Json.Nodes;
+using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using QuavoTix.Web.Components.Pages;
 using QuavoTix.Web.Services;
 
 namespace QuavoTix.Tests.Web;
@@ -41,11 +44,18 @@ public class LicenseAboutHelpTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Contains(System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription, about);
         Assert.Contains(System.Text.Encodings.Web.HtmlEncoder.Default.Encode(QuavoTix.Web.Localization.Strings.T("lic.state.Free")), about);
 
+        static string Title(string doc) => File.ReadLines(Path.Combine(AppContext.BaseDirectory, "docs",
+            $"{doc}.{(LanguageService.Current == "en" ? "en" : "tr")}.md")).First().TrimStart('#', ' ');
         foreach (var (route, doc) in new[] { ("/help", "USER-GUIDE"), ("/eula", "EULA") })
-        {
-            var lang = LanguageService.Current == "en" ? "en" : "tr";
-            var title = File.ReadLines(Path.Combine(AppContext.BaseDirectory, "docs", $"{doc}.{lang}.md")).First().TrimStart('#', ' ');
-            Assert.Contains($">{title}</h1>", await c.GetStringAsync(route));
-        }
+            Assert.Contains($">{Title(doc)}</h1>", await c.GetStringAsync(route));
+
+        // Going from /help to /eula inside the app keeps the page instance, which then shows the EULA.
+        using var host = new PageHost(app);
+        var nav = host.Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo("/help");
+        var page = host.Render<Help>();
+        Assert.Contains($">{Title("USER-GUIDE")}</h1>", page.Markup);
+        nav.NavigateTo("/eula");
+        page.WaitForAssertion(() => Assert.Contains($">{Title("EULA")}</h1>", page.Markup));
     }
 }

@@ -96,7 +96,7 @@ public class AcmeAccounts : ComponentBase, IDisposable
             builder.CloseElement();
             builder.AddMarkupContent(18, "<th>EAB</th>");
             builder.OpenElement(19, "th");
-            builder.AddContent(20, Strings.T("common.enabled"));
+            builder.AddContent(20, Strings.T("targets.createdAt"));
             builder.CloseElement();
             builder.AddMarkupContent(21, "<th></th>");
             builder.CloseElement();
@@ -288,10 +288,10 @@ public class AcmeAccounts : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Load is started without awaiting, so the first render runs while accounts is still null and
-    /// shows the skeleton rows; Load re-renders when the list arrives.
+    /// The first render runs while Load is awaited and accounts is still null, so it shows the
+    /// skeleton rows; Load re-renders when the list arrives. A failed load reaches the renderer.
     /// </summary>
-    protected override void OnInitialized() { Lang.Changed += OnChanged; Load(); }
+    protected override async Task OnInitializedAsync() { Lang.Changed += OnChanged; await Load(); }
     /// <summary>
     /// Lists are fetched asynchronously, so the render is requested explicitly afterwards through
     /// InvokeAsync to run on the component's dispatcher.

@@ -549,16 +549,22 @@ public class CertificateDetail : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    /// <summary>
-    /// Fire-and-forget load. Exceptions from Load are not observed here, and cert stays null if the
-    /// fetch fails.
-    /// </summary>
     protected override void OnInitialized()
     {
         // The subscription is removed in Dispose so the page stops re-rendering after navigation;
         // otherwise the service would keep a reference to a dead component.
         Lang.Changed += OnChanged;
-        _ = Load();
+    }
+
+    /// <summary>
+    /// Loads on every parameter set, so a link to another certificate, which reuses this page with
+    /// a new Id, shows that one; the previous one is not shown meanwhile. A failed load reaches the
+    /// renderer.
+    /// </summary>
+    protected override Task OnParametersSetAsync()
+    {
+        if (cert?.Id != Id) cert = null;
+        return Load();
     }
 
     private async Task Load()

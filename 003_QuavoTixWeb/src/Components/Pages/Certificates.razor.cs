@@ -51,6 +51,7 @@ public class Certificates : ComponentBase, IDisposable
     private bool dnsBusy;
     private string? dnsHandle;
     private string? dnsTxt;
+    private string? dnsRecord;
     private string? dnsMsg;
 
     /// <summary>
@@ -414,11 +415,9 @@ public class Certificates : ComponentBase, IDisposable
                 body.AddContent(189, " ");
                 body.OpenElement(190, "span");
                 body.AddAttribute(191, "class", "cp-mono");
-                // The record name is built from the current dnsDomain. If the field is edited
-                // after preparing, the name shown follows the edit, while the stored handle still
-                // belongs to the domain used when preparing.
-                body.AddContent(192, "_acme-challenge.");
-                body.AddContent(193, dnsDomain);
+                // The record name is the one prepared with the stored handle, so editing the domain
+                // field afterwards does not change it.
+                body.AddContent(192, dnsRecord);
                 body.CloseElement();
                 body.CloseElement();
                 body.AddMarkupContent(194, "\n        ");
@@ -459,14 +458,14 @@ public class Certificates : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    protected override void OnInitialized()
+    protected override async Task OnInitializedAsync()
     {
         // Re-render when the language changes so Strings.T output refreshes. This subscription is
         // removed in Dispose.
         Lang.Changed += OnChanged;
-        // Load is started without awaiting, so the first render shows SkeletonRows while certs is
-        // still null.
-        _ = Load();
+        // The first render runs while Load is awaited, so it shows SkeletonRows while certs is
+        // still null. A failed load reaches the renderer.
+        await Load();
     }
 
     /// <summary>
@@ -504,7 +503,8 @@ public class Certificates : ComponentBase, IDisposable
         {
             Name = newName,
             Subject = newSubject,
-            NotAfter = newNotAfter.ToUniversalTime(),
+            // The picked day is a UTC date, as the list shows it; the date input gives no kind.
+            NotAfter = DateTime.SpecifyKind(newNotAfter, DateTimeKind.Utc),
             NotBefore = DateTime.UtcNow,
             Issuer = "Manual",
             // A manual record has no certificate to read a serial or thumbprint from; the columns are required.
@@ -560,7 +560,7 @@ public class Certificates : ComponentBase, IDisposable
             var info = await AcmeSvc.PrepareDnsChallengeAsync(acct, dnsDomain);
             // The handle stays only in this component's memory. CompleteDns needs it, so leaving
             // the page before completing loses the pending challenge.
-            dnsHandle = info.Handle; dnsTxt = info.TxtValue;
+            dnsHandle = info.Handle; dnsTxt = info.TxtValue; dnsRecord = info.RecordName;
             dnsMsg = Strings.T("common.success");
         }
         catch (Exception ex) { dnsMsg = $"{Strings.T("common.error")}: {ex.Message}"; }

@@ -201,11 +201,10 @@ public class Deployments : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Load is started without awaiting, so the first render happens right away with deps still
-    /// null and the skeleton showing. Because the framework does not track this discarded task,
-    /// Load has to request its own re-render when it finishes.
+    /// The first render happens while Load is awaited, with deps still null and the skeleton
+    /// showing. A failed load reaches the renderer.
     /// </summary>
-    protected override void OnInitialized() { Lang.Changed += OnChanged; _ = Load(); }
+    protected override async Task OnInitializedAsync() { Lang.Changed += OnChanged; await Load(); }
     private async Task Load()
     {
         // The three lists load one after another, and only then is a render requested. The

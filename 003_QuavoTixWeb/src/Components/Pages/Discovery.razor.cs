@@ -103,7 +103,7 @@ public partial class Discovery : IDisposable
         !string.IsNullOrEmpty(c.Thumbprint)
         && inventoryThumbs.Contains(c.Thumbprint);
 
-    protected override void OnInitialized()
+    protected override async Task OnInitializedAsync()
     {
         Lang.Changed += OnChanged;
         schedule = NetworkScanHostedService.Read(Cfg);
@@ -113,7 +113,7 @@ public partial class Discovery : IDisposable
             netTargets = schedule.Targets;
             netPorts = schedule.Ports;
         }
-        _ = Load();
+        await Load();
     }
 
     private async Task ScanNet()

@@ -352,12 +352,12 @@ public class Home : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    protected override void OnInitialized()
+    protected override async Task OnInitializedAsync()
     {
         Lang.Changed += OnChanged;
-        // Loading is started without awaiting it, so the first render shows the skeleton while
-        // certs is still null. Any exception from Load is not observed here.
-        _ = Load();
+        // The first render runs while Load is awaited, so it shows the skeleton while certs is
+        // still null. An exception from Load reaches the renderer.
+        await Load();
     }
 
     private async Task Load()

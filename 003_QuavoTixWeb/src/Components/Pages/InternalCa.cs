@@ -1537,7 +1537,7 @@ if (!string.IsNullOrEmpty(msg))
             await Audit.LogAsync("ssh.sign", "SshCa", $"{sshType} {kid} [{string.Join(",", principals)}]", await UserAsync());
             Done(Strings.T("sshca.signed"));
         }
-        catch (ArgumentException ex) { Done(Strings.T("common.error") + ": " + ex.Message, true); }
+        catch (Exception ex) { Done(Strings.T("common.error") + ": " + ex.Message, true); }
         finally { busy = false; }
     }
 

@@ -423,10 +423,14 @@ public class Settings : ComponentBase, IDisposable
 
     private async Task EnsureCa()
     {
-        await CaSvc.EnsureCaAsync();
-        caConfigured = true;
-        msgTone = "info";
-        msg = Strings.T("common.success");
+        try
+        {
+            await CaSvc.EnsureCaAsync();
+            caConfigured = true;
+            msgTone = "info";
+            msg = Strings.T("common.success");
+        }
+        catch (Exception ex) { msgTone = "err"; msg = Strings.T("common.error") + ": " + ex.Message; }
     }
 
     private async Task TestEmail()

@@ -41,7 +41,7 @@ public class Targets : ComponentBase, IDisposable
     private string editEnabled = "true";
     private string? editMsg;
 
-    private Guid? testingId;
+    private readonly HashSet<Guid> testingIds = new();
     private readonly Dictionary<Guid, string> testResults = new();
     private readonly Dictionary<Guid, string> testErrors = new();
     /// <summary>Trust-on-first-use: per target the fingerprint of a not-yet-
@@ -155,9 +155,9 @@ public class Targets : ComponentBase, IDisposable
 
                     builder.OpenElement(62, "div");
                     builder.AddAttribute(63, "class", "cp-tcard-host cp-mono");
-                    // The tooltip shows the full connection JSON. The visible text is only the
-                    // host taken from it.
-                    builder.AddAttribute(64, "title", t.ConnectionJson);
+                    // The tooltip shows the connection JSON without its secrets. The visible text is
+                    // only the host taken from it.
+                    builder.AddAttribute(64, "title", ConnSchema.WithoutSecrets(t.ConnectionJson));
                     builder.AddContent(65, ConnSchema.HostOf(t.ConnectionJson));
                     builder.CloseElement();
                     builder.AddMarkupContent(66, " ");
@@ -225,8 +225,8 @@ public class Targets : ComponentBase, IDisposable
                         builder.CloseElement();
                     }
 
-                    // Only the card whose id matches testingId shows the testing state.
-                    var testing = testingId == t.Id;
+                    // Only the cards whose ids are in testingIds show the testing state.
+                    var testing = testingIds.Contains(t.Id);
                     builder.OpenElement(100, "div");
                     builder.AddAttribute(101, "class", "cp-tcard-actions");
                     builder.OpenElement(102, "button");
@@ -436,15 +436,15 @@ public class Targets : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    protected override void OnInitialized()
+    protected override async Task OnInitializedAsync()
     {
         Lang.Changed += OnChanged;
         // Seeds the add form with the defaults of the initial type, which is the enum's default
         // value.
         fields = ConnSchema.Seed(ConnSchema.For(type), null);
-        // Not awaited, so initialisation finishes at once. targets stays null and the skeleton
-        // shows until Load calls StateHasChanged itself.
-        Load();
+        // The first render runs while Load is awaited, so targets stays null and the skeleton
+        // shows until the list arrives; a failed load reaches the renderer.
+        await Load();
     }
 
     private async Task Load()
@@ -452,7 +452,7 @@ public class Targets : ComponentBase, IDisposable
         // A null list means still loading. An empty list means no targets and shows the empty card
         // instead.
         targets = await TargetSvc.ListAsync();
-        // Goes through InvokeAsync because Load also runs un-awaited from OnInitialized.
+        // Goes through InvokeAsync, so the re-render runs on the renderer's context.
         await InvokeAsync(StateHasChanged);
     }
 
@@ -557,7 +557,7 @@ public class Targets : ComponentBase, IDisposable
 
     private async Task TestConn(TargetSystem t)
     {
-        testingId = t.Id;
+        testingIds.Add(t.Id);
         testErrors.Remove(t.Id);
         // Clears the previous error and trust offer so the card shows only the outcome of this
         // run.
@@ -589,8 +589,9 @@ public class Targets : ComponentBase, IDisposable
         }
         finally
         {
-            // Always reset, even after an exception, so the test button never stays disabled.
-            testingId = null;
+            // Always reset, even after an exception, so the test button never stays disabled. Only
+            // this card's entry goes, so a test still running on another card stays marked.
+            testingIds.Remove(t.Id);
             StateHasChanged();
         }
     }

@@ -163,6 +163,13 @@ public static class ConnSchema
         }
     }
 
+    /// <summary>The stored settings for display, with the keys that any target type keeps as a secret left out.</summary>
+    public static string WithoutSecrets(string connectionJson) =>
+        JsonSerializer.Serialize(Parse(connectionJson).Where(p => !SecretKeys.Contains(p.Key)).ToDictionary(), Indented);
+
+    private static readonly HashSet<string> SecretKeys =
+        Enum.GetValues<TargetType>().SelectMany(For).Where(f => f.Kind == "password").Select(f => f.Key).ToHashSet();
+
     /// <summary>Where the target lives, for the card: its host, or the host of its URL, or the cloud setting that names it.</summary>
     public static string HostOf(string connectionJson)
     {
