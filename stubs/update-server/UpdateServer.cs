@@ -3,7 +3,7 @@
 // public key to put in Updates:PublicKey, and the installer package the manifest names.
 // Run: dotnet run stubs/update-server/UpdateServer.cs -- [--version 9.9.0] [--http 5152] [--https 5153]
 #:sdk Microsoft.NET.Sdk.Web
-#:project ../../001_QuavoTixCore/QuavoTix.Core.csproj
+#:project ../../QuavoTix.Core/QuavoTix.Core.csproj
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
