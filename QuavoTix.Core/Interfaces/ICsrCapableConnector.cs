@@ -5,7 +5,7 @@ namespace QuavoTix.Core.Interfaces;
 /// <summary>
 /// Connectors that can drive a CSR flow: key generated on the endpoint,
 /// CSR returned, signature applied afterwards. Kept separate from
-/// IConnectorService so existing connector behaviour stays untouched.
+/// IConnector so existing connector behaviour stays untouched.
 /// </summary>
 public interface ICsrCapableConnector
 {

@@ -5,7 +5,7 @@ namespace QuavoTix.Core.Interfaces;
 /// <summary>
 /// A source of signed certificates. The manager builds the renewal-instruction
 /// mail and the deploy API against this interface, so every signer — the internal
-/// CA (S-38), CAcert (E-04), HARICA/Sectigo later — is interchangeable without
+/// CA, CAcert, HARICA/Sectigo later — is interchangeable without
 /// touching the workflow around it.
 /// </summary>
 public interface ICsrSigner

@@ -21,7 +21,7 @@ public interface IDiscoveryService
     /// </summary>
     Task<List<Certificate>> ScanNetworkAsync(string targets, string ports, CancellationToken ct = default);
 
-    /// <summary>P-12: persists discovered certificates (deduplicated by
+    /// <summary>Persists discovered certificates (deduplicated by
     /// fingerprint). Returns how many were new. Backs both interactive and
     /// scheduled discovery.</summary>
     Task<int> ImportAsync(IEnumerable<Certificate> certs, CancellationToken ct = default);

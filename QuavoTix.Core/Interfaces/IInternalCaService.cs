@@ -13,7 +13,7 @@ public interface IInternalCaService : ICsrSigner
 
     /// <summary>Where the CA private key actually lives: "Keychain" on macOS or
     /// "Datei" as a fallback — so users see whether their key is protected by the
-    /// secure store (E-16).</summary>
+    /// secure store.</summary>
     string KeyStorageDescription { get; }
 
     /// <summary>
@@ -36,7 +36,7 @@ public interface IInternalCaService : ICsrSigner
     Task<Certificate> IssueAsync(string subject, string[] sanDomains, int validityDays, string outputDir, string pfxPassword, CancellationToken ct = default);
 
     /// <summary>
-    /// Issues a certificate for the code-signing workflow (S-19): a PKCS#12 container
+    /// Issues a certificate for the code-signing workflow: a PKCS#12 container
     /// that additionally carries the CA certificate, so code-signing tools can build
     /// the full chain from the .pfx alone.
     /// </summary>

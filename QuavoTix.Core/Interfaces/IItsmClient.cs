@@ -2,7 +2,7 @@ namespace QuavoTix.Core.Interfaces;
 
 /// <summary>
 /// Creates and annotates ITSM tickets (ServiceNow, Jira) — the renewal incident the
-/// E-24 ticket detail describes. Call sites invoke this fire-and-forget and never
+/// ticket detail describes. Call sites invoke this fire-and-forget and never
 /// throw to the caller: a down ITSM system must not block a renewal or deployment.
 /// </summary>
 public interface IItsmClient

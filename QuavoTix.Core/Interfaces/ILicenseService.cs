@@ -1,6 +1,6 @@
 namespace QuavoTix.Core.Interfaces;
 
-/// <summary>Feature gate for the offline license (see S-24 / Implementation_Guide.md).
+/// <summary>Feature gate for the offline license.
 /// The default implementation lives in the Infrastructure layer (LicenseService).</summary>
 public interface ILicenseService
 {

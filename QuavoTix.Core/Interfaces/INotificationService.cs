@@ -13,7 +13,7 @@ public interface INotificationService
     /// Sends the expiry warning for the given batch of certificates.
     /// </summary>
     Task NotifyExpiringAsync(IEnumerable<Certificate> certs, CancellationToken ct = default);
-    /// <summary>Sends the on-demand E-18 declaration mail to the compliance
+    /// <summary>Sends the on-demand declaration mail to the compliance
     /// addressee, which comes from platform Settings rather than the caller.</summary>
     Task NotifyTextAsync(string subject, string text, CancellationToken ct = default);
 }

@@ -1,7 +1,7 @@
 namespace QuavoTix.Core.Interfaces;
 
 /// <summary>
-/// Encrypts sensitive settings values (SMTP/DNS passwords) at rest (S-23 / V-02).
+/// Encrypts sensitive settings values (SMTP/DNS passwords) at rest.
 /// Implemented in the API layer; the Core settings service stays unaware of
 /// which cipher is used.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace QuavoTix.Core.Interfaces;
 
 /// <summary>
-/// The caller's tenancy scope (T1). The host supplies an implementation built
+/// The caller's tenancy scope. The host supplies an implementation built
 /// from the signed-in identity; Core never depends on how it is derived.
 /// </summary>
 public interface ITenantContext

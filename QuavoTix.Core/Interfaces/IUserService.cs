@@ -37,14 +37,14 @@ public interface IUserService
     /// </summary>
     Task UpdateRoleAsync(Guid id, AppRole role, CancellationToken ct = default);
 
-    /// <summary>Sets (or clears) the user's TOTP secret and enabled flag (S-25).</summary>
+    /// <summary>Sets (or clears) the user's TOTP secret and enabled flag.</summary>
     Task SetTwoFactorAsync(Guid id, string? secret, bool enabled, CancellationToken ct = default);
     /// <summary>
     /// Removes the user by id; external (SSO) users are deleted the same way.
     /// </summary>
     Task DeleteAsync(Guid id, CancellationToken ct = default);
 
-    /// <summary>S-33: creates the user on first SSO sign-in, or updates username
+    /// <summary>Creates the user on first SSO sign-in, or updates username
     /// and role on later logins — external identities carry no local password.
     /// Throws InvalidOperationException if the username belongs to a local user.</summary>
     Task<AppUser> UpsertExternalAsync(string username, string source, AppRole role, CancellationToken ct = default);
