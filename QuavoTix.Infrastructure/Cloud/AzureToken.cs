@@ -9,7 +9,7 @@ public sealed class AzureToken
     public const string KeyVaultScope = "https://vault.azure.net/.default";
 
     private readonly string _tenant, _clientId, _clientSecret;
-    private readonly Dictionary<string, (string T, DateTime Exp)> _cache = [];
+    private readonly Dictionary<string, (string Token, DateTime Exp)> _cache = [];
 
     public AzureToken(string tenantId, string clientId, string clientSecret)
     {
@@ -20,7 +20,7 @@ public sealed class AzureToken
 
     public async Task<string> GetAsync(HttpClient http, string scope, CancellationToken ct = default)
     {
-        lock (_cache) if (_cache.TryGetValue(scope, out var c) && c.Exp > DateTime.UtcNow.AddMinutes(2)) return c.T;
+        lock (_cache) if (_cache.TryGetValue(scope, out var c) && c.Exp > DateTime.UtcNow.AddMinutes(2)) return c.Token;
 
         using var form = new FormUrlEncodedContent(new Dictionary<string, string>
         {

@@ -11,7 +11,7 @@ public sealed class GcpToken
     public const string CloudPlatformScope = "https://www.googleapis.com/auth/cloud-platform";
 
     private readonly string _email, _keyPem, _tokenUri;
-    private (string T, DateTime Exp)? _cache;
+    private (string Token, DateTime Exp)? _cache;
     public string ProjectId { get; }
 
     public GcpToken(string serviceAccountJson)
@@ -44,7 +44,7 @@ public sealed class GcpToken
 
     public async Task<string> GetAsync(HttpClient http, CancellationToken ct = default)
     {
-        if (_cache is { } c && c.Exp > DateTime.UtcNow.AddMinutes(2)) return c.T;
+        if (_cache is { } c && c.Exp > DateTime.UtcNow.AddMinutes(2)) return c.Token;
         using var form = new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["grant_type"] = "urn:ietf:params:oauth:grant-type:jwt-bearer",

@@ -15,7 +15,7 @@ public class AzureKeyVaultConnector : ConnectorBase
     public override string Name => "Azure Key Vault";
     public override TargetType Type => TargetType.AzureKeyVault;
 
-    private static (HttpClient http, AzureToken token, Uri vault, Dictionary<string, string> C) Client(TargetSystem t)
+    private static (HttpClient http, AzureToken token, Uri vault, Dictionary<string, string> config) Client(TargetSystem t)
     {
         var c = Parse(t);
         var token = new AzureToken(c.GetValueOrDefault("TenantId", ""), c.GetValueOrDefault("ClientId", ""),
@@ -170,7 +170,7 @@ public class AwsAcmConnector : ConnectorBase
         using (x.Http)
         {
             // Prefer re-import in place (stable ARN) when the issuance knows its ARN.
-            var arn = x.C.GetValueOrDefault("CertificateArn", "");
+            var arn = x.Config.GetValueOrDefault("CertificateArn", "");
             if (arn.Length == 0)
             {
                 using var leaf = ConnectorHttp.FirstPem(parts.Cert);
@@ -237,5 +237,5 @@ public class AwsAcmConnector : ConnectorBase
     public override Task RemoveAsync(Certificate certificate, TargetSystem target, CancellationToken ct = default)
         => Task.CompletedTask;
 
-    private sealed record Ctx(HttpClient Http, Uri Endpoint, string Region, AwsSigV4.Credentials Creds, Dictionary<string, string> C);
+    private sealed record Ctx(HttpClient Http, Uri Endpoint, string Region, AwsSigV4.Credentials Creds, Dictionary<string, string> Config);
 }

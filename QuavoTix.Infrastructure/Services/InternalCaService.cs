@@ -112,8 +112,8 @@ public class InternalCaService : IInternalCaService, ICsrSigner
             return Task.CompletedTask;
         }
 
-        using var key2 = RSA.Create(4096);
-        using var caCert = SelfSign(key2);
+        using var key = RSA.Create(4096);
+        using var caCert = SelfSign(key);
         var pfx = caCert.Export(X509ContentType.Pfx, NewStoredPassword());
         File.WriteAllBytes(CaPfxPath, pfx);
         return Task.CompletedTask;
