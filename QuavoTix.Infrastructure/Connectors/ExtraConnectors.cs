@@ -34,7 +34,7 @@ public class AzureKeyVaultConnector : ConnectorBase
     private static async Task<HttpResponseMessage> SendAsync(HttpClient http, AzureToken token,
         HttpRequestMessage req, CancellationToken ct)
     {
-        var bearer = await token.GetAsync(http, "https://vault.azure.net/.default", ct);
+        var bearer = await token.GetAsync(http, AzureToken.KeyVaultScope, ct);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
         return await http.SendAsync(req, ct);
     }

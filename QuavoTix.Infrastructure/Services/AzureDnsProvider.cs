@@ -63,7 +63,7 @@ public class AzureDnsProvider : IDnsProvider
 
     private async Task SendAsync(HttpRequestMessage req, CancellationToken ct)
     {
-        var token = await _token.GetAsync(_http, "https://management.azure.com/.default", ct);
+        var token = await _token.GetAsync(_http, AzureToken.ManagementScope, ct);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var resp = await _http.SendAsync(req, ct);
         if (!resp.IsSuccessStatusCode)

@@ -131,7 +131,7 @@ public class UserService : IUserService
         var user = await _db.AppUsers.FirstOrDefaultAsync(u => u.Username == username, ct);
         // Local accounts only — externally sourced users must authenticate
         // through their own backend, not this path.
-        if (user is null || user.AuthSource != "local")
+        if (user is null || user.AuthSource != AppUser.LocalSource)
         {
             Hash(password, DummySalt); // constant-time-ish no-op to deter username enumeration
             return null;
