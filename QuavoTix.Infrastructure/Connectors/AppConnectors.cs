@@ -94,7 +94,7 @@ public class F5BigIpConnector : ConnectorBase
 
     private static async Task<bool> UploadAsync(HttpClient http, string file, string pem, CancellationToken ct)
     {
-        var bytes = System.Text.Encoding.ASCII.GetBytes(pem);
+        var bytes = Encoding.ASCII.GetBytes(pem);
         using var content = new ByteArrayContent(bytes);
         content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
         content.Headers.TryAddWithoutValidation("Content-Range", $"0-{bytes.Length - 1}/{bytes.Length}");
@@ -217,8 +217,8 @@ public class FortigateConnector : ConnectorBase
         if (isVpn)
         {
             var body = new StringContent(
-                System.Text.Json.JsonSerializer.Serialize(new { servercert = certName }),
-                System.Text.Encoding.UTF8, "application/json");
+                JsonSerializer.Serialize(new { servercert = certName }),
+                Encoding.UTF8, "application/json");
             await client.PutAsync("/api/v2/cmdb/vpn.ssl/settings", body, ct);
         }
     }

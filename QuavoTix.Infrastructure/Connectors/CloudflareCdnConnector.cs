@@ -85,9 +85,9 @@ public class CloudflareCdnConnector : ConnectorBase
         if (string.IsNullOrEmpty(certificate.PfxPath) || !File.Exists(certificate.PfxPath))
             throw new InvalidOperationException("PFX not found for CDN upload.");
 
-        using var pfx = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificate.PfxPath, certificate.PfxPassword,
-            System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable);
-        var certPem = PemUtil.Encode("CERTIFICATE", pfx.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert));
+        using var pfx = new X509Certificate2(certificate.PfxPath, certificate.PfxPassword,
+            X509KeyStorageFlags.Exportable);
+        var certPem = PemUtil.Encode("CERTIFICATE", pfx.Export(X509ContentType.Cert));
         string keyPem;
         using (var rsa = pfx.GetRSAPrivateKey() ?? throw new InvalidOperationException("PFX has no RSA private key."))
             keyPem = PemUtil.Encode("PRIVATE KEY", rsa.ExportPkcs8PrivateKey());

@@ -75,13 +75,12 @@ public class GcpCertificateManagerConnector : ConnectorBase
                 ["pemPrivateKey"] = parts.Key,
             },
         };
-        var http = _http;
         // PATCH is blind-update: addressing a non-existent resource can 404 — fall back to create then.
-        using var patch = await SendAsync(http, o, HttpMethod.Patch,
+        using var patch = await SendAsync(_http, o, HttpMethod.Patch,
             CertUrl(o) + "/" + o.CertificateId + "?updateMask=selfManaged,description", body, ct);
         if (patch.StatusCode == HttpStatusCode.NotFound)
         {
-            using var create = await SendAsync(http, o, HttpMethod.Post,
+            using var create = await SendAsync(_http, o, HttpMethod.Post,
                 CertUrl(o) + "?certificateId=" + o.CertificateId, body, ct);
             await ConnectorHttp.EnsureAsync(create, "GCP Certificate Manager create", ct);
             return;

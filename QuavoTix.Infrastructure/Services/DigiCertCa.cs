@@ -46,7 +46,7 @@ public sealed class DigiCertCa(HttpClient http, DigiCertCa.Settings s) : ICommer
         var orderRef = json["id"]!.ToString();
         // Bazı ürünlerde sipariş anında onaylanıp cert dönebilir / some products return the cert immediately
         if (json["certificate_chain"] is JsonArray chainArr && chainArr.Count > 0)
-            return new(orderRef, CaBundle.FromPem(string.Join("\n", chainArr.Select(c => (string?)c?["pem"]))!));
+            return new(orderRef, CaBundle.FromPem(string.Join("\n", chainArr.Select(c => (string?)c?["pem"]))));
         return await CheckAsync(orderRef, ct);
     }
 

@@ -51,7 +51,7 @@ public sealed class GlobalSignCa(HttpClient http, GlobalSignCa.Settings s) : ICo
 
     public async Task<CaOrderStatus> SubmitAsync(string csrPem, string commonName, string[] sans, int validityDays, CancellationToken ct = default)
     {
-        var req = System.Security.Cryptography.X509Certificates.CertificateRequest.LoadSigningRequestPem(csrPem, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.X509Certificates.CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions);
+        var req = CertificateRequest.LoadSigningRequestPem(csrPem, System.Security.Cryptography.HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions);
         var pub = new string(System.Security.Cryptography.PemEncoding.Write("PUBLIC KEY", req.PublicKey.ExportSubjectPublicKeyInfo()));
         var now = DateTimeOffset.UtcNow;
         var body = new JsonObject
