@@ -16,15 +16,15 @@ using QuavoTix.Core.Enums;
 
 namespace QuavoTix.Infrastructure.Connectors;
 
-/// Коннектор F5 BIG-IP (iControl REST): загрузка и установка сертификата, ключа и цепочки,
-/// опциональная привязка к client-ssl профилю, инвентаризация сертификатов.
+/// F5 BIG-IP connector (iControl REST): uploads and installs the certificate, key and chain,
+/// optionally binds them to a client-ssl profile, and lists the device's certificates.
 public class F5BigIpConnector : ConnectorBase
 {
     public override string Name => "F5 BIG-IP";
     public override TargetType Type => TargetType.F5BigIp;
 
-    /// HttpClient-конструктор: Host — host[:port] management-интерфейса (по умолчанию 443),
-    /// User/Password — Basic-аутентификация (iControl REST).
+    /// HttpClient factory: Host is host[:port] of the management interface (default 443),
+    /// User/Password are Basic authentication (iControl REST).
     private static (HttpClient http, TrustPolicy.TlsGuard guard, Dictionary<string, string> p) Client(TargetSystem t)
     {
         var p = Parse(t);
@@ -41,7 +41,7 @@ public class F5BigIpConnector : ConnectorBase
     }
 
 
-    /// Имя объекта BIG-IP: имя сертификата с заменой небезопасных символов и метка времени UTC.
+    /// BIG-IP object name: the certificate name with unsafe characters replaced, plus a UTC timestamp.
     public static string ObjectName(Certificate cert, DateTime utcNow)
     {
         var n = new string((cert.Name.Length > 0 ? cert.Name : "certificate")
@@ -161,7 +161,7 @@ public class FortigateConnector : ConnectorBase
     public override string Name => "Fortigate";
     public override TargetType Type => TargetType.FortigateFirewall;
 
-    /// HttpClient-конструктор: Host — host[:port] management-интерфейса, ApiToken — API-токен.
+    /// HttpClient factory: Host is host[:port] of the management interface, ApiToken the API token.
     private HttpClient Client(TargetSystem t, out TrustPolicy.TlsGuard guard)
     {
         var p = Parse(t);
@@ -213,7 +213,7 @@ public class FortigateConnector : ConnectorBase
         catch (HttpRequestException ex) when (guard.RejectedSha256 != null) { throw guard.Wrap(ex); }
         resp.EnsureSuccessStatusCode();
 
-        // SSL VPN: назначить серт в SSL VPN settings.
+        // SSL VPN: assign the certificate in the SSL VPN settings.
         if (isVpn)
         {
             var body = new StringContent(
@@ -253,12 +253,12 @@ public class FortigateConnector : ConnectorBase
         return list;
     }
 
-    // Вне QuavoTix — ничего не удаляем.
+    // Nothing is removed outside QuavoTix.
     public override Task RemoveAsync(Certificate certificate, TargetSystem target, CancellationToken ct = default)
         => Task.CompletedTask;
 }
 
-/// Fortigate SSL VPN: тот же коннектор; после импорта сертификат назначается в настройках SSL VPN.
+/// Fortigate SSL VPN: the same connector; after the import the certificate is assigned in the SSL VPN settings.
 public class FortigateSslVpnConnector : FortigateConnector
 {
     public override string Name => "Fortigate SSL VPN";

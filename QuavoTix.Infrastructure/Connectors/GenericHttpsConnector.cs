@@ -29,7 +29,7 @@ public class GenericHttpsConnector : ConnectorBase
 
     public override async Task<List<Certificate>> DiscoverAsync(TargetSystem target, CancellationToken ct = default)
     {
-        // CAPABILITY: live endpoint probe — open TLS to the host, extract the served leaf cert.
+        // Live endpoint probe — open TLS to the host, extract the served leaf cert.
         var c = Parse(target);
         var raw = c.GetValueOrDefault("TestUrl", c.GetValueOrDefault("BaseUrl", ""));
         if (string.IsNullOrWhiteSpace(raw)) return [];

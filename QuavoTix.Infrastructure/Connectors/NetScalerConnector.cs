@@ -7,8 +7,8 @@ using QuavoTix.Core.Enums;
 namespace QuavoTix.Infrastructure.Connectors;
 
 /// <summary>
-/// Citrix NetScaler (ADC) via Nitro REST; klient-SSL cert via /config/sslcertkey.
-/// Inloggning med headrarna «X-NITRO-USER» och «X-NITRO-PASS».
+/// Citrix NetScaler (ADC) via Nitro REST; client-SSL cert via /config/sslcertkey.
+/// Signs in with the headers «X-NITRO-USER» and «X-NITRO-PASS».
 /// </summary>
 public class NetScalerConnector : ConnectorBase
 {
@@ -36,7 +36,7 @@ public class NetScalerConnector : ConnectorBase
         new(JsonSerializer.Serialize(o), Encoding.UTF8, "application/json");
 
     /// <summary>
-    /// TestConnection pingar Nitro /config/nsversion, en lätt endpoint.
+    /// TestConnection pings Nitro /config/nsversion, a light endpoint.
     /// </summary>
     public override async Task<bool> TestConnectionAsync(TargetSystem target, CancellationToken ct = default)
     {
@@ -58,11 +58,11 @@ public class NetScalerConnector : ConnectorBase
         string certFile = certKey + "-" + stamp + ".crt", keyFile = certKey + "-" + stamp + ".key";
         using (http)
         {
-            // 1) ladda upp filer på appliancen (alltid nya namn med tidsstämpel)
+            // 1) upload the files to the appliance (always new names with a timestamp)
             await ConnectorHttp.GuardAsync(tls, () => UploadAsync(http, certFile, parts.FullChain, ct));
             await UploadAsync(http, keyFile, parts.Key, ct);
 
-            // 2) finns certkey? skapa annars, uppdatera om den finns
+            // 2) certkey there? update it if it exists, otherwise create it
             var get = await http.GetAsync("nitro/v1/config/sslcertkey/" + Uri.EscapeDataString(certKey), ct);
             var payload = new { sslcertkey = new { certkey = certKey, cert = certFile, key = keyFile, notify = "YES" } };
             HttpResponseMessage res;
@@ -75,7 +75,7 @@ public class NetScalerConnector : ConnectorBase
             }
             await ConnectorHttp.EnsureAsync(res, "NetScaler certkey " + certKey, ct);
 
-            // 3) spara konfigurationen (annars försvinner bytet vid omstart)
+            // 3) save the configuration (otherwise the change is lost at restart)
             await ConnectorHttp.EnsureAsync(
                 await http.PostAsync("nitro/v1/config/nsconfig?action=save", Json(new { nsconfig = new { } }), ct),
                 "NetScaler save config", ct);
@@ -83,7 +83,7 @@ public class NetScalerConnector : ConnectorBase
     }
 
     /// <summary>
-    /// Laddar upp en PEM-fil via systemfile till /nsconfig/ssl/ på appliancen.
+    /// Uploads a PEM file via systemfile to /nsconfig/ssl/ on the appliance.
     /// </summary>
     static async Task<bool> UploadAsync(HttpClient http, string file, string pem, CancellationToken ct)
     {
@@ -115,8 +115,8 @@ public class NetScalerConnector : ConnectorBase
         }
     }
 
-    /// <summary>Nitro-svar → certifikat (ren funktion). Utgång ur clientcertnotafter,
-    /// annars ur daystoexpiration.</summary>
+    /// <summary>Nitro response → certificates (pure function). Expiry from clientcertnotafter,
+    /// otherwise from daystoexpiration.</summary>
     public static List<Certificate> ParseCertKeys(JsonElement root, string targetName, DateTime utcNow)
     {
         var certs = new List<Certificate>();
@@ -147,5 +147,5 @@ public class NetScalerConnector : ConnectorBase
     }
 
     public override Task RemoveAsync(Certificate certificate, TargetSystem target, CancellationToken ct = default)
-        => Task.CompletedTask; // certkey och filer lämnas kvar på appliancen
+        => Task.CompletedTask; // the certkey and files are left on the appliance
 }

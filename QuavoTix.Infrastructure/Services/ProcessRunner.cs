@@ -6,7 +6,7 @@ namespace QuavoTix.Infrastructure.Services;
 /// <summary>
 /// Harici süreç çalıştırıcı. Argümanlar ASLA birleştirilmez/kabuğa verilmez
 /// (argv dizisi) → kabuk enjeksiyonu yok. / No shell, ArgumentList only.
-/// certutil Windows'a özgü olduğundan runner enjekte edilip test edilir.
+/// certreq Windows'a özgü olduğundan runner enjekte edilip test edilir.
 /// </summary>
 public sealed class ProcessRunner : IProcessRunner
 {
