@@ -21,7 +21,7 @@ public partial class CertRequestService(QuavoTixDbContext db, IServiceProvider s
         if (!Issuers.Contains(r.Issuer)) throw new ArgumentException("Geçersiz yayıncı / Invalid issuer.");
         if (r.Issuer == "acme" && r.AcmeAccountId is null) throw new ArgumentException("ACME hesabı seçin / Choose an ACME account.");
         var p = PolicyConfig.FromConfig(cfg);
-        if (r.ValidityDays is < 1 or > 3650) throw new ArgumentException("Geçersiz geçerlilik süresi / Invalid validity.");
+        if (r.ValidityDays is < 1 or > PolicyConfig.MaxDays) throw new ArgumentException("Geçersiz geçerlilik süresi / Invalid validity.");
         // policy pre-check against a synthetic shape
         var probe = new Certificate { Name = r.CommonName, Subject = "CN=" + r.CommonName, Owner = r.Owner,
             Issuer = r.Issuer == "internalca" ? "CN=QuavoTix Internal CA" : "", NotBefore = DateTime.UtcNow, NotAfter = DateTime.UtcNow.AddDays(r.Issuer == "acme" ? 90 : r.ValidityDays) };

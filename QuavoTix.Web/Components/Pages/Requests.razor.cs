@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Security.Claims;
 using QuavoTix.Core.Entities;
 using QuavoTix.Core.Enums;
 using QuavoTix.Core.Interfaces;
@@ -556,7 +557,7 @@ public class Requests : ComponentBase, IDisposable
         user = st.User.Identity?.Name ?? "";
         // This is the standard role claim type. If the claim is missing or its value isn't an
         // AppRole name, the role falls back to Viewer, the least privileged default in this page.
-        role = Enum.TryParse(st.User.FindFirst("http://schemas.microsoft.com/ws/2008/06/identity/claims/role")?.Value, out AppRole r)
+        role = Enum.TryParse(st.User.FindFirst(ClaimTypes.Role)?.Value, out AppRole r)
             ? r : AppRole.Viewer;
         // An empty requester is passed here because this asks whether the user may approve at all.
         // It decides both the heading and whether every request is loaded. Each row asks again

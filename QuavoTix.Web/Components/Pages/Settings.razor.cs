@@ -270,8 +270,8 @@ public class Settings : ComponentBase, IDisposable
         msg = null;
         // The range numbers in these messages must match the min and max of the number inputs in
         // RenderSecurity (5..720 minutes, 1..24 hours).
-        if (!SessionTimeout.IsValid(idleMinutes)) { msgTone = "err"; msg = string.Format(Strings.T("session.err.range"), 5, 720); return; }
-        if (!SessionTimeout.IsValidHours(maxHours)) { msgTone = "err"; msg = string.Format(Strings.T("session.err.hours"), 1, 24); return; }
+        if (!SessionTimeout.IsValid(idleMinutes)) { msgTone = "err"; msg = string.Format(Strings.T("session.err.range"), SessionTimeout.MinMinutes, SessionTimeout.MaxMinutes); return; }
+        if (!SessionTimeout.IsValidHours(maxHours)) { msgTone = "err"; msg = string.Format(Strings.T("session.err.hours"), SessionTimeout.MinHours, SessionTimeout.MaxHours); return; }
         savingSession = true;
         try
         {
