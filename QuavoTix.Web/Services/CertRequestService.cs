@@ -2,11 +2,11 @@ using QuavoTix.Core.Entities; using QuavoTix.Core.Enums; using QuavoTix.Core.Int
 namespace QuavoTix.Web.Services;
 
 /// <summary>Certificate request lifecycle: submit → (policy) → pending → approve → issue + deploy.</summary>
-public partial class CertRequestService(QuavoTixDbContext db, IServiceProvider sp, IAuditService audit, INotificationService notify, Microsoft.Extensions.Configuration.IConfiguration cfg)
+public partial class CertRequestService(QuavoTixDbContext db, IServiceProvider sp, IAuditService audit, INotificationService notify, IConfiguration cfg)
 {
     public static readonly string[] Issuers = ["internalca", "adcs", "acme", "digicert", "sectigo", "globalsign"];
 
-    public static bool CanApprove(Microsoft.Extensions.Configuration.IConfiguration cfg, AppRole role, string requester, string approver)
+    public static bool CanApprove(IConfiguration cfg, AppRole role, string requester, string approver)
     {
         if (!Flag(cfg, "Workflow:AllowSelfApproval", false) && string.Equals(requester, approver, StringComparison.OrdinalIgnoreCase)) return false;
         return role == AppRole.Admin || (role == AppRole.Operator && Flag(cfg, "Workflow:OperatorsCanApprove", true));
@@ -53,7 +53,7 @@ public partial class CertRequestService(QuavoTixDbContext db, IServiceProvider s
             if (r.TargetId is Guid target)
             {
                 var dep = await sp.GetRequiredService<IDeploymentService>().DeployAsync(cert.Id, target, ct);
-                if (dep.Status != Core.Enums.DeploymentStatus.Success) r.Error = "Dağıtım başarısız / Deployment failed: " + dep.Error;
+                if (dep.Status != DeploymentStatus.Success) r.Error = "Dağıtım başarısız / Deployment failed: " + dep.Error;
             }
             await audit.LogAsync("request.approve", "CertRequest", $"{r.CommonName} -> {cert.Thumbprint}", approver);
         }
@@ -124,7 +124,7 @@ public partial class CertRequestService(QuavoTixDbContext db, IServiceProvider s
     private string OutputDir => OutputDirOf(cfg);
 
     /// <summary>Where issued PFX files go: <c>Certificates:OutputPath</c>, else <c>certs</c>.</summary>
-    public static string OutputDirOf(Microsoft.Extensions.Configuration.IConfiguration cfg) => !string.IsNullOrWhiteSpace(cfg["Certificates:OutputPath"]) ? cfg["Certificates:OutputPath"]! : "certs";
+    public static string OutputDirOf(IConfiguration cfg) => !string.IsNullOrWhiteSpace(cfg["Certificates:OutputPath"]) ? cfg["Certificates:OutputPath"]! : "certs";
 
     private static string[] Split(string? csv) => (csv ?? "").Split([',', ';', ' ', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(s => s.ToLowerInvariant()).ToArray();
 }

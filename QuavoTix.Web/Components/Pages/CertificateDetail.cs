@@ -588,7 +588,7 @@ public class CertificateDetail : ComponentBase, IDisposable
     {
         // The permission is checked again on the server; OperatorOnly only hides the controls and
         // does not block a handler that still fires.
-        if (!await QuavoTix.Web.Services.Rbac.CanOperateAsync(AuthTask)) return;
+        if (!await Rbac.CanOperateAsync(AuthTask)) return;
         // An empty or non-GUID selection stops here with a generic error and no deployment call.
         if (!Guid.TryParse(targetId, out var tid)) { msg = Strings.T("common.error"); return; }
         deploying = true;
@@ -611,7 +611,7 @@ public class CertificateDetail : ComponentBase, IDisposable
 
     private async Task RenewNow()
     {
-        if (!await QuavoTix.Web.Services.Rbac.CanOperateAsync(AuthTask)) return;
+        if (!await Rbac.CanOperateAsync(AuthTask)) return;
         renewing = true;
         msg = null;
         try
@@ -629,7 +629,7 @@ public class CertificateDetail : ComponentBase, IDisposable
 
     private async Task Revoke()
     {
-        if (!await QuavoTix.Web.Services.Rbac.CanOperateAsync(AuthTask)) return;
+        if (!await Rbac.CanOperateAsync(AuthTask)) return;
         revoking = true;
         msg = null;
         try
@@ -653,7 +653,7 @@ public class CertificateDetail : ComponentBase, IDisposable
 
     private async Task Delete()
     {
-        if (!await QuavoTix.Web.Services.Rbac.CanOperateAsync(AuthTask)) return;
+        if (!await Rbac.CanOperateAsync(AuthTask)) return;
         deleting = true;
         msg = null;
         try

@@ -1346,12 +1346,12 @@ if (!string.IsNullOrEmpty(msg))
         var all = await TargetSvc.ListAsync();
         // Only targets whose Type is listed in KeyOnTargetIssuer.SupportedTypes are offered. When
         // none match, the list is empty and the no-targets hint is shown under the form.
-        csrTargets = all.Where(t => QuavoTix.Web.Services.KeyOnTargetIssuer.SupportedTypes.Contains(t.Type)).ToList();
+        csrTargets = all.Where(t => KeyOnTargetIssuer.SupportedTypes.Contains(t.Type)).ToList();
 
         // The CA public key is loaded only when SSH CA is both configured and licensed. This is
         // the same condition that gates the SSH section, so sshCaPub stays empty whenever that
         // section is hidden.
-        if (QuavoTix.Web.Services.CodeSigning.SshCaEnabled(Cfg) && License.Has("ssh-ca"))
+        if (CodeSigning.SshCaEnabled(Cfg) && License.Has("ssh-ca"))
         {
             sshCaPub = SshCa.PublicKeyLine();
         }
@@ -1456,7 +1456,7 @@ if (!string.IsNullOrEmpty(msg))
             await CertSvc.CreateAsync(cert);
             Done(Strings.T("certs.issued") + ": " + cert.Name);
         }
-        catch (QuavoTix.Core.Interfaces.CertificatePendingException ex)
+        catch (CertificatePendingException ex)
         {
             // A pending request is not an error. Its id is copied into the request-id field so the
             // Retrieve button can collect the certificate later without retyping it.
@@ -1479,7 +1479,7 @@ if (!string.IsNullOrEmpty(msg))
             await CertSvc.CreateAsync(cert);
             Done(Strings.T("certs.issued") + ": " + cert.Name);
         }
-        catch (QuavoTix.Core.Interfaces.CertificatePendingException ex)
+        catch (CertificatePendingException ex)
         {
             // If the request is still pending on retrieval, its message is shown as an info alert
             // and the request id stays in the field for another try.
