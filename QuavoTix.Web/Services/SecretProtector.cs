@@ -12,15 +12,15 @@ namespace QuavoTix.Web.Services;
 /// </summary>
 public sealed class SecretProtector(IDataProtectionProvider provider) : ISecretProtector
 {
-    private readonly IDataProtector _p = provider.CreateProtector("QuavoTix.Secrets.v1");
+    private readonly IDataProtector _protector = provider.CreateProtector("QuavoTix.Secrets.v1");
 
-    public string Protect(string plaintext) => _p.Protect(plaintext);
+    public string Protect(string plaintext) => _protector.Protect(plaintext);
 
     public string Unprotect(string protectedValue)
     {
         if (string.IsNullOrEmpty(protectedValue)) return protectedValue;
         // A protected payload opens or throws CryptographicException; SecretValue passes legacy
         // plain text (no prefix) through before it reaches here.
-        return _p.Unprotect(protectedValue);
+        return _protector.Unprotect(protectedValue);
     }
 }
