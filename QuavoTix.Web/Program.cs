@@ -93,7 +93,7 @@ foreach (var t in typeof(ConnectorBase).Assembly.GetTypes()
     services.AddSingleton(typeof(IConnector), t);
 services.AddSingleton<IConnectorFactory, ConnectorFactory>();
 
-// Users, profile and audit: directory sign-in and OpenID Connect single sign-on (Auth:Ldap, Auth:Oidc).
+// Directory sign-in and OpenID Connect single sign-on (Auth:Ldap, Auth:Oidc).
 services.AddAuthentication().AddSingleSignOn(cfg);
 
 // Settings: the REST API key scheme, and the SIEM sink of the audit log with its background sender.

@@ -26,8 +26,7 @@ public static class Jws
     public static string Thumbprint(JsonObject jwk)
     {
         // Members are written in lexicographic order with no whitespace, so the same key always
-        // hashes to the same thumbprint. A missing kty throws instead of being reported as a
-        // problem.
+        // hashes to the same thumbprint.
         string canon = (string)jwk["kty"]! switch
         {
             "RSA" => $"{{\"e\":\"{jwk["e"]}\",\"kty\":\"RSA\",\"n\":\"{jwk["n"]}\"}}",
@@ -74,8 +73,8 @@ public static class Jws
                     }
                 default:
                     // An unsupported alg, or an alg whose kty does not match, falls through to
-                    // here. It surfaces as a protocol problem, while the catch below hides it from
-                    // false.
+                    // here. It surfaces as a protocol problem, which the catch below lets through
+                    // rather than turning it into false.
                     throw new AcmeProblem("badSignatureAlgorithm", $"Desteklenmeyen alg / unsupported alg: {alg}");
             }
         }

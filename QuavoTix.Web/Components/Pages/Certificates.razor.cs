@@ -536,7 +536,7 @@ public class Certificates : ComponentBase, IDisposable
         issuing = true; acmeMsg = null;
         try
         {
-            // A new 24-character password is generated for every issuance.
+            // A new 24-byte password is generated for every issuance.
             var cert = await AcmeSvc.IssueAsync(acct, new[] { acmeDomain }, "certs", SecretGenerator.NewPassword(24));
             var v = PolicyEngine.Evaluate(cert, PolicyConfig.FromConfig(Cfg));
             // Policy is checked after the certificate already exists, so violations are only

@@ -1435,7 +1435,7 @@ if (!string.IsNullOrEmpty(msg))
             // Non-numeric validity falls back to 365 days; "abc" gives 365 and "30" gives 30. Zero
             // or negative integers are passed through unchanged.
             var days = int.TryParse(validity, out var d) ? d : 365;
-            // Each issuance gets a fresh 24-character password, and the certificate is then
+            // Each issuance gets a fresh 24-byte password, and the certificate is then
             // persisted through CertSvc. If persisting throws, the error alert reports it.
             var cert = await CaSvc.IssueAsync(subject, List(sans), days, "certs", SecretGenerator.NewPassword(24));
             await CertSvc.CreateAsync(cert);
