@@ -42,7 +42,7 @@ public class RedirectToLogin : ComponentBase
         }
 
         var currentPath = Nav.ToBaseRelativePath(Nav.Uri);
-        var returnUrl = "/login?returnUrl=" + Uri.EscapeDataString("/" + currentPath.TrimStart('/'));
-        Nav.NavigateTo(returnUrl, forceLoad: true);
+        var loginUrl = "/login?returnUrl=" + Uri.EscapeDataString("/" + currentPath.TrimStart('/'));
+        Nav.NavigateTo(loginUrl, forceLoad: true);
     }
 }

@@ -39,7 +39,7 @@ public partial class Discovery : IDisposable
 
     // Inventory scan state (mode: Target).
     private string targetId = "";
-    private Dictionary<string, string> dirFields = new();
+    private Dictionary<string, string> directFields = new();
     private bool scanning, importing;
     private string? msg;
     private List<Certificate>? targetFound;
@@ -84,8 +84,7 @@ public partial class Discovery : IDisposable
     private void OnSourceChanged(ChangeEventArgs e)
     {
         targetId = e.Value?.ToString() ?? "";
-        var direct = DirectType;
-        dirFields = direct is { } t
+        directFields = DirectType is { } t
             ? ConnSchema.Seed(ConnSchema.For(t))
             : new Dictionary<string, string>();
         msg = null;
@@ -241,7 +240,7 @@ public partial class Discovery : IDisposable
             var direct = DirectType;
             if (direct is null) { msg = Strings.T("common.error"); return; }
             var schema = ConnSchema.For(direct.Value);
-            if (!ConnSchema.Validate(schema, dirFields, out var bad))
+            if (!ConnSchema.Validate(schema, directFields, out var bad))
             {
                 msg = bad;
                 return;
@@ -250,7 +249,7 @@ public partial class Discovery : IDisposable
             {
                 Name = $"direct-{direct}",
                 Type = direct.Value,
-                ConnectionJson = ConnSchema.Build(schema, dirFields, new())
+                ConnectionJson = ConnSchema.Build(schema, directFields, new())
             };
         }
         else

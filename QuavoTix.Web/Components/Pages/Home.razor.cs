@@ -207,7 +207,7 @@ public class Home : ComponentBase, IDisposable
                 builder.AddAttribute(107, "class", "cp-timeline-row");
                 builder.OpenElement(108, "span");
                 builder.AddAttribute(109, "class", "cp-timeline-label");
-                builder.AddContent(110, Strings.T(bucket.Labelk));
+                builder.AddContent(110, Strings.T(bucket.LabelKey));
                 builder.CloseElement();
                 builder.AddMarkupContent(111, "\r\n                    ");
                 builder.OpenElement(112, "div");
@@ -383,14 +383,14 @@ public class Home : ComponentBase, IDisposable
     /// </summary>
     private void OnChanged() => _ = InvokeAsync(StateHasChanged);
 
-    // Distribución por bucket: etiqueta (i18n), color de relleno, recuento, % de la barra.
-    private IEnumerable<(string Labelk, string Kind, int Count, int Pct)> Buckets()
+    // Distribution by bucket: label key (i18n), fill colour, count, % of the bar.
+    private IEnumerable<(string LabelKey, string Kind, int Count, int Pct)> Buckets()
     {
         var all = certs ?? new List<Certificate>();
         // The day ranges are contiguous over whole days (<0, 0–7, 8–30, 31–60, 61–90, ≥91), so
         // every certificate lands in exactly one bucket and the counts add up to the total. The
         // two "err" rows split what the KPI cards treat as expired and expiring.
-        var rows = new List<(string Labelk, string Kind, int Count)>
+        var rows = new List<(string LabelKey, string Kind, int Count)>
         {
             ("home.tl.expired", "err",  all.Count(c => c.DaysRemaining < 0)),
             ("home.tl.7",       "err",  all.Count(c => c.DaysRemaining >= 0 && c.DaysRemaining <= 7)),
@@ -403,7 +403,7 @@ public class Home : ComponentBase, IDisposable
         // fills the track. With counts 4 and 2 the widths are 100% and 50%. The floor of 1 avoids
         // dividing by zero when every bucket is empty, and all bars then get 0%.
         var max = Math.Max(1, rows.Max(r => r.Count));
-        return rows.Select(r => (r.Labelk, r.Kind, r.Count, (int)Math.Round(r.Count * 100.0 / max)));
+        return rows.Select(r => (r.LabelKey, r.Kind, r.Count, (int)Math.Round(r.Count * 100.0 / max)));
     }
 
     /// <summary>
