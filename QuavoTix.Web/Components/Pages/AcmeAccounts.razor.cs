@@ -267,7 +267,7 @@ public class AcmeAccounts : ComponentBase, IDisposable
 
         builder.OpenElement(119, "button");
         builder.AddAttribute(120, "class", "btn btn-primary");
-        builder.AddAttribute(121, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(Create)));
+        builder.AddAttribute(121, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Create));
         builder.AddAttribute(122, "disabled", busy);
         builder.AddContent(123, busy ? Strings.T("certs.processing") : Strings.T("common.add"));
         builder.CloseElement();

@@ -1,5 +1,4 @@
 using QuavoTix.Core.Entities;
-using QuavoTix.Core.Enums;
 using QuavoTix.Core.Interfaces;
 using QuavoTix.Web.Components.Shared;
 using QuavoTix.Web.Localization;
@@ -77,7 +76,7 @@ public class Deployments : ComponentBase, IDisposable
                 builder.AddMarkupContent(32, "\n                ");
                 builder.OpenElement(33, "td");
                 builder.OpenComponent<DeployBadge>(34);
-                builder.AddComponentParameter(35, "Value", (DeploymentStatus)d.Status);
+                builder.AddComponentParameter(35, "Value", d.Status);
                 builder.CloseComponent();
                 builder.CloseElement();
                 builder.AddMarkupContent(36, "\n                ");

@@ -68,8 +68,7 @@ public partial class Users : ComponentBase, IDisposable
 
     private async Task ChangeTeam(AppUser u, string? value)
     {
-        Guid teamId;
-        Guid? team = Guid.TryParse(value, out teamId) ? teamId : null;
+        Guid? team = Guid.TryParse(value, out var teamId) ? teamId : null;
         await TeamSvc.SetUserTeamAsync(u.Id, team);
         u.TeamId = team;
         await AuditSvc.LogAsync("team.member", "AppUser",
