@@ -60,8 +60,8 @@ public class FeedbackPage : ComponentBase, IDisposable
         builder.AddContent(17, Strings.T(FeedbackSvc.SmtpConfigured ? "fb.noteSmtp" : "fb.noteMailto"));
         builder.AddContent(18, " ");
         builder.OpenElement(19, "a");
-        builder.AddAttribute(20, "href", "mailto:feedback@support.example");
-        builder.AddContent(21, "feedback@support.example");
+        builder.AddAttribute(20, "href", "mailto:" + FeedbackService.VendorAddress);
+        builder.AddContent(21, FeedbackService.VendorAddress);
         builder.CloseElement();
         builder.CloseElement();
 
@@ -122,7 +122,7 @@ public class FeedbackPage : ComponentBase, IDisposable
         // The 4000-character maxlength is enforced only by the browser. Length and emptiness
         // checks that reject input have to come from SubmitAsync, whose ArgumentException is shown
         // as an error below.
-        builder.AddAttribute(57, "maxlength", "4000");
+        builder.AddAttribute(57, "maxlength", FeedbackService.MaxLength.ToString());
         builder.AddAttribute(58, "value", BindConverter.FormatValue(message));
         builder.AddAttribute(59, "onchange", EventCallback.Factory.CreateBinder(this, v => message = v!, message));
         builder.SetUpdatesAttributeName("value");
