@@ -12,7 +12,7 @@ public class NavMenu : ComponentBase, IDisposable
 {
     [Inject] private LanguageService Lang { get; set; } = null!;
     [Inject] private NavigationManager Nav { get; set; } = null!;
-    [Inject] private Microsoft.JSInterop.IJSRuntime JS { get; set; } = null!;
+    [Inject] private IJSRuntime JS { get; set; } = null!;
 
     private sealed record Item(string Href, string Icon, string LabelKey);
     private sealed record Group(string Key, string TitleKey, Item[] Items);
@@ -233,7 +233,7 @@ public class NavMenu : ComponentBase, IDisposable
                 StateHasChanged();
             }
         }
-        catch (Microsoft.JSInterop.JSException) { }
+        catch (JSException) { }
     }
 
     private void TrackLocation()
@@ -249,7 +249,7 @@ public class NavMenu : ComponentBase, IDisposable
     {
         if (!expanded.Remove(key)) expanded.Add(key);
         try { await JS.InvokeVoidAsync("cpNavSet", string.Join(",", expanded)); }
-        catch (Microsoft.JSInterop.JSException) { }
+        catch (JSException) { }
     }
 
     private void OnLocationChanged(object? sender, LocationChangedEventArgs e)

@@ -328,7 +328,7 @@ public partial class Discovery : IDisposable
                 epDriftKey = "discovery.drift.unknown";
                 epTone = "err";
             }
-            else if (known.Status == Core.Enums.CertificateStatus.Superseded)
+            else if (known.Status == CertificateStatus.Superseded)
             {
                 // A served cert whose inventory record was Superseded is
                 // surfaced as Stale.

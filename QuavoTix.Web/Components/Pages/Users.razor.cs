@@ -58,7 +58,7 @@ public partial class Users : ComponentBase, IDisposable
         catch (InvalidOperationException ex) { msg = ex.Message; }
     }
 
-    private async Task DeleteTeam(QuavoTix.Core.Entities.Team t)
+    private async Task DeleteTeam(Team t)
     {
         await TeamSvc.DeleteAsync(t.Id);
         await AuditSvc.LogAsync("team.delete", "Team", t.Name, currentUser);
