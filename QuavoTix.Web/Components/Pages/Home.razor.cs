@@ -43,7 +43,7 @@ public class Home : ComponentBase, IDisposable
         }
         else
         {
-            // Tarjetas de indicadores
+            // KPI cards
             builder.OpenElement(5, "div");
             builder.AddAttribute(6, "class", "cp-grid cp-grid-kpi");
 
@@ -111,7 +111,7 @@ public class Home : ComponentBase, IDisposable
             builder.CloseElement();
             builder.CloseElement();
 
-            // Salud y línea temporal
+            // Health and timeline
             builder.OpenElement(46, "div");
             builder.AddAttribute(47, "class", "cp-grid cp-grid-health");
 
@@ -228,7 +228,7 @@ public class Home : ComponentBase, IDisposable
             builder.CloseElement();
             builder.CloseElement();
 
-            // Próximos vencimientos
+            // Upcoming expiries
             builder.OpenElement(121, "div");
             builder.AddAttribute(122, "class", "card cp-card");
             builder.AddAttribute(123, "style", "margin-top:18px;");
@@ -294,7 +294,7 @@ public class Home : ComponentBase, IDisposable
             builder.CloseElement();
             builder.CloseElement();
 
-            // Despliegues recientes
+            // Recent deployments
             builder.OpenElement(161, "div");
             builder.AddAttribute(162, "class", "card cp-card");
             builder.AddAttribute(163, "style", "margin-top:18px;");
@@ -412,8 +412,8 @@ public class Home : ComponentBase, IDisposable
     /// </summary>
     private static string DaysClass(int days) => days < 0 ? "cp-days-err" : (days <= 30 ? "cp-days-warn" : "");
 
-    // Salud: proporción de certificados por encima del umbral de aviso (30d) o de
-    // caducar — siguen sirviendo, sin riesgo inmediato.
+    // Health: the share of certificates above the expiry warning threshold (30 days) — they
+    // still serve, with no immediate risk.
     private int HealthyCount => certs?.Count(c => c.DaysRemaining > 30) ?? 0;
     private int WarnCount => certs?.Count(c => c.DaysRemaining >= 0 && c.DaysRemaining <= 30) ?? 0;
     private int ExpiredCount => certs?.Count(c => c.DaysRemaining < 0) ?? 0;
