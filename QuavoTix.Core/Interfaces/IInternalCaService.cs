@@ -11,8 +11,8 @@ public interface IInternalCaService : ICsrSigner
     /// <summary>Loads the CA certificate and its private key (code-signing workflow).</summary>
     Task<X509Certificate2> LoadCaAsync(CancellationToken ct = default);
 
-    /// <summary>Where the CA private key actually lives: "Keychain" on macOS or
-    /// "Datei" as a fallback — so users see whether their key is protected by the
+    /// <summary>Where the CA private key actually lives: "CNG · provider" or
+    /// "PFX" as a fallback — so users see whether their key is protected by the
     /// secure store.</summary>
     string KeyStorageDescription { get; }
 
